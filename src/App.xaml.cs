@@ -20,7 +20,10 @@ namespace ZalreVo
 			Mutex = new Mutex(true, "Zalrevo.Application", out createdNew);
 
 			if (createdNew)
+			{
 				base.OnStartup(e);
+				new MainWindow().Show();
+			}
 			else
 				Application.Current.Shutdown();
 		}

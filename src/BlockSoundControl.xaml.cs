@@ -210,7 +210,7 @@ namespace ZalreVo
             Block droppedBlock = BlockHelper.GetBlock(droppedBlockControl);
 
             // Are we dropped on a container block ?
-            BlockHelper.DropOnType ddf = BlockHelper.IsDroppableOn(droppedBlock);
+            BlockHelper.DropOnType ddf = BlockHelper.IsDroppableOn(droppedBlock, false);
             if (ddf != BlockHelper.DropOnType.None)
             {
                 // Are we dropped on top or below ...
@@ -274,7 +274,7 @@ namespace ZalreVo
         }
 
         //Save
-        public ProgramItem GetProgramItemFromBlock(UIElement uie, List<Programmer.Message> messageList)
+        public ProgramItem GetProgramItemFromBlock(UIElement uie, List<Message> messageList)
         {
             return new ProgramItem(Canvas.GetLeft(this), Canvas.GetTop(this), (int)this.GetValue(Canvas.ZIndexProperty),
                                         Block, SelectedSound, string.Empty, null, null, BlockHelper.GetProgramItemFromComment(CommentControl, messageList));

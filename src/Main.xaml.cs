@@ -1,6 +1,6 @@
 namespace ZalreVo
 {
-	public partial class MainWindow : System.Windows.Window, System.Windows.Markup.IComponentConnector
+	public partial class MainWindow : System.Windows.Window
 	{
 		private void OpenProgram(ZalreVo.Config config, string filePathName, bool checkSave, bool adding, bool fromDownloads)
 		{

@@ -5,7 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.IO;
 using System.Threading;
-using ZalreVo.Machine;
+using static ZalreVo.Machine;
 using AForge.Imaging;
 using AForge.Video;
 using System.Diagnostics;
@@ -14,6 +14,7 @@ using AForge.Imaging.Filters;
 using NamedPipeWrapper;
 using System.Speech.Recognition;
 using System.Speech.AudioFormat;
+using OhDotComNet;
 
 namespace ZalreVo
 {
@@ -384,7 +385,7 @@ namespace ZalreVo
             {
                 // Matches on both block type and key. Returns null when nothing matches or the
                 // list is null.
-                return blocks.Find(delegate (Block c) { return c.BlockType == blockType && c.Key== key; });                
+                return blocks.Find(delegate (Block c) { return c.BlockType == blockType && c.BlockDefault == key; });                
             }
             catch { return null; }
         }

@@ -17,6 +17,7 @@ using System.IO.Ports;
 using System.Linq;
 using NamedPipeWrapper;
 using ZalreVo.Properties;
+using OhDotComNet;
 
 namespace ZalreVo
 {
@@ -203,7 +204,7 @@ namespace ZalreVo
                     Machine.StackTrace = string.Empty;
                 }
 
-                if (Machine.MachType == MachineType.Arduino)
+                if (Machine.MachType == Machine.MachineType.Arduino)
                 {
                     if (Machine.SerialPort != null) textDebug.Text += "Arduino COM port: " + Machine.SerialPort.PortName + "\n";
                 }

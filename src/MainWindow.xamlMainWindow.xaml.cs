@@ -11,6 +11,7 @@ using System.IO.Ports;
 using System.Reflection;
 using ZalreVo.Properties;
 using Newtonsoft.Json;
+using OhDotComNet;
 
 namespace ZalreVo
 {
