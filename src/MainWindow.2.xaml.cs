@@ -608,18 +608,20 @@ namespace ZalreVo {
                                 ProgramThread prog = new ProgramThread(id);
                                 this.ProgramThreadSet.ProgramThreadList.Add(prog);
                                 int pc = this.ProgramThreadSet.ProgramThreadList.Count;
-                                // Each thread re-runs its script until RunBlock returns false or
-                                // an exception is thrown. The finally block always marks the entry
-                                // deleted, so ThreadRunning stops seeing it.
+                                // Each thread runs its script once; loops live inside the script.
+                                // Errors go to ThreadErrMessage, which the timer shows, because the
+                                // window cannot be touched from this thread. The finally block always
+                                // marks the entry deleted, so ThreadRunning stops seeing it, and frees
+                                // the message so that it can be received again.
                                 new Thread(() => {
                                     try {
-                                        do {
-                                            prog.Deleted = !BlockProcessor.RunBlock(this, container, this.ProgramModel, StageContainer != null ? StageContainer.Capacitor : null, selectedMessage, this.SensorReadings, prog.ExitTime());
-                                        } while(!prog.Deleted);
+                                        prog.RunProgram(this.ProgramThreadSet, container, this.Config, this.CurrentModel, this.ProgramModel, this.SensorReadings, this.MessageList, this.VariableList, this.OhListList, this.PipeServer, this.LocationSerialPort, this.SpeechSynthesizer, this.SoundPlayer, this.SpeechRecognizer, this.Machine, selectedMessage, this.Prosody, this.RandomGenerator);
                                     } catch(Exception exc) {
-                                        HandleError(exc);
+                                        ThreadErrMessage = exc.Message;
+                                        ThreadErrStackTrace = exc.StackTrace;
                                     } finally {
                                         prog.Deleted = true;
+                                        if(selectedMessage != null) selectedMessage.State = Message.MessageState.None;
                                     }
                                 }
                                 ).Start();

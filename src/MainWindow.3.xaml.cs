@@ -585,7 +585,7 @@ namespace ZalreVo
                         }
                     }
                     // Active becomes Running before the program starts, so the next pass does not
-                    // start it again. Resetting to None is left to whatever finishes the program.
+                    // start it again. The thread that runs the program resets it to None when it ends.
                     if (message.State == Message.MessageState.Active)
                     { //do the secondary program
                         message.State= Message.MessageState.Running;

@@ -480,6 +480,25 @@ namespace ZalreVo
         #region Video streaming stuff
 
         /// <summary>
+        /// The frame is written as a bitmap into memory and read back from the start; the frozen
+        /// image may then be handed from the camera thread to the UI thread.
+        /// </summary>
+        private BitmapImage ToBitmapImage(System.Drawing.Bitmap bitmap)
+        {
+            if (bitmap == null) return null;
+            MemoryStream stream = new MemoryStream();
+            bitmap.Save(stream, System.Drawing.Imaging.ImageFormat.Bmp);
+            stream.Seek(0, SeekOrigin.Begin);
+            BitmapImage bi = new BitmapImage();
+            bi.BeginInit();
+            bi.CacheOption = BitmapCacheOption.OnLoad;
+            bi.StreamSource = stream;
+            bi.EndInit();
+            bi.Freeze();
+            return bi;
+        }
+
+        /// <summary>
         /// Runs on the camera thread; the frame is converted there and only the UI update is
         /// marshalled to the dispatcher.
         /// </summary>

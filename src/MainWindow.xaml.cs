@@ -180,7 +180,7 @@ namespace ZalreVo
 
                 SensorReadings = new SensorReadings(Config, this.frameHolder, WebcallList, I2CList);
                 if (SensorReadings.ErrorString.Length > 0) StartupError("SensorReadings", SensorReadings.ErrorString);
-                SensorReadings.SensorReadings_NewFrame += new SensorReadings.FrameUpdateEventHandler(SensorReadings_NewFrame);
+                SensorReadings.SensorReadings_NewFrame += new SensorReadings.FrameUpdateEventHandler(image_NewFrame);
 
 
                 // Initialize comes after the models and sensor readings are built, and its result

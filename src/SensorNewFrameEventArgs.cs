@@ -18,5 +18,10 @@ namespace ZalreVo
 			get { return faceUI; }
 			set { faceUI = value; }
 		}
+
+		public System.Drawing.Bitmap Frame
+		{
+			get { return faceUI?.CameraFrame; }
+		}
 	}
 }

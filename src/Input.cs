@@ -1,0 +1,17 @@
+using System.Xml;
+
+namespace ZalreVo
+{
+	public class Input
+	{
+		public Input(string channel, XmlElement node) { Translation = new Translation(""); }
+		public int Channel { get; set; }
+		public string InputName => Translation.Alt;
+		public short Raw;
+		public bool Active;
+		public bool Show;
+		public bool Boolean;
+		public Translation Translation;
+		public InputControl InputControl { get; set; }
+	}
+}
