@@ -8,6 +8,9 @@ namespace ZalreVo
 		public int Channel { get; set; }
 		public string InputName => Translation.Alt;
 		public short Raw;
+		public short Min;
+		public short Max = 1023;
+		public double GetValue() => 0;
 		public bool Active;
 		public bool Show;
 		public bool Boolean;
