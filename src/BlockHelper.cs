@@ -196,7 +196,7 @@ namespace ZalreVo
                 foreach (ServoMotor t in listSource)
                 {
                     ServoMotor l = t;
-                    if (selected.ToUpper().EndsWith(l.Translation.Key.ToUpper())) iIndex = cbTarget.Items.Count - 1;
+                    if (selected.ToUpper().EndsWith(l.Translation.Key.ToUpper())) iIndex = cbTarget.Items.IndexOf(l.Translation);
                 }
             }
             // With an empty source list nothing is selected and the empty string is returned.
@@ -379,7 +379,7 @@ namespace ZalreVo
                 selectedIndex = 0;
                 for (int i = 0; i < cbTarget.Items.Count; i++)
                 {
-                    if (selected.ToUpper().EndsWith(cbTarget.Items[i].ToString().ToUpper())) selectedIndex = cbTarget.Items.Count - 1;
+                    if (selected.ToUpper().EndsWith(cbTarget.Items[i].ToString().ToUpper())) selectedIndex = i;
                 }
             }
             if (listSource.Count > 0)
@@ -448,7 +448,7 @@ namespace ZalreVo
                     Translation t = cbTarget.Items[i] as Translation; // clumsy, I know but how to unify 7 different datatypes going into the list?
                     if (t != null)
                     {
-                        if (selected.ToUpper().EndsWith(t.Key.ToUpper())) selectedIndex = cbTarget.Items.Count - 1;
+                        if (selected.ToUpper().EndsWith(t.Key.ToUpper())) selectedIndex = i;
                     }
                 }
             }
@@ -533,7 +533,7 @@ namespace ZalreVo
                         Translation t = cbTarget.Items[i] as Translation; // clumsy, I know but how to unify 7 different datatypes going into the list?
                         if (t != null)
                         {
-                            if (selected.ToUpper().EndsWith(t.Key.ToUpper())) selectedIndex = cbTarget.Items.Count - 1;
+                            if (selected.ToUpper().EndsWith(t.Key.ToUpper())) selectedIndex = i;
                         }
                         else
                         {
@@ -548,7 +548,7 @@ namespace ZalreVo
                             }
                             else
                             {
-                                if (selected.ToUpper().EndsWith(cbTarget.Items[i].ToString().ToUpper())) selectedIndex = cbTarget.Items.Count - 1;
+                                if (selected.ToUpper().EndsWith(cbTarget.Items[i].ToString().ToUpper())) selectedIndex = i;
                             }
                         }
                     }

@@ -220,11 +220,12 @@ namespace ZalreVo
 			w += MotionList.RenderSize.Width;
 			tw += MotionList.RenderSize.Width;
 
-			// Only SetLED lays out the mid label and text here; other block types keep the XAML
-			// positions for MidLabel and MotionText.
+			// Every block type but SetLED, which hides them, lays out the mid label and text here.
 			switch (this.Block.BlockType)
 			{
 				case BlockType.SetLED:
+					break;
+				default:
 					MidLabel.Margin = new Thickness(w, 0, 0, 0);
 					w += MidLabel.RenderSize.Width;
 					tw += MidLabel.RenderSize.Width;

@@ -880,19 +880,19 @@ namespace ZalreVo
                             {
                                 try /* this may fail on persisted values on different monitors */
                                 {
-                                    gridRight.ColumnDefinitions[1].Width = new GridLength(this.Config.TipsWidth);
+                                    gridRight.ColumnDefinitions[2].Width = new GridLength(this.Config.TipsWidth);
                                 }
                                 catch
                                 {
-                                    gridRight.ColumnDefinitions[1].Width = new GridLength(540);
+                                    gridRight.ColumnDefinitions[2].Width = new GridLength(540);
                                 }
                             }
                             else
-                                gridRight.ColumnDefinitions[1].Width = new GridLength(540);
-                            gridRight.ColumnDefinitions[1].MinWidth = 400;
+                                gridRight.ColumnDefinitions[2].Width = new GridLength(540);
+                            gridRight.ColumnDefinitions[2].MinWidth = 400;
                             // The maximum width keeps the tips column 20 units narrower than the
                             // grid so the column to its left keeps some space.
-                            gridRight.ColumnDefinitions[1].MaxWidth = gridRight.ActualWidth - 20;
+                            gridRight.ColumnDefinitions[2].MaxWidth = gridRight.ActualWidth - 20;
                             splitterTips.Visibility = Visibility.Visible;
                         }
                         if (UseHelper.URLAvailable(url))
@@ -926,8 +926,8 @@ namespace ZalreVo
                     {
                         // An empty URL closes the tips pane. MinWidth is reset first, because it
                         // would otherwise keep the width from going to 0.
-                        gridRight.ColumnDefinitions[1].MinWidth = 0;
-                        gridRight.ColumnDefinitions[1].Width = new GridLength(0);
+                        gridRight.ColumnDefinitions[2].MinWidth = 0;
+                        gridRight.ColumnDefinitions[2].Width = new GridLength(0);
                         splitterTips.Visibility = Visibility.Collapsed;
                     }
                     LogoMoved = true;

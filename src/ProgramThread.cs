@@ -882,7 +882,7 @@ namespace ZalreVo
                     if (value.GetType() == typeof(double))
                     {
                         if (Double.IsNaN((double)value))
-                            return 0f;
+                            return 0.0;
                         else
                             return value;
                     }

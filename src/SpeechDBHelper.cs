@@ -22,7 +22,7 @@ namespace ZalreVo
             List<SpeechDB> LstRecordings = new List<SpeechDB>();
             try
             {
-                string startupPath = Path.Combine(UtilsHelper.GetDataPath(), name);
+                string startupPath = Path.Combine(UtilsHelper.GetSpeechPath(), name);
                 if (!startupPath.EndsWith(".csv")) startupPath += ".csv";
                 if (File.Exists(startupPath))
                 {
