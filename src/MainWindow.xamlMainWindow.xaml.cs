@@ -111,8 +111,8 @@ namespace ZalreVo
                 {
                     if (!string.IsNullOrEmpty(Settings.Default.LocationComPort))
                     {
-                        // These are static members of OhLocationInfo, so they are shared across
-                        // the program, unlike the per-reading instance built above.
+                        // These set the window's own OhLocationInfo, which ProcessOhLocationInfo
+                        // reads and then replaces, unlike the per-reading instance built above.
                         OhLocationInfo.Close = UtilsHelper.DoubleFromString(ss[1]) > 0.0;
                         OhLocationInfo.Stop = UtilsHelper.DoubleFromString(ss[2]) > 0.0;
                         OhLocationInfo.Start = UtilsHelper.DoubleFromString(ss[3]) > 0.0;
