@@ -264,7 +264,7 @@ namespace ZalreVo
                 if (!string.IsNullOrEmpty(Settings.Default.PipeServer))
                 {
                     PipeServer = new NamedPipeServer<string>(Settings.Default.PipeServer);
-                    PipeServer.Error += new NamedPipeWrapper.PipeExceptionEventHandler(PipeClientError);
+                    PipeServer.Error += new NamedPipeWrapper.PipeExceptionEventHandler(PipeServerError);
                     PipeServer.Start();
                 }
 
@@ -272,7 +272,7 @@ namespace ZalreVo
                 {
                     PipeClient = new NamedPipeClient<string>(Settings.Default.PipeClient);
                     PipeClient.ServerMessage += new NamedPipeWrapper.ConnectionMessageEventHandler<string, string>(PipeMessage);
-                    PipeClient.Error += new NamedPipeWrapper.PipeExceptionEventHandler(PipeServerError);
+                    PipeClient.Error += new NamedPipeWrapper.PipeExceptionEventHandler(PipeClientError);
                     PipeClient.Start();
                 }
 
