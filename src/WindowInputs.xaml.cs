@@ -44,7 +44,7 @@ namespace ZalreVo
                 FillMenuText();
                 string defaultPreset = Translator.GetText("Select") + "...";
                 ComboBoxPreset.Items.Add(defaultPreset);
-                ComboBoxPreset.Items.Add("Default");
+                ComboBoxPreset.Items.Add(Translator.GetText("Default"));
                 string datapath = UtilsHelper.GetDataPath();
                 if (Directory.Exists(datapath))
                 {
