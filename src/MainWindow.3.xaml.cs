@@ -675,14 +675,8 @@ namespace ZalreVo
                 // The version lookup and usage logging run on a background thread so startup is
                 // not held up. OhVersion stays null until that thread finishes, and
                 // DisplayLicenceState reports a null OhVersion as an error.
-                Thread checkerThread = new Thread(new ThreadStart(
-                    delegate ()
-                    {
-                        if (Environment.OSVersion.Version.Major >= 6) SetProcessDPIAware();
-                        Version version = System.Reflection.Assembly.GetEntryAssembly().GetName().Version;
-                        OhVersion = new OhVersion(lic,UseHelper.GetVersionAndLogUse(lic, StringHandler.Unprotect(Config.Email),version).TrimStart(new char[] { }).TrimEnd(new char[] { })) ;
-                        
-                    }));
+                if (Environment.OSVersion.Version.Major >= 6) SetProcessDPIAware();
+                Thread checkerThread = new Thread(new au { dq = this, lic = lic }.dt);
                 checkerThread.Start();                
              }
             catch(Exception ex) { HandleError(ex); }
