@@ -127,5 +127,13 @@ namespace ZalreVo.Properties {
                 return ((string)(this["WebCallDefinitionsFile"]));
             }
         }
+
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("http://weather.example/forecastrss?w={0}&u=c")]
+        public string WeatherUrl {
+            get {
+                return ((string)(this["WeatherUrl"]));
+            }
+        }
     }
 }
