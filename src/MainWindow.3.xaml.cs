@@ -247,8 +247,7 @@ namespace ZalreVo
         {
             try
             {
-                System.Windows.Controls.Canvas.SetLeft(frameRect, faceRect.X);
-                System.Windows.Controls.Canvas.SetTop(frameRect, faceRect.Y);
+                frameRect.Margin = new Thickness(faceRect.X, faceRect.Y, 0, 0);
                 frameRect.Width = faceRect.Width;
                 frameRect.Height = faceRect.Height;
                 frameRect.StrokeThickness = 2;
@@ -260,8 +259,7 @@ namespace ZalreVo
         {
             try
             {
-                System.Windows.Controls.Canvas.SetLeft(frameEllipse, centreX);
-                System.Windows.Controls.Canvas.SetTop(frameEllipse, centreY);
+                frameEllipse.Margin = new Thickness(centreX, centreY, 0, 0);
                 frameEllipse.Width = 20;
                 frameEllipse.Height = 20;
                 frameEllipse.StrokeThickness = 2;
@@ -273,8 +271,7 @@ namespace ZalreVo
         {
             try
             {
-                System.Windows.Controls.Canvas.SetLeft(frameTriangle, centreX);
-                System.Windows.Controls.Canvas.SetTop(frameTriangle, centreY);
+                frameTriangle.Margin = new Thickness(centreX, centreY, 0, 0);
                 frameTriangle.StrokeThickness = 2;
             }
             catch(Exception ex) { HandleError(ex); }

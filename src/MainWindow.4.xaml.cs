@@ -873,7 +873,7 @@ namespace ZalreVo
             frameRect3 = NewFrameRect("frameRect3", Brushes.Yellow);
             frameRect4 = NewFrameRect("frameRect4", Brushes.Yellow);
             frameRectColour = NewFrameRect("frameRectColour", Brushes.Red);
-            frameRectSat = new Polygon { Name = "frameRectSat", Stroke = Brushes.Magenta, StrokeThickness = 0 };
+            frameRectSat = new Polygon { Name = "frameRectSat", Stroke = Brushes.Magenta, StrokeThickness = 0, Points = new PointCollection { new Point(0, 10), new Point(10, 10), new Point(5, 0) } };
             frameRectMove = new Ellipse { Name = "frameRectMove", Stroke = Brushes.Cyan, StrokeThickness = 0, HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top };
             cameraGrid.Children.Add(frameHolder);
             cameraGrid.Children.Add(frameRect1);
