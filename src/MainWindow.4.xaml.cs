@@ -981,7 +981,7 @@ namespace ZalreVo
             programScrollViewer.Content = programCanvas;
             blockDockPanel.Children.Add(programScrollViewer);
 
-            ZalreVoLogo = new Image { Name = "ZalreVoLogo", Width = 60 };
+            ZalreVoLogo = new Image { Name = "ZalreVoLogo", Width = 60, Source = new BitmapImage(new Uri("pack://application:,,,/Images/Placeholder.png")) };
             ZalreVoLogo.PreviewMouseDown += logo_MouseDown;
             ZalreVoLogo.PreviewMouseMove += logo_MouseMove;
             ZalreVoLogo.PreviewMouseUp += logo_MouseUp;
@@ -1041,7 +1041,7 @@ namespace ZalreVo
 
             DockPanel tipsHeader = new DockPanel();
             Grid.SetRow(tipsHeader, 0);
-            ImageTipsExit = new Image { Name = "ImageTipsExit", Width = 20 };
+            ImageTipsExit = new Image { Name = "ImageTipsExit", Width = 20, Source = new BitmapImage(new Uri("pack://application:,,,/Images/Placeholder.png")) };
             ImageTipsExit.MouseDown += ImageTipsExit_MouseDown;
             DockPanel.SetDock(ImageTipsExit, Dock.Right);
             tipsHeader.Children.Add(ImageTipsExit);
