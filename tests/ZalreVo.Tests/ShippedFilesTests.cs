@@ -9,9 +9,10 @@ namespace ZalreVo.Tests
 		[Fact]
 		public void ShippedSpeechFileGivesItsPhrases()
 		{
-			// The program copies *.csv from its own folder (here the test output folder) into the data folder; the test does the same under a name of its own.
-			string copy = Path.Combine(UtilsHelper.GetDataPath(), "ShippedPhrasesTest.csv");
-			Directory.CreateDirectory(UtilsHelper.GetDataPath());
+			// The speech blocks list the .csv files of the speech folder; the test puts the shipped
+			// file (beside the test output) there under a name of its own.
+			string copy = Path.Combine(UtilsHelper.GetSpeechPath(), "ShippedPhrasesTest.csv");
+			Directory.CreateDirectory(UtilsHelper.GetSpeechPath());
 			File.Copy(Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "Phrases.csv"), copy, true);
 			try
 			{
