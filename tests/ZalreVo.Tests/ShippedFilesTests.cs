@@ -1,5 +1,7 @@
+using System.Configuration;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Xunit;
 
 namespace ZalreVo.Tests
@@ -21,6 +23,17 @@ namespace ZalreVo.Tests
 				Assert.Equal(new[] { "hello", "hello", "bye", "bye" }, set.Select(s => s.Set));
 			}
 			finally { File.Delete(copy); }
+		}
+
+		[Fact]
+		public void ShippedConfigDeclaresEverySettingWithItsDefault()
+		{
+			// Without the section's declaration, reading any setting from ZalreVo.exe.config throws.
+			var map = new ExeConfigurationFileMap { ExeConfigFilename = Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "ZalreVo.exe.config") };
+			var section = (ClientSettingsSection)ConfigurationManager.OpenMappedExeConfiguration(map, ConfigurationUserLevel.None)
+				.GetSection("applicationSettings/ZalreVo.Properties.Settings");
+			foreach (PropertyInfo p in typeof(Translator).Assembly.GetType("ZalreVo.Properties.Settings").GetProperties().Where(p => p.PropertyType == typeof(string)))
+				Assert.Equal(p.GetCustomAttribute<DefaultSettingValueAttribute>().Value, section.Settings.Get(p.Name).Value.ValueXml.InnerText);
 		}
 	}
 }
