@@ -313,14 +313,15 @@ namespace ZalreVo
 			}
 		}
 
-		/// <summary>The last good reading of the feed for Config.WeatherCode, asked for in the
-		/// background at most every 15 minutes.</summary>
+		/// <summary>The last good reading of the feed for Config.WeatherLocation, asked for in
+		/// the background at most every 15 minutes.</summary>
 		private Weather GetWeather(bool start)
 		{
 			if (start && (DateTime.Now - weatherAsked).TotalMinutes >= 15)
 			{
 				weatherAsked = DateTime.Now;
-				string url = string.Format(Properties.Settings.Default.WeatherUrl, Uri.EscapeDataString(config.WeatherCode ?? ""));
+				string url = string.Format(Properties.Settings.Default.WeatherUrl,
+					Uri.EscapeDataString(config.WeatherLocation ?? ""), Uri.EscapeDataString(config.WeatherCode ?? ""));
 				ThreadPool.QueueUserWorkItem(_ =>
 				{
 					try

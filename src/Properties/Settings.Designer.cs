@@ -129,7 +129,7 @@ namespace ZalreVo.Properties {
         }
 
         [global::System.Configuration.ApplicationScopedSettingAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("http://weather.example/forecastrss?w={0}&u=c")]
+        [global::System.Configuration.DefaultSettingValueAttribute("http://weather.example/forecastrss?location={0}&u=c")]
         public string WeatherUrl {
             get {
                 return ((string)(this["WeatherUrl"]));
