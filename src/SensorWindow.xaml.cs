@@ -226,6 +226,8 @@ namespace ZalreVo
 			{
 				Config.VideoOn = checkBoxVideo.IsChecked ?? false;
 				Config.Save();
+				if (Config.VideoOn) SensorReadings.StartVideo();
+				else SensorReadings.StopVideo();
 			}
 			catch (Exception Ex)
 			{
