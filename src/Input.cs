@@ -1,3 +1,4 @@
+using System.IO;
 using System.Xml;
 
 namespace ZalreVo
@@ -53,6 +54,39 @@ namespace ZalreVo
 			bool.TryParse(node.GetAttribute("Boolean"), out Boolean);
 			short.TryParse(node.GetAttribute("Min"), out Min);
 			if (!short.TryParse(node.GetAttribute("Max"), out Max)) Max = 1023;
+		}
+
+		/// <summary>
+		/// Writes Name, Show, Boolean, Min and Max into this channel's element of the definitions
+		/// file in the data folder, which is read at the next start. Returns the error text, or an
+		/// empty string.
+		/// </summary>
+		public string Save(string fileName)
+		{
+			try
+			{
+				string path = Path.Combine(UtilsHelper.GetDataPath(), fileName);
+				XmlDocument d = new XmlDocument();
+				d.Load(path);
+				XmlElement node = (XmlElement)d.SelectSingleNode("//Inputs/Input[@Channel='" + Channel + "']");
+				if (node == null)
+				{
+					node = d.CreateElement("Input");
+					node.SetAttribute("Channel", Channel.ToString());
+					d.DocumentElement.AppendChild(node);
+				}
+				node.SetAttribute("Name", Translation.Key);
+				node.SetAttribute("Show", Show.ToString());
+				node.SetAttribute("Boolean", Boolean.ToString());
+				node.SetAttribute("Min", Min.ToString());
+				node.SetAttribute("Max", Max.ToString());
+				d.Save(path);
+			}
+			catch (System.Exception ex)
+			{
+				return ex.Message;
+			}
+			return string.Empty;
 		}
 	}
 }

@@ -8,12 +8,14 @@ namespace ZalreVo
 {
 	/// <summary>
 	/// The column for one input in Settings > Inputs: its live reading and the settings the
-	/// scripts use (Min, Max, on/off input, own block in the palette). Edits go straight to the Input.
+	/// scripts use (Min, Max, on/off input, own block in the palette). Edits go to the Input and
+	/// into its element of the input definitions file.
 	/// </summary>
 	public partial class InputControl : UserControl
 	{
 		private Input Input;
 		private Config Config;
+		private bool DontSave;
 
 		public InputControl(int position, Input input, Config config)
 		{
@@ -37,11 +39,13 @@ namespace ZalreVo
 			labelActive.Background = Config.InputsOn && Input.Active ? Brushes.Green : Brushes.Gray;
 			if (includeMinMaxName)
 			{
+				DontSave = true;
 				labelName.Content = Input.InputName;
 				textBoxMin.Text = Input.Min.ToString();
 				textBoxMax.Text = Input.Max.ToString();
 				checkBoxBoolean.IsChecked = Input.Boolean;
 				checkBoxShow.IsChecked = Input.Show;
+				DontSave = false;
 			}
 		}
 
@@ -53,6 +57,18 @@ namespace ZalreVo
 		{
 			Input.SetProperties(node ?? Input.Definition);
 			SetFromInput(true);
+			Save();
+		}
+
+		/// <summary>
+		/// Writes the input's settings into the definitions file, but not while SetFromInput
+		/// fills the boxes.
+		/// </summary>
+		private void Save()
+		{
+			if (DontSave) return;
+			string err = Input.Save(Properties.Settings.Default.InputDefinitionsFile);
+			if (!string.IsNullOrEmpty(err)) HandleError(new ApplicationException(err));
 		}
 
 		private void textBoxMinMax_TextChanged(object sender, TextChangedEventArgs e)
@@ -69,6 +85,7 @@ namespace ZalreVo
 				}
 				if (box == textBoxMin) Input.Min = val; else Input.Max = val;
 				TextError.Visibility = Visibility.Collapsed;
+				Save();
 			}
 			catch (Exception Ex)
 			{
@@ -81,6 +98,7 @@ namespace ZalreVo
 			try
 			{
 				Input.Boolean = checkBoxBoolean.IsChecked == true;
+				Save();
 			}
 			catch (Exception Ex)
 			{
@@ -93,6 +111,7 @@ namespace ZalreVo
 			try
 			{
 				Input.Show = checkBoxShow.IsChecked == true;
+				Save();
 			}
 			catch (Exception Ex)
 			{
