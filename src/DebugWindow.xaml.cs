@@ -49,11 +49,12 @@ namespace ZalreVo
 		{
 			try
 			{
-				// Empty text keeps the saved value, as in the other settings windows.
+				// Empty text keeps the saved value, as in the other settings windows. The running
+				// scripts wait in whole milliseconds, so the wait is kept to 0 to 60 seconds.
 				if (!String.IsNullOrEmpty(TextBoxWaitBetweenBlocks.Text))
 				{
 					double seconds;
-					if (double.TryParse(TextBoxWaitBetweenBlocks.Text, out seconds))
+					if (double.TryParse(TextBoxWaitBetweenBlocks.Text, out seconds) && seconds >= 0 && seconds <= 60)
 					{
 						Config.WaitBetweenBlocks = seconds;
 						Config.Save();
@@ -61,7 +62,7 @@ namespace ZalreVo
 					}
 					else
 					{
-						TextError.Text = Translator.GetText("The wait between blocks must be a number of seconds");
+						TextError.Text = Translator.GetText("The wait between blocks must be a number of seconds from 0 to 60");
 						TextError.Visibility = Visibility.Visible;
 					}
 				}
