@@ -32,10 +32,14 @@ namespace ZalreVo
 						// A fresh parameter set is built for each program set, taking the lists as
 						// they stand after the previous set loaded.
 						ZalreVo.BlockParameters parameters = new ZalreVo.BlockParameters(this.Machine.ServoMotors, StopList, KeyList, RemoteControlNameList, InputList, TimeList, MessageList, VariableList, OhListList, ListPositions, WebcallList, I2CList, ColourList, LedList, CameraList, System.Linq.Enumerable.ToList(SpeechSynthesizer.GetInstalledVoices()), ProsodyList, ZalreVo.UtilsHelper.GetSoundPath(), ZalreVo.UtilsHelper.GetSpeechPath());
+						int firstLoaded = programCanvas.Children.Count;
 						programSet.LoadBlocksFromProgramSet(config, programCanvas, parameters, displayBlocks);
 
-						foreach (System.Windows.UIElement element in programCanvas.Children)
+						// Only the blocks this load added are wired; those already on the canvas
+						// have their handlers.
+						for (int i = firstLoaded; i < programCanvas.Children.Count; i++)
 						{
+							System.Windows.UIElement element = programCanvas.Children[i];
 							if (ZalreVo.BlockHelper.GetBlock(element) != null)
 								InitTargetBlock(element as System.Windows.Controls.UserControl, double.NaN, double.NaN);
 						}

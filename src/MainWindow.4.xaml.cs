@@ -1063,6 +1063,8 @@ namespace ZalreVo
             tabTips.Items.Add(tabTip6);
             tabTips.Items.Add(tabTip7);
             tabTips.Items.Add(tabTip8);
+            // Tip tabs stay collapsed until FillTips fills them.
+            foreach (TabItem tip in tabTips.Items) tip.Visibility = Visibility.Collapsed;
             tipsHeader.Children.Add(tabTips);
             gridTips.Children.Add(tipsHeader);
 

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Windows;
 
 namespace ZalreVo
@@ -47,6 +48,14 @@ namespace ZalreVo
 				if (name == "")
 				{
 					TextError.Text = Translator.GetText("Please enter a name");
+					TextError.Visibility = Visibility.Visible;
+					return;
+				}
+				// A message name becomes a file name in the shared folder and a field of the
+				// "name,parameter,id" pipe text.
+				if (WindowType == NameWindowType.Message && name.IndexOfAny(System.IO.Path.GetInvalidFileNameChars().Concat(new[] { ',', '|' }).ToArray()) >= 0)
+				{
+					TextError.Text = Translator.GetText("A message name cannot hold any of these") + ": \\ / : * ? \" < > | ,";
 					TextError.Visibility = Visibility.Visible;
 					return;
 				}
