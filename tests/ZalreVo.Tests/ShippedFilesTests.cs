@@ -32,7 +32,7 @@ namespace ZalreVo.Tests
 			var map = new ExeConfigurationFileMap { ExeConfigFilename = Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "ZalreVo.exe.config") };
 			var section = (ClientSettingsSection)ConfigurationManager.OpenMappedExeConfiguration(map, ConfigurationUserLevel.None)
 				.GetSection("applicationSettings/ZalreVo.Properties.Settings");
-			foreach (PropertyInfo p in typeof(Translator).Assembly.GetType("ZalreVo.Properties.Settings").GetProperties().Where(p => p.PropertyType == typeof(string)))
+			foreach (PropertyInfo p in typeof(Translator).Assembly.GetType("ZalreVo.Properties.Settings").GetProperties(BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly))
 				Assert.Equal(p.GetCustomAttribute<DefaultSettingValueAttribute>().Value, section.Settings.Get(p.Name).Value.ValueXml.InnerText);
 		}
 	}
