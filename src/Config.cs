@@ -287,6 +287,7 @@ namespace ZalreVo
 			{
 				// The subkey must be closed once it has been read, to release its registry handle.
 				RegistryKey sk1 = rk.OpenSubKey(Section);
+				rk.Close();
 				if (sk1 != null)
 				{
 					object oValue = sk1.GetValue(Key, null);
@@ -316,6 +317,7 @@ namespace ZalreVo
 			if (rk != null)
 			{
 				RegistryKey sk1 = rk.OpenSubKey(Section);
+				rk.Close();
 				if (sk1 != null)
 				{
 					object oValue = sk1.GetValue(Key, Default);
@@ -343,6 +345,7 @@ namespace ZalreVo
 			if (rk != null)
 			{
 				RegistryKey sk1 = rk.CreateSubKey(Section);
+				rk.Close();
 
 				if (sk1 == null)
 					return;
