@@ -145,8 +145,13 @@ namespace ZalreVo {
             return new ProgramItem(Canvas.GetLeft(this), Canvas.GetTop(this), (int)this.GetValue(Canvas.ZIndexProperty), this.Block, string.Empty, string.Empty, TextValue, ExpandedHeight.ToString()+":"+this.Width+":"+OffsetFromParent.X.ToString()+":"+OffsetFromParent.Y.ToString()+":"+this.ExpanderComment.IsExpanded, null);
         }        
         public void SetLists()
-        {            
+        {
+            // FillMenuText writes the placeholder, so the user's text and edit flag are put back.
+            string text = this.TextComment.Text;
+            bool edited = this.Block.Edited;
             FillMenuText();
+            this.TextComment.Text = text;
+            this.Block.Edited = edited;
         }
         public void SetVisibility()
         {
@@ -161,10 +166,12 @@ namespace ZalreVo {
 
         private void Expander_Collapsed(object sender, RoutedEventArgs e)
         {
-            // The header shows the comment text while collapsed. The current height is stored so
-            // that expanding again restores it.
+            // The header shows the comment text while collapsed. Once the control is loaded the
+            // current height is stored so that expanding again restores it; while a constructor
+            // collapses it, the loaded or copied ExpandedHeight is kept.
             this.LabelHeader.Content = this.TextComment.Text;
-            this.ExpandedHeight = this.Height;
+            if (this.IsLoaded)
+                this.ExpandedHeight = this.Height;
             this.Height = 24;
         }
 

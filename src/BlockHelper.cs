@@ -222,7 +222,7 @@ namespace ZalreVo
             foreach (Input l in listSource)
             {
                 if (l.Boolean == boolValue) cbTarget.Items.Add(l);
-                if (selected == l.Channel.ToString()) iIndex = cbTarget.Items.Count - 1;
+                if (l.Boolean == boolValue && selected == l.Channel.ToString()) iIndex = cbTarget.Items.Count - 1;
             }
             // No match falls back to the first item.
             if (iIndex < 0) iIndex = 0;
@@ -309,8 +309,8 @@ namespace ZalreVo
         }
 
         /// <summary>
-        /// Messages with an empty name are left out of the list. The empty check further down still
-        /// counts them, because it tests the source list.
+        /// Messages with an empty name are left out of the list, so the empty check further down
+        /// tests the list itself.
         /// </summary>
         public static string FillDropdown(List<Message> listSource, ComboBox cbTarget, string selected)
         {
@@ -324,7 +324,7 @@ namespace ZalreVo
                     if (selected.ToUpper().EndsWith(m.Name.ToUpper())) selectedIndex = cbTarget.Items.Count - 1;
                 }
             }
-            if (listSource.Count > 0)
+            if (cbTarget.Items.Count > 0)
             {
                 cbTarget.SelectedIndex = selectedIndex;
                 return cbTarget.SelectedValue.ToString();
@@ -348,7 +348,7 @@ namespace ZalreVo
                     if (selected.ToUpper() == v.VoiceInfo.Name.ToUpper()) selectedIndex = cbTarget.Items.Count - 1;
                 }
             }
-            if (voices.Count > 0)
+            if (cbTarget.Items.Count > 0)
             {
                 cbTarget.SelectedIndex = selectedIndex;
                 return cbTarget.SelectedValue.ToString();

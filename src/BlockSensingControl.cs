@@ -764,7 +764,7 @@ namespace ZalreVo
                     // Tag and the middle images are sized to the new height minus their margins,
                     // so they stay inside the outer pieces.
                     this.Tag.Height = h - this.Tag.Margin.Top - this.Tag.Margin.Bottom;
-                    this.MidSquare.Height = h - this.Mid.Margin.Top - this.Mid.Margin.Bottom;
+                    this.MidSquare.Height = h - this.MidSquare.Margin.Top - this.MidSquare.Margin.Bottom;
                     this.RightSquare.Height = h;
                     BlockHelper.RepositionOperatorBlocks(this, xx);
                     this.Height = this.RightSquare.Height;

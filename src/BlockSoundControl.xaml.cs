@@ -57,9 +57,7 @@ namespace ZalreVo
             // shows on both.
             Block = source.Block;
 
-            // SelectedItem must not be null on the source, or ToString throws; a source block
-            // always needs a sound picked.
-            SelectedSound = BlockHelper.FillDropdown(source.SoundList, this.SoundList, source.SoundList.SelectedItem.ToString());
+            SelectedSound = BlockHelper.FillDropdown(source.SoundList, this.SoundList, source.SelectedSound);
             SetVisibility();
             // on was selected on next 2, here now cause otherwise it marked it as changed
             this.Block.Edited = false;

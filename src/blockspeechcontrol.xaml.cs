@@ -118,7 +118,7 @@ namespace ZalreVo
                 case BlockType.DBFile:
                 case BlockType.SetVoice:
                 case BlockType.SetProsody:
-                    Selected = BlockHelper.FillDropdown(source.ComboList, ComboList, source.ComboList.SelectedItem.ToString());
+                    Selected = BlockHelper.FillDropdown(source.ComboList, ComboList, source.Selected);
                     break;
             }
             TextText.Text = source.TextText.Text;
