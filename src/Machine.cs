@@ -468,9 +468,9 @@ namespace ZalreVo
                 SerialBuffer = String.Empty;
 
                 int lastPos = newData.LastIndexOf('\n');
-                // If the only newline is at index 0, or the data ends with a newline, nothing is
-                // held back. A chunk with no newline is parsed as it stands.
-                if (lastPos > 0 && lastPos < newData.Length - 1)
+                // When the data ends with a newline nothing is held back. A chunk with no newline
+                // is held back whole.
+                if (lastPos < newData.Length - 1)
                 {
                     SerialBuffer = newData.Substring(lastPos + 1);
                     newData = newData.Substring(0, lastPos + 1);
@@ -629,8 +629,7 @@ namespace ZalreVo
             int a, b;
             if (Int32.TryParse(lsb, out b)   && Int32.TryParse(msb, out a))
             {
-                // An msb of exactly 128 is not treated as negative.
-                if (a > 128)
+                if (a >= 128)
                     a -= 256;
             
                 return offset + ((a * 256) + b);

@@ -393,6 +393,9 @@ namespace ZalreVo
         this.myModel3DGroup.Children.Clear();
         CreateSimulationModel(this.Config);
         SetSimulationLight();
+        // The new eye lights are black, as they are at the start, so the LED colour is applied
+        // to them again.
+        LastEyeColour = new LEDColour(0, 0, 0);
       }
       catch (Exception e)
       {
