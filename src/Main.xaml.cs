@@ -6,10 +6,10 @@ namespace ZalreVo
 		{
 			try
 			{
-				// A new program replaces the current one, so SaveProgram is offered first. A false
-				// result aborts before anything is stopped or cleared. Adding keeps the current
-				// program and skips this.
-				if (!adding && !SaveProgram(false, false, true, false, null, MessageList, VariableList, OhListList, DisplayBlockList))
+				// A new program replaces the current one, so SaveProgram is offered first when
+				// checkSave is set. A false result aborts before anything is stopped or cleared.
+				// Adding keeps the current program and skips this.
+				if (!adding && checkSave && !SaveProgram(false, false, true, false, null, MessageList, VariableList, OhListList, DisplayBlockList))
 					return;
 
 				System.Collections.Generic.List<ZalreVo.ProgramSet> programSets = ZalreVo.ProgramSetHelper.OpenProgram(this.Config, filePathName, adding, fromDownloads);
@@ -697,7 +697,7 @@ namespace ZalreVo
 
 						ZalreVo.I2C i2c = new ZalreVo.I2C(name, start, read, input, bytes);
 						// Every child element of an I2C node is read as a result entry.
-						foreach (System.Xml.XmlElement resultNode in node.ChildNodes)
+						foreach (System.Xml.XmlElement resultNode in node.SelectNodes("*"))
 						{
 							string resultName = resultNode.GetAttribute("Name");
 							int pos;

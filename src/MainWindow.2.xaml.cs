@@ -600,7 +600,7 @@ namespace ZalreVo {
                     foreach(UIElement container in programCanvas.Children) {
                         string id;
                         if(BlockHelper.CheckSameType(container, blockType, selectedKey, selectedWord, selectedMessage, out id)) {
-                            if(!this.Config.PreventDuplicateThreads || !ThreadRunning(id)) {
+                            if((!this.Config.PreventDuplicateThreads || !ThreadRunning(id)) && this.ProgramThreadSet.ProgramThreadList.Count < this.Config.MaxThreadCount) {
                                 RunStartTime = DateTime.Now;
                                 Running = true;
                                 started = true;

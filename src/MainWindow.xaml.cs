@@ -237,8 +237,9 @@ namespace ZalreVo
                 DispatcherGraphics.Tick += new EventHandler(dispatcherGraphics_Tick);
                 int nGraphicsInterval = Config.GraphicsRefresh;
                 // Graphics refresh is capped at 2000 ms, so a setting of 5000 still redraws every
-                // 2 seconds. A setting of zero or less also means no Simulation is created below.
-                nGraphicsInterval = nGraphicsInterval > 2000 ? 2000 : nGraphicsInterval;
+                // 2 seconds. A setting of zero or less also means no Simulation is created below,
+                // and a negative one ticks as zero does.
+                nGraphicsInterval = nGraphicsInterval > 2000 ? 2000 : Math.Max(nGraphicsInterval, 0);
                 DispatcherGraphics.Interval = new TimeSpan(0, 0, 0, 0, nGraphicsInterval);
                 DispatcherGraphics.Start();
 
@@ -302,8 +303,14 @@ namespace ZalreVo
                             LocationSerialPort.Handshake = Handshake.None;
                             LocationSerialPort.DataReceived += new SerialDataReceivedEventHandler(LocationSerialPort_DataReceived);
                             LocationSerialPort.PortName = Settings.Default.LocationComPort;
-                            LocationSerialPort.Open();
-                            HandleError("LocationCOMPort is in use");
+                            try
+                            {
+                                LocationSerialPort.Open();
+                            }
+                            catch (UnauthorizedAccessException)
+                            {
+                                HandleError("LocationCOMPort is in use");
+                            }
                         }
                     }
                 }

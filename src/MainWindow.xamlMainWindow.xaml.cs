@@ -42,6 +42,7 @@ namespace ZalreVo
                         // The shutdown flag is checked again on the UI thread, because shutdown
                         // may have begun after the frame was queued.
                         if (AppShuttingDown) return;
+                        frameHolder.Source = bi;
                     }));
                 }
             }

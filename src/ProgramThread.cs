@@ -61,14 +61,20 @@ namespace ZalreVo
             // Restarting here makes the timer sensing block count from the start of this run. The
             // ResetTimer block restarts the same watch.
             Stopwatch.Restart();
-            DoRunProgram(programThreadSet, uie, config, currentModel, programModel, sensorReadings, messages, variables, ohlists, pipe, port, speechSynthesizer, soundPlayer, speechRecognizer, machine, message, prosody, random);
-            IsRunning = false;
+            try
+            {
+                DoRunProgram(programThreadSet, uie, config, currentModel, programModel, sensorReadings, messages, variables, ohlists, pipe, port, speechSynthesizer, soundPlayer, speechRecognizer, machine, message, prosody, random);
+            }
+            finally
+            {
+                IsRunning = false;
 
-            // Removing a handler with a new delegate works because delegates that target the same
-            // method on the same instance compare equal. If this method throws first, the handlers
-            // are never removed and stay attached to the shared synthesizer.
-            speechSynthesizer.SpeakCompleted -= new EventHandler<SpeakCompletedEventArgs>(SpeechSynthesizer_SpeakCompleted);
-            speechSynthesizer.VisemeReached -= new EventHandler<VisemeReachedEventArgs>(SpeechSynthesizer_VisemeReached);
+                // Removing a handler with a new delegate works because delegates that target the
+                // same method on the same instance compare equal. A block that throws still ends
+                // here, so the handlers never stay attached to the shared synthesizer.
+                speechSynthesizer.SpeakCompleted -= new EventHandler<SpeakCompletedEventArgs>(SpeechSynthesizer_SpeakCompleted);
+                speechSynthesizer.VisemeReached -= new EventHandler<VisemeReachedEventArgs>(SpeechSynthesizer_VisemeReached);
+            }
         }
 
         public void StopProgram()
@@ -558,8 +564,8 @@ namespace ZalreVo
                         default:
                             throw new ApplicationException("Unknown blocksettype" + block.BlockSetType);
                     }
+                    block.Highlighted = false;
                 }
-                block.Highlighted = false;
             }
         }
         /// <summary>
@@ -1139,13 +1145,17 @@ namespace ZalreVo
         private void Speak(SerialPort port, SpeechSynthesizer speechSynthesizer, Prosody prosody, string what)
         {
             StopSpeech(speechSynthesizer);
+            // Speaking is set before SpeakAsync is called, so a very short prompt that completes
+            // at once still clears it.
+            Speaking = true;
             if (!string.IsNullOrEmpty(prosody.Pitch) || !string.IsNullOrEmpty(prosody.Rate) || !string.IsNullOrEmpty(prosody.Volume) || (what.Contains("{") && what.Contains("}")))
             {
                 string comp = @"<speak version=""1.0"" ";
                 // xml:lang comes from the voice's culture, which SSML requires on the root
                 // element.
                 comp += @"xmlns=""http://www.w3.org/2001/10/synthesis"" xml:lang=""" + speechSynthesizer.Voice.Culture.ToString() +  @""">";
-                comp += ProsodySpeak(speechSynthesizer, prosody, what);
+                // The text is escaped for XML; the {…} markup holds no character that changes.
+                comp += ProsodySpeak(speechSynthesizer, prosody, System.Security.SecurityElement.Escape(what));
                 comp += @"</speak>";
                 speechSynthesizer.SpeakSsmlAsync(comp);
             }
@@ -1153,9 +1163,6 @@ namespace ZalreVo
                 speechSynthesizer.SpeakAsync(what);
             // The same text also goes out on the serial port when one is configured.
             if (!string.IsNullOrEmpty(Properties.Settings.Default.LocationComPort)) SerialSpeech(port, what);
-            // Speaking is set after SpeakAsync is called. If a very short prompt completes before
-            // this line, the flag stays true until the next SpeakCompleted.
-            Speaking = true;
         }
         /// <summary>
         /// Any error writing to the port is ignored so that speech goes on without the serial
