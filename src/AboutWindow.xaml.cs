@@ -82,6 +82,8 @@ namespace ZalreVo
                 dispatcherTimer.Tick += new EventHandler(dispatcherTimer_Tick);
                 dispatcherTimer.Interval = new TimeSpan(0, 0, 0, 3, 0);
                 dispatcherTimer.Start();
+                // Stopped with the window, so the dispatcher no longer keeps it alive.
+                this.Closed += (s, a) => dispatcherTimer.Stop();
             }
             catch (Exception Ex)
             {

@@ -403,7 +403,7 @@ namespace ZalreVo
     /// </summary>
     private void AvoidList_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
-      if (AvoidList.SelectedItem != null)
+      if (AvoidList.SelectedItem != null && Servo != null)
       {
         Translation trans = AvoidList.SelectedItem as Translation;
         if (trans != null)

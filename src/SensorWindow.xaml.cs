@@ -308,8 +308,8 @@ namespace ZalreVo
 					Config.FaceDetectType = comboBox.SelectedItem.ToString();
 					Config.Save();
 					// Suppression only applies to the Average type, so the box is enabled only for
-					// it. The comparison is against the untranslated English word.
-					textBoxFaceDetectSuppression.IsEnabled = Config.FaceDetectType.ToUpper() == "AVERAGE";
+					// it. As SensorReadings reads it, the English word or its translation counts.
+					textBoxFaceDetectSuppression.IsEnabled = Config.FaceDetectType.ToUpper() == "AVERAGE" || Config.FaceDetectType == Translator.GetText("Average");
 				}
 			}
 			catch (Exception Ex)
@@ -334,13 +334,15 @@ namespace ZalreVo
 								// stop the video capture if in progress
 								SensorReadings.StopVideo();
 
+								// The combo lists each frame size once, so the first capability
+								// with the chosen size is the one saved and applied.
+								int capabilityIndex = Array.FindIndex(VideoCapabilities, c => c.FrameSize.Equals(comboBox.SelectedItem));
 								// update the selected device and video capabilities
-								Config.CameraResolutionIndex = comboBox.SelectedIndex;
+								Config.CameraResolutionIndex = capabilityIndex;
 								Config.Save();
 								// Capture is stopped first so the new resolution applies when
-								// StartVideo runs. The combo index is used directly as an index
-								// into VideoCapabilities.
-								SensorReadings.VideoDevice.VideoResolution = VideoCapabilities[comboBox.SelectedIndex];
+								// StartVideo runs.
+								SensorReadings.VideoDevice.VideoResolution = VideoCapabilities[capabilityIndex];
 
 								// restart video capture
 								SensorReadings.StartVideo();
@@ -372,8 +374,7 @@ namespace ZalreVo
 				VideoCapabilities = device.VideoCapabilities;
 
 				// Capabilities can repeat a frame size with a different frame rate, so each size
-				// is listed once only. The combo index then matches the capability index only when
-				// no size repeats.
+				// is listed once only, and the combo shows the saved capability by its size.
 				foreach (VideoCapabilities capabilty in VideoCapabilities)
 				{
 					if (!ComboBoxVideoResolution.Items.Contains(capabilty.FrameSize))
@@ -396,7 +397,7 @@ namespace ZalreVo
 					// select the last used resolution if possible
 					Config.CameraResolutionIndex = SensorReadings.GetSafeResolutionIndex();
 					Config.Save();
-					ComboBoxVideoResolution.SelectedIndex = Config.CameraResolutionIndex;
+					ComboBoxVideoResolution.SelectedIndex = ComboBoxVideoResolution.Items.IndexOf(VideoCapabilities[Config.CameraResolutionIndex].FrameSize);
 				}
 			}
 			catch (Exception Ex)

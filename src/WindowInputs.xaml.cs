@@ -68,6 +68,8 @@ namespace ZalreVo
                 dispatcherTimer.Tick += dispatcherTimer_Tick;
                 dispatcherTimer.Interval = new TimeSpan(0, 0, 0, 0, 100);
                 dispatcherTimer.Start();
+                // Stopped with the window, so it no longer polls or reactivates the inputs.
+                this.Closed += (s, a) => dispatcherTimer.Stop();
             }
             catch (Exception Ex)
             {

@@ -66,6 +66,8 @@ namespace ZalreVo
         dispatcherTimer.Tick += new EventHandler(dispatcherTimer_Tick);
         dispatcherTimer.Interval = new TimeSpan(0, 0, 0, 0, 100);
         dispatcherTimer.Start();
+        // Stopped with the window, so it no longer updates the closed window's controls.
+        this.Closed += (s, a) => dispatcherTimer.Stop();
 
         // focus on password box which is enabled and others are disabled.
         FocusManager.SetFocusedElement(FocusManager.GetFocusScope(Password), Password);
@@ -247,8 +249,9 @@ namespace ZalreVo
       if (dlg.ShowDialog() != System.Windows.Forms.DialogResult.OK)
         return;
       
-      // Only the file name is passed on; the folder picked in the dialog is dropped.
-      XmlDocument doc = Machine.GetDefinitions(System.IO.Path.GetFileName(dlg.FileName),false, out err);
+      // The whole chosen path is passed on, so the folder picked in the dialog is kept.
+      XmlDocument doc = Machine.GetDefinitions(dlg.FileName,false, out err);
+      if (!string.IsNullOrEmpty(err)) HandleError(err);
       if (doc != null)
       {
         // Motors are matched to panels by name, case-insensitively. Motors this version does not
@@ -287,8 +290,8 @@ namespace ZalreVo
       if (dlg.ShowDialog() != System.Windows.Forms.DialogResult.OK)
         return;
 
-      // As with Open, only the file name is used. Each panel saves its own servo under that name.
-      string fileName = System.IO.Path.GetFileName(dlg.FileName);
+      // As with Open, the whole chosen path is used. Each panel saves its own servo into it.
+      string fileName = dlg.FileName;
       foreach (var o in myGrid.Children)
           {
               MotorControl m = o as MotorControl;
