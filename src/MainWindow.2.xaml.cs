@@ -718,7 +718,8 @@ namespace ZalreVo {
                         ProgramSetHelper.SaveProgram(null, autoSaveFilePathName, PSet, ask, saveAs, true);
                         this.Config.LastAutoSaveFilePathName = this.Config.LastFilePathName;
                     } else {
-                        if(!ProgramSetHelper.SaveProgram(this.Config, Config.LastFilePathName, PSet, ask, saveAs, false)) return false;
+                        // A saved block does not become the program's file.
+                        if(!ProgramSetHelper.SaveProgram(block == null ? this.Config : null, Config.LastFilePathName, PSet, ask, saveAs, false)) return false;
                     }
 
                     if(block == null && !autoSave) {

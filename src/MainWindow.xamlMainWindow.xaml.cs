@@ -301,7 +301,8 @@ namespace ZalreVo
                             OpenProgram(Config, string.Empty, true, true, false);
                             break;
                         case "MenuExit":
-                            Application.Current.Shutdown();
+                            // Closing asks to save and can be cancelled; it shuts the program down.
+                            Close();
                             break;
                         case "MenuSave":
                             SaveProgram(false, false, false, true, null, MessageList, VariableList, OhListList, DisplayBlockList);

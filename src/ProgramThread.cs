@@ -184,12 +184,9 @@ namespace ZalreVo
                                             {
                                                 // Convert.ToInt32 rounds the count, so 2.5 runs
                                                 // twice and 3.5 runs four times. Zero or a negative
-                                                // count skips the body. The loop does not check
-                                                // IsRunning, so after a stop it keeps going through
-                                                // the rest of the iterations, but each one returns
-                                                // at once.
+                                                // count skips the body. A stop ends the loop.
                                                 int dblTimes = Convert.ToInt32(EvaluateValue(blockControl.OperatorBlockControl, blockControl.ControlValue, currentModel, sensorReadings, variables, ohlists, speechRecognizer, machine, message, random));
-                                                for (int i = 0; i < dblTimes; i++)
+                                                for (int i = 0; i < dblTimes && IsRunning; i++)
                                                 {
                                                     DoRunProgram(programThreadSet, blockControl.TopInsideBlockControl, config, currentModel, programModel, sensorReadings, messages, variables, ohlists, pipe, port, speechSynthesizer, soundPlayer, speechRecognizer, machine, message, prosody, random);
                                                     // This pause, and the same one in the other loops,
@@ -868,7 +865,7 @@ namespace ZalreVo
                                     double rightValue = EvaluateValue(dblRightControlValue, currentModel, sensorReadings, variables, ohlists, speechRecognizer, machine, message, random);
                                     // Dividing by zero gives 0 rather than infinity, so scripts
                                     // keep working numbers.
-                                    if (rightValue == 0) return 0;
+                                    if (rightValue == 0) return 0d;
                                     return EvaluateValue(dblLeftControlValue, currentModel, sensorReadings, variables, ohlists, speechRecognizer, machine, message, random) / rightValue;
                                 }
                             case BlockType.Mod:
