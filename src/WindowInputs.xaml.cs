@@ -138,7 +138,8 @@ namespace ZalreVo
                             string path = Path.Combine(UtilsHelper.GetDataPath(), presetname + ".ond");
                             string err;
                             doc = Machine.GetDefinitions(path, true, out err);
-                            if (!string.IsNullOrEmpty(err)) HandleError(err);
+                            // A preset that cannot be read changes nothing; only Default resets.
+                            if (!string.IsNullOrEmpty(err)) { HandleError(err); return; }
                         }
                         if (doc != null)
                         {
