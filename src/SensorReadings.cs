@@ -403,7 +403,7 @@ namespace ZalreVo
 		}
 
 		/// <summary>The setting holds the type as shown, possibly translated.</summary>
-		private FaceSearchMode GetSearchMode()
+		internal FaceSearchMode GetSearchMode()
 		{
 			string type = config.FaceDetectType ?? "";
 			if (type.ToUpper() == "AVERAGE" || type == Translator.GetText("Average")) return FaceSearchMode.Average;

@@ -308,8 +308,8 @@ namespace ZalreVo
 					Config.FaceDetectType = comboBox.SelectedItem.ToString();
 					Config.Save();
 					// Suppression only applies to the Average type, so the box is enabled only for
-					// it. As SensorReadings reads it, the English word or its translation counts.
-					textBoxFaceDetectSuppression.IsEnabled = Config.FaceDetectType.ToUpper() == "AVERAGE" || Config.FaceDetectType == Translator.GetText("Average");
+					// it, read from the setting the same way the face detection reads it.
+					textBoxFaceDetectSuppression.IsEnabled = SensorReadings.GetSearchMode() == FaceDetection.FaceSearchMode.Average;
 				}
 			}
 			catch (Exception Ex)
