@@ -1,8 +1,18 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows;
+using System.Windows.Controls;
+using System.Xml;
+using ZalreVo.Properties;
+
 namespace ZalreVo
 {
-	public partial class MainWindow : System.Windows.Window
+	public partial class MainWindow : Window
 	{
-		private void OpenProgram(ZalreVo.Config config, string filePathName, bool checkSave, bool adding, bool fromDownloads)
+		private void OpenProgram(Config config, string filePathName, bool checkSave, bool adding, bool fromDownloads)
 		{
 			try
 			{
@@ -12,7 +22,7 @@ namespace ZalreVo
 				if (!adding && checkSave && !SaveProgram(false, false, true, false, null, MessageList, VariableList, OhListList, DisplayBlockList))
 					return;
 
-				System.Collections.Generic.List<ZalreVo.ProgramSet> programSets = ZalreVo.ProgramSetHelper.OpenProgram(this.Config, filePathName, adding, fromDownloads);
+				List<ProgramSet> programSets = ProgramSetHelper.OpenProgram(this.Config, filePathName, adding, fromDownloads);
 				if (programSets != null)
 				{
 					// Running programs are stopped before any block is cleared or loaded.
@@ -26,12 +36,12 @@ namespace ZalreVo
 						ClearCanvas();
 					}
 
-					foreach (ZalreVo.ProgramSet programSet in programSets)
+					foreach (ProgramSet programSet in programSets)
 					{
-						System.Collections.Generic.List<ZalreVo.Block> displayBlocks = new System.Collections.Generic.List<ZalreVo.Block>();
+						List<Block> displayBlocks = new List<Block>();
 						// A fresh parameter set is built for each program set, taking the lists as
 						// they stand after the previous set loaded.
-						ZalreVo.BlockParameters parameters = new ZalreVo.BlockParameters(this.Machine.ServoMotors, StopList, KeyList, RemoteControlNameList, InputList, TimeList, MessageList, VariableList, OhListList, ListPositions, WebcallList, I2CList, ColourList, LedList, CameraList, System.Linq.Enumerable.ToList(SpeechSynthesizer.GetInstalledVoices()), ProsodyList, ZalreVo.UtilsHelper.GetSoundPath(), ZalreVo.UtilsHelper.GetSpeechPath());
+						BlockParameters parameters = new BlockParameters(this.Machine.ServoMotors, StopList, KeyList, RemoteControlNameList, InputList, TimeList, MessageList, VariableList, OhListList, ListPositions, WebcallList, I2CList, ColourList, LedList, CameraList, SpeechSynthesizer.GetInstalledVoices().ToList(), ProsodyList, UtilsHelper.GetSoundPath(), UtilsHelper.GetSpeechPath());
 						int firstLoaded = programCanvas.Children.Count;
 						programSet.LoadBlocksFromProgramSet(config, programCanvas, parameters, displayBlocks);
 
@@ -39,13 +49,13 @@ namespace ZalreVo
 						// have their handlers.
 						for (int i = firstLoaded; i < programCanvas.Children.Count; i++)
 						{
-							System.Windows.UIElement element = programCanvas.Children[i];
-							if (ZalreVo.BlockHelper.GetBlock(element) != null)
-								InitTargetBlock(element as System.Windows.Controls.UserControl, double.NaN, double.NaN);
+							UIElement element = programCanvas.Children[i];
+							if (BlockHelper.GetBlock(element) != null)
+								InitTargetBlock(element as UserControl, double.NaN, double.NaN);
 						}
 
 						// Display blocks are added only after the canvas blocks are wired.
-						foreach (ZalreVo.Block block in displayBlocks)
+						foreach (Block block in displayBlocks)
 							AddDisplayBlock(block, block.BlockDefault);
 
 						DisplaySubBlocks(this.Machine.ServoMotors, CurrentBlockSetType);
@@ -58,13 +68,13 @@ namespace ZalreVo
 					ResizeRequired = true;
 				}
 			}
-			catch (System.Exception ex)
+			catch (Exception ex)
 			{
 				HandleError(ex);
 			}
 		}
 
-		private void InitSourceBlock(System.Windows.Controls.UserControl bc, double top)
+		private void InitSourceBlock(UserControl bc, double top)
 		{
 			try
 			{
@@ -72,17 +82,17 @@ namespace ZalreVo
 				bc.MouseEnter += myBlock_SourceMouseEnter;
 				bc.MouseLeave += myBlock_SourceMouseLeave;
 				// Palette blocks sit 4 in from the left, stacked down by the caller's top offset.
-				bc.SetValue(System.Windows.Controls.Canvas.LeftProperty, 4d);
-				bc.SetValue(System.Windows.Controls.Canvas.TopProperty, 4d + top);
+				bc.SetValue(Canvas.LeftProperty, 4d);
+				bc.SetValue(Canvas.TopProperty, 4d + top);
 
-				ZalreVo.Block block = ZalreVo.BlockHelper.GetBlock(bc);
+				Block block = BlockHelper.GetBlock(bc);
 				if (block != null)
 				{
 					switch (block.BlockSetType)
 					{
-						case ZalreVo.BlockSetType.Sensing:
+						case BlockSetType.Sensing:
 							{
-								ZalreVo.BlockSensingControl control = bc as ZalreVo.BlockSensingControl;
+								BlockSensingControl control = bc as BlockSensingControl;
 								if (control != null)
 								{
 									control.ShowSensor += myBlock_ShowSensor;
@@ -91,9 +101,9 @@ namespace ZalreVo
 								}
 								break;
 							}
-						case ZalreVo.BlockSetType.Data:
+						case BlockSetType.Data:
 							{
-								ZalreVo.BlockDataControl control = bc as ZalreVo.BlockDataControl;
+								BlockDataControl control = bc as BlockDataControl;
 								if (control != null)
 								{
 									control.ShowSensor += myBlock_ShowSensor;
@@ -103,9 +113,9 @@ namespace ZalreVo
 								}
 								break;
 							}
-						case ZalreVo.BlockSetType.Events:
+						case BlockSetType.Events:
 							{
-								ZalreVo.BlockEventsControl control = bc as ZalreVo.BlockEventsControl;
+								BlockEventsControl control = bc as BlockEventsControl;
 								if (control != null)
 								{
 									control.AddMessage += myBlock_AddMessage;
@@ -113,37 +123,37 @@ namespace ZalreVo
 								}
 								break;
 							}
-						case ZalreVo.BlockSetType.Control:
+						case BlockSetType.Control:
 							{
-								ZalreVo.BlockControlControl control = bc as ZalreVo.BlockControlControl;
+								BlockControlControl control = bc as BlockControlControl;
 								if (control != null)
 									control.Help += myBlock_Help;
 								break;
 							}
-						case ZalreVo.BlockSetType.Motion:
+						case BlockSetType.Motion:
 							{
-								ZalreVo.BlockMotionControl control = bc as ZalreVo.BlockMotionControl;
+								BlockMotionControl control = bc as BlockMotionControl;
 								if (control != null)
 									control.Help += myBlock_Help;
 								break;
 							}
-						case ZalreVo.BlockSetType.Operators:
+						case BlockSetType.Operators:
 							{
-								ZalreVo.BlockOperatorsControl control = bc as ZalreVo.BlockOperatorsControl;
+								BlockOperatorsControl control = bc as BlockOperatorsControl;
 								if (control != null)
 									control.Help += myBlock_Help;
 								break;
 							}
-						case ZalreVo.BlockSetType.Sound:
+						case BlockSetType.Sound:
 							{
-								ZalreVo.BlockSoundControl control = bc as ZalreVo.BlockSoundControl;
+								BlockSoundControl control = bc as BlockSoundControl;
 								if (control != null)
 									control.Help += myBlock_Help;
 								break;
 							}
-						case ZalreVo.BlockSetType.Speech:
+						case BlockSetType.Speech:
 							{
-								ZalreVo.BlockSpeechControl control = bc as ZalreVo.BlockSpeechControl;
+								BlockSpeechControl control = bc as BlockSpeechControl;
 								if (control != null)
 									control.Help += myBlock_Help;
 								break;
@@ -151,13 +161,13 @@ namespace ZalreVo
 					}
 				}
 			}
-			catch (System.Exception ex)
+			catch (Exception ex)
 			{
 				HandleError(ex);
 			}
 		}
 
-		private void InitTargetBlock(System.Windows.Controls.UserControl cntrl, double left, double top)
+		private void InitTargetBlock(UserControl cntrl, double left, double top)
 		{
 			try
 			{
@@ -169,14 +179,14 @@ namespace ZalreVo
 					cntrl.GotMouseCapture += myBlock_GotMouseCapture;
 					cntrl.PreviewMouseDown += myBlock_TargetMouseDown;
 
-					ZalreVo.Block block = ZalreVo.BlockHelper.GetBlock(cntrl);
+					Block block = BlockHelper.GetBlock(cntrl);
 					if (block != null)
 					{
 						switch (block.BlockSetType)
 						{
-							case ZalreVo.BlockSetType.Control:
+							case BlockSetType.Control:
 								{
-									ZalreVo.BlockControlControl control = cntrl as ZalreVo.BlockControlControl;
+									BlockControlControl control = cntrl as BlockControlControl;
 									control.Duplicate += myBlock_Duplicate;
 									control.Copy += myBlock_Copy;
 									control.Help += myBlock_Help;
@@ -184,9 +194,9 @@ namespace ZalreVo
 									control.Delete += myBlock_Delete;
 									break;
 								}
-							case ZalreVo.BlockSetType.Events:
+							case BlockSetType.Events:
 								{
-									ZalreVo.BlockEventsControl control = cntrl as ZalreVo.BlockEventsControl;
+									BlockEventsControl control = cntrl as BlockEventsControl;
 									control.Duplicate += myBlock_Duplicate;
 									control.Copy += myBlock_Copy;
 									control.SaveBlock += myBlock_SaveBlock;
@@ -195,9 +205,9 @@ namespace ZalreVo
 									control.Delete += myBlock_Delete;
 									break;
 								}
-							case ZalreVo.BlockSetType.Motion:
+							case BlockSetType.Motion:
 								{
-									ZalreVo.BlockMotionControl control = cntrl as ZalreVo.BlockMotionControl;
+									BlockMotionControl control = cntrl as BlockMotionControl;
 									control.Duplicate += myBlock_Duplicate;
 									control.Copy += myBlock_Copy;
 									control.Help += myBlock_Help;
@@ -205,9 +215,9 @@ namespace ZalreVo
 									control.Delete += myBlock_Delete;
 									break;
 								}
-							case ZalreVo.BlockSetType.Operators:
+							case BlockSetType.Operators:
 								{
-									ZalreVo.BlockOperatorsControl control = cntrl as ZalreVo.BlockOperatorsControl;
+									BlockOperatorsControl control = cntrl as BlockOperatorsControl;
 									control.Duplicate += myBlock_Duplicate;
 									control.Copy += myBlock_Copy;
 									control.Help += myBlock_Help;
@@ -215,9 +225,9 @@ namespace ZalreVo
 									control.Delete += myBlock_Delete;
 									break;
 								}
-							case ZalreVo.BlockSetType.Sensing:
+							case BlockSetType.Sensing:
 								{
-									ZalreVo.BlockSensingControl control = cntrl as ZalreVo.BlockSensingControl;
+									BlockSensingControl control = cntrl as BlockSensingControl;
 									control.Duplicate += myBlock_Duplicate;
 									control.Copy += myBlock_Copy;
 									control.Help += myBlock_Help;
@@ -225,9 +235,9 @@ namespace ZalreVo
 									control.Delete += myBlock_Delete;
 									break;
 								}
-							case ZalreVo.BlockSetType.Sound:
+							case BlockSetType.Sound:
 								{
-									ZalreVo.BlockSoundControl control = cntrl as ZalreVo.BlockSoundControl;
+									BlockSoundControl control = cntrl as BlockSoundControl;
 									control.AddComment += myBlock_AddComment;
 									control.Delete += myBlock_Delete;
 									control.Duplicate += myBlock_Duplicate;
@@ -235,16 +245,16 @@ namespace ZalreVo
 									control.Help += myBlock_Help;
 									break;
 								}
-							case ZalreVo.BlockSetType.Comment:
+							case BlockSetType.Comment:
 								{
-									ZalreVo.BlockCommentControl control = cntrl as ZalreVo.BlockCommentControl;
+									BlockCommentControl control = cntrl as BlockCommentControl;
 									control.Delete += myBlock_Delete;
 									control.Duplicate += myBlock_Duplicate;
 									break;
 								}
-							case ZalreVo.BlockSetType.Speech:
+							case BlockSetType.Speech:
 								{
-									ZalreVo.BlockSpeechControl control = cntrl as ZalreVo.BlockSpeechControl;
+									BlockSpeechControl control = cntrl as BlockSpeechControl;
 									control.Duplicate += myBlock_Duplicate;
 									control.Copy += myBlock_Copy;
 									control.Help += myBlock_Help;
@@ -252,9 +262,9 @@ namespace ZalreVo
 									control.Delete += myBlock_Delete;
 									break;
 								}
-							case ZalreVo.BlockSetType.Data:
+							case BlockSetType.Data:
 								{
-									ZalreVo.BlockDataControl control = cntrl as ZalreVo.BlockDataControl;
+									BlockDataControl control = cntrl as BlockDataControl;
 									control.Duplicate += myBlock_Duplicate;
 									control.Copy += myBlock_Copy;
 									control.Help += myBlock_Help;
@@ -263,27 +273,27 @@ namespace ZalreVo
 
 									switch (block.BlockType)
 									{
-										case ZalreVo.BlockType.GenericVariable:
-										case ZalreVo.BlockType.GenericChangeVariable:
-										case ZalreVo.BlockType.GenericSetVariable:
+										case BlockType.GenericVariable:
+										case BlockType.GenericChangeVariable:
+										case BlockType.GenericSetVariable:
 											// Every variable named by a data block gets a single
 											// GenericVariable entry in BlockList, keyed by its
 											// selected name, so it appears only once however many
 											// blocks use it.
-											if (control != null && GetBlock(BlockList, ZalreVo.BlockType.GenericVariable, control.Selected) == null)
-												BlockList.Add(new ZalreVo.Block(ZalreVo.BlockSetType.Data, ZalreVo.BlockType.GenericVariable, control.Selected));
+											if (control != null && GetBlock(BlockList, BlockType.GenericVariable, control.Selected) == null)
+												BlockList.Add(new Block(BlockSetType.Data, BlockType.GenericVariable, control.Selected));
 											break;
-										case ZalreVo.BlockType.GenericAddToList:
-										case ZalreVo.BlockType.GenericDeleteOfList:
-										case ZalreVo.BlockType.GenericInsertAtOfList:
-										case ZalreVo.BlockType.GenericReplaceItemOfWithList:
-										case ZalreVo.BlockType.GenericItemOfList:
-										case ZalreVo.BlockType.GenericLengthOfList:
-										case ZalreVo.BlockType.GenericListContains:
+										case BlockType.GenericAddToList:
+										case BlockType.GenericDeleteOfList:
+										case BlockType.GenericInsertAtOfList:
+										case BlockType.GenericReplaceItemOfWithList:
+										case BlockType.GenericItemOfList:
+										case BlockType.GenericLengthOfList:
+										case BlockType.GenericListContains:
 											// List operations register their list name as a
 											// GenericList entry in the same way.
-											if (control != null && GetBlock(BlockList, ZalreVo.BlockType.GenericList, control.Selected) == null)
-												BlockList.Add(new ZalreVo.Block(ZalreVo.BlockSetType.Data, ZalreVo.BlockType.GenericList, control.Selected));
+											if (control != null && GetBlock(BlockList, BlockType.GenericList, control.Selected) == null)
+												BlockList.Add(new Block(BlockSetType.Data, BlockType.GenericList, control.Selected));
 											break;
 									}
 									break;
@@ -293,38 +303,38 @@ namespace ZalreVo
 
 					// NaN means leave the current position untouched.
 					if (!double.IsNaN(left))
-						System.Windows.Controls.Canvas.SetLeft(cntrl, left);
+						Canvas.SetLeft(cntrl, left);
 					if (!double.IsNaN(top))
-						System.Windows.Controls.Canvas.SetTop(cntrl, top);
+						Canvas.SetTop(cntrl, top);
 				}
 			}
-			catch (System.Exception ex)
+			catch (Exception ex)
 			{
 				HandleError(ex);
 			}
 		}
 
-		private void SetDraggedOver(System.Windows.UIElement sender, double x, double y, bool done)
+		private void SetDraggedOver(UIElement sender, double x, double y, bool done)
 		{
 			try
 			{
-				System.Collections.Generic.List<System.Windows.UIElement> overElements = new System.Collections.Generic.List<System.Windows.UIElement>();
-				System.Collections.Generic.List<ZalreVo.OverInfo> overInfos = new System.Collections.Generic.List<ZalreVo.OverInfo>();
+				List<UIElement> overElements = new List<UIElement>();
+				List<OverInfo> overInfos = new List<OverInfo>();
 				if (sender != null)
 				{
-					ZalreVo.Block senderBlock = ZalreVo.BlockHelper.GetBlock(sender);
-					foreach (System.Windows.UIElement element in programCanvas.Children)
+					Block senderBlock = BlockHelper.GetBlock(sender);
+					foreach (UIElement element in programCanvas.Children)
 					{
 						if (element == sender)
 							continue;
 
-						ZalreVo.Block block = ZalreVo.BlockHelper.GetBlock(element);
+						Block block = BlockHelper.GetBlock(element);
 						if (block != null)
 						{
 							// Every other block's highlight is cleared on each call, so at most
 							// one target shows as highlighted while dragging.
-							ZalreVo.BlockHelper.ClearAllBlur(element, block);
-							ZalreVo.OverInfo overInfo = ZalreVo.BlockHelper.GetDraggedOver(sender, senderBlock, element, x, y);
+							BlockHelper.ClearAllBlur(element, block);
+							OverInfo overInfo = BlockHelper.GetDraggedOver(sender, senderBlock, element, x, y);
 							if (overInfo != null)
 							{
 								overInfos.Add(overInfo);
@@ -333,8 +343,8 @@ namespace ZalreVo
 						}
 					}
 
-					System.Windows.UIElement target = null;
-					ZalreVo.OverInfo targetInfo = null;
+					UIElement target = null;
+					OverInfo targetInfo = null;
 					int highest = 0;
 					// Drop targets flagged IsTopDropped win over any other target. Among them the
 					// highest hierarchy wins, and on a tie the first one in canvas order stays
@@ -343,7 +353,7 @@ namespace ZalreVo
 					{
 						if (overInfos[i].IsTopDropped)
 						{
-							int hierarchy = ZalreVo.BlockHelper.GetHiearchy(overElements[i]);
+							int hierarchy = BlockHelper.GetHiearchy(overElements[i]);
 							if (hierarchy > highest)
 							{
 								highest = hierarchy;
@@ -361,7 +371,7 @@ namespace ZalreVo
 						{
 							if (!overInfos[i].IsTopDropped)
 							{
-								int hierarchy = ZalreVo.BlockHelper.GetHiearchy(overElements[i]);
+								int hierarchy = BlockHelper.GetHiearchy(overElements[i]);
 								if (hierarchy > highest)
 								{
 									highest = hierarchy;
@@ -378,27 +388,27 @@ namespace ZalreVo
 					{
 						if (target != null)
 						{
-							ZalreVo.BlockHelper.SetDraggedDone(sender, target, targetInfo);
-							ZalreVo.BlockHelper.SetBlur(targetInfo.Uie, targetInfo.Border, false);
+							BlockHelper.SetDraggedDone(sender, target, targetInfo);
+							BlockHelper.SetBlur(targetInfo.Uie, targetInfo.Border, false);
 						}
 					}
 					else if (targetInfo != null)
 					{
-						ZalreVo.BlockHelper.SetBlur(targetInfo.Uie, targetInfo.Border, true);
+						BlockHelper.SetBlur(targetInfo.Uie, targetInfo.Border, true);
 					}
 				}
 			}
-			catch (System.Exception ex)
+			catch (Exception ex)
 			{
 				HandleError(ex);
 			}
 		}
 
-		private System.Windows.UIElement CopyBlock(System.Windows.Controls.Canvas canvas, object objTarget, System.Windows.Controls.UserControl controlSource, double startPosX, double startPosY)
+		private UIElement CopyBlock(Canvas canvas, object objTarget, UserControl controlSource, double startPosX, double startPosY)
 		{
 			try
 			{
-				System.Windows.Controls.UserControl copy = ZalreVo.BlockHelper.GetUserControl(objTarget);
+				UserControl copy = BlockHelper.GetUserControl(objTarget);
 				if (copy != null)
 				{
 					// The copy takes the source's size before it is added and wired.
@@ -409,106 +419,106 @@ namespace ZalreVo
 				}
 				return copy;
 			}
-			catch (System.Exception ex)
+			catch (Exception ex)
 			{
 				HandleError(ex);
 				return null;
 			}
 		}
 
-		public System.Windows.UIElement DuplicateBlock(object sender, int stackProtect, bool shift)
+		public UIElement DuplicateBlock(object sender, int stackProtect, bool shift)
 		{
 			try
 			{
-				System.Windows.UIElement copy = null;
+				UIElement copy = null;
 				// stackProtect is passed by value, so it counts nesting depth rather than total
 				// blocks copied. A chain nested deeper than 1000 throws here, the catch below
 				// turns that into null, and the parent then simply doesn't link that branch.
 				if (stackProtect++ > 1000)
-					throw new System.ApplicationException("StackDuplicateBlock");
+					throw new ApplicationException("StackDuplicateBlock");
 
-				System.Windows.UIElement source = sender as System.Windows.UIElement;
-				if (source != null && ZalreVo.BlockHelper.GetBlock(source) != null)
+				UIElement source = sender as UIElement;
+				if (source != null && BlockHelper.GetBlock(source) != null)
 				{
 					// With shift, the copy sits 20 up and 20 left of its source. Every nested
 					// block recurses with the same shift, so the whole copied stack keeps its
 					// layout.
-					copy = CopyBlock(programCanvas, sender, sender as System.Windows.Controls.UserControl, System.Windows.Controls.Canvas.GetLeft(source) - (shift ? 20 : 0), System.Windows.Controls.Canvas.GetTop(source) - (shift ? 20 : 0));
+					copy = CopyBlock(programCanvas, sender, sender as UserControl, Canvas.GetLeft(source) - (shift ? 20 : 0), Canvas.GetTop(source) - (shift ? 20 : 0));
 					if (copy == null)
 						return null;
 
-					System.Windows.UIElement child = ZalreVo.BlockHelper.GetChildBlock(source);
+					UIElement child = BlockHelper.GetChildBlock(source);
 					if (child != null)
 					{
-						System.Windows.UIElement childCopy = DuplicateBlock(child, stackProtect, shift);
+						UIElement childCopy = DuplicateBlock(child, stackProtect, shift);
 						if (childCopy != null)
 						{
-							ZalreVo.BlockHelper.SetChildBlock(copy, childCopy);
-							ZalreVo.BlockHelper.SetParentBlock(childCopy, copy);
+							BlockHelper.SetChildBlock(copy, childCopy);
+							BlockHelper.SetParentBlock(childCopy, copy);
 						}
 					}
 
-					System.Windows.UIElement topInside = ZalreVo.BlockHelper.GetTopInsideBlock(source);
+					UIElement topInside = BlockHelper.GetTopInsideBlock(source);
 					if (topInside != null)
 					{
-						System.Windows.UIElement topInsideCopy = DuplicateBlock(topInside, stackProtect, shift);
+						UIElement topInsideCopy = DuplicateBlock(topInside, stackProtect, shift);
 						if (topInsideCopy != null)
 						{
-							ZalreVo.BlockHelper.SetTopInsideBlock(copy, topInsideCopy);
-							ZalreVo.BlockHelper.SetParentBlock(topInsideCopy, copy);
+							BlockHelper.SetTopInsideBlock(copy, topInsideCopy);
+							BlockHelper.SetParentBlock(topInsideCopy, copy);
 						}
 					}
 
-					System.Windows.UIElement bottomInside = ZalreVo.BlockHelper.GetBottomInsideBlock(source);
+					UIElement bottomInside = BlockHelper.GetBottomInsideBlock(source);
 					if (bottomInside != null)
 					{
-						System.Windows.UIElement bottomInsideCopy = DuplicateBlock(bottomInside, stackProtect, shift);
+						UIElement bottomInsideCopy = DuplicateBlock(bottomInside, stackProtect, shift);
 						if (bottomInsideCopy != null)
 						{
-							ZalreVo.BlockHelper.SetBottomInsideBlock(copy, bottomInsideCopy);
-							ZalreVo.BlockHelper.SetParentBlock(bottomInsideCopy, copy);
+							BlockHelper.SetBottomInsideBlock(copy, bottomInsideCopy);
+							BlockHelper.SetParentBlock(bottomInsideCopy, copy);
 						}
 					}
 
-					System.Windows.UIElement leftOperator = ZalreVo.BlockHelper.GetLeftOperatorBlock(source);
+					UIElement leftOperator = BlockHelper.GetLeftOperatorBlock(source);
 					if (leftOperator != null)
 					{
-						System.Windows.UIElement leftOperatorCopy = DuplicateBlock(leftOperator, stackProtect, shift);
+						UIElement leftOperatorCopy = DuplicateBlock(leftOperator, stackProtect, shift);
 						if (leftOperatorCopy != null)
 						{
-							ZalreVo.BlockHelper.SetLeftOperatorBlock(copy, leftOperatorCopy);
-							ZalreVo.BlockHelper.SetParentBlock(leftOperatorCopy, copy);
+							BlockHelper.SetLeftOperatorBlock(copy, leftOperatorCopy);
+							BlockHelper.SetParentBlock(leftOperatorCopy, copy);
 						}
 					}
 
-					System.Windows.UIElement rightOperator = ZalreVo.BlockHelper.GetRightOperatorBlock(source);
+					UIElement rightOperator = BlockHelper.GetRightOperatorBlock(source);
 					if (rightOperator != null)
 					{
-						System.Windows.UIElement rightOperatorCopy = DuplicateBlock(rightOperator, stackProtect, shift);
+						UIElement rightOperatorCopy = DuplicateBlock(rightOperator, stackProtect, shift);
 						if (rightOperatorCopy != null)
 						{
-							ZalreVo.BlockHelper.SetRightOperatorBlock(copy, rightOperatorCopy);
-							ZalreVo.BlockHelper.SetParentBlock(rightOperatorCopy, copy);
+							BlockHelper.SetRightOperatorBlock(copy, rightOperatorCopy);
+							BlockHelper.SetParentBlock(rightOperatorCopy, copy);
 						}
 					}
 
-					System.Windows.UIElement comment = ZalreVo.BlockHelper.GetCommentBlock(source);
+					UIElement comment = BlockHelper.GetCommentBlock(source);
 					if (comment != null)
 					{
-						System.Windows.UIElement commentCopy = DuplicateBlock(comment, stackProtect, shift);
+						UIElement commentCopy = DuplicateBlock(comment, stackProtect, shift);
 						if (commentCopy != null)
 						{
-							ZalreVo.BlockHelper.SetCommentBlock(copy, commentCopy);
-							ZalreVo.BlockHelper.SetParentBlock(commentCopy, copy);
+							BlockHelper.SetCommentBlock(copy, commentCopy);
+							BlockHelper.SetParentBlock(commentCopy, copy);
 						}
 					}
 
 					// The copy is brought to the front so it is not hidden under existing blocks.
-					ZalreVo.BlockHelper.SetZIndex(programCanvas, copy, true);
+					BlockHelper.SetZIndex(programCanvas, copy, true);
 				}
 				return copy;
 			}
-			catch (System.Exception ex)
+			catch (Exception ex)
 			{
 				HandleError(ex);
 				return null;
@@ -519,57 +529,57 @@ namespace ZalreVo
 		{
 			try
 			{
-				System.Windows.Controls.UserControl control = sender as System.Windows.Controls.UserControl;
+				UserControl control = sender as UserControl;
 				if (control != null)
 				{
-					System.Windows.UIElement element = control;
-					ZalreVo.Block block = ZalreVo.BlockHelper.GetBlock(element);
+					UIElement element = control;
+					Block block = BlockHelper.GetBlock(element);
 					// The block is marked Edited before removal.
 					block.Edited = true;
 					programCanvas.Children.Remove(control);
 					int stackProtect = 0;
 					// Operator and child blocks are removed from the canvas along with it. Each
 					// removal starts its own depth count at zero.
-					ZalreVo.BlockHelper.RemoveOperatorBlocks(element, programCanvas, stackProtect);
+					BlockHelper.RemoveOperatorBlocks(element, programCanvas, stackProtect);
 					stackProtect = 0;
-					ZalreVo.BlockHelper.RemoveChildBlocks(element, programCanvas, stackProtect);
+					BlockHelper.RemoveChildBlocks(element, programCanvas, stackProtect);
 					// The deleted control is kept for undelete.
 					LastDeleteBlock = control;
 					// When the block had a parent, it is moved 5 below its old top, and its
 					// operators and children are repositioned to match. That way an undelete
 					// brings it back slightly offset rather than on top of the old slot.
-					if (ZalreVo.BlockHelper.RemoveFromParent(element, false))
+					if (BlockHelper.RemoveFromParent(element, false))
 					{
 						ResizeRequired = true;
-						double top = System.Windows.Controls.Canvas.GetTop(LastDeleteBlock) + 5d;
+						double top = Canvas.GetTop(LastDeleteBlock) + 5d;
 						stackProtect = 0;
-						LastDeleteBlock.SetValue(System.Windows.Controls.Canvas.TopProperty, top);
-						ZalreVo.BlockHelper.RepositionOperatorBlocks(LastDeleteBlock, stackProtect);
-						ZalreVo.BlockHelper.RepositionChildBlocks(LastDeleteBlock, top, stackProtect);
+						LastDeleteBlock.SetValue(Canvas.TopProperty, top);
+						BlockHelper.RepositionOperatorBlocks(LastDeleteBlock, stackProtect);
+						BlockHelper.RepositionChildBlocks(LastDeleteBlock, top, stackProtect);
 					}
 					// The undelete menu stays enabled after any delete.
 					MenuUndelete.IsEnabled = true;
 				}
 			}
-			catch (System.Exception ex)
+			catch (Exception ex)
 			{
 				HandleError(ex);
 			}
 		}
 
-		private System.Windows.UIElement AddComment(double xParent, double yParent, System.Windows.Point offsetFromParent)
+		private UIElement AddComment(double xParent, double yParent, Point offsetFromParent)
 		{
 			try
 			{
-				ZalreVo.Block block = new ZalreVo.Block(ZalreVo.BlockSetType.Comment, ZalreVo.BlockType.Comment);
-				ZalreVo.BlockCommentControl commentControl = new ZalreVo.BlockCommentControl(block, offsetFromParent);
+				Block block = new Block(BlockSetType.Comment, BlockType.Comment);
+				BlockCommentControl commentControl = new BlockCommentControl(block, offsetFromParent);
 				// The comment is placed at the parent's position plus its offset. The control also
 				// keeps that offset, so it can follow the parent later.
 				InitTargetBlock(commentControl, xParent + offsetFromParent.X, yParent + offsetFromParent.Y);
 				programCanvas.Children.Add(commentControl);
 				return commentControl;
 			}
-			catch (System.Exception ex)
+			catch (Exception ex)
 			{
 				HandleError(ex);
 				return null;
@@ -584,16 +594,16 @@ namespace ZalreVo
 				// the loop.
 				for (int i = programCanvas.Children.Count - 1; i >= 0; i--)
 				{
-					System.Windows.UIElement element = programCanvas.Children[i];
-					if (ZalreVo.BlockHelper.GetBlock(element) != null)
+					UIElement element = programCanvas.Children[i];
+					if (BlockHelper.GetBlock(element) != null)
 						programCanvas.Children.Remove(element);
 
 					// Every text box on the canvas is removed. Focus handlers are unhooked only
 					// for those tagged with an editable block.
-					System.Windows.Controls.TextBox textBox = element as System.Windows.Controls.TextBox;
+					TextBox textBox = element as TextBox;
 					if (textBox != null)
 					{
-						ZalreVo.Block block = textBox.Tag as ZalreVo.Block;
+						Block block = textBox.Tag as Block;
 						if (block != null && IsEditableBlock(block))
 						{
 							textBox.GotFocus -= textBoxDisplay_GotFocus;
@@ -611,12 +621,12 @@ namespace ZalreVo
 				// Backwards for the same reason as above: RemoveAt shifts later indices.
 				for (int i = BlockList.Count - 1; i >= 0; i--)
 				{
-					if (BlockList[i].BlockSetType == ZalreVo.BlockSetType.Data)
+					if (BlockList[i].BlockSetType == BlockSetType.Data)
 					{
 						switch (BlockList[i].BlockType)
 						{
-							case ZalreVo.BlockType.GenericVariable:
-							case ZalreVo.BlockType.GenericList:
+							case BlockType.GenericVariable:
+							case BlockType.GenericList:
 								BlockList.RemoveAt(i);
 								break;
 						}
@@ -625,7 +635,7 @@ namespace ZalreVo
 
 				DisplayBlockList.Clear();
 			}
-			catch (System.Exception ex)
+			catch (Exception ex)
 			{
 				HandleError(ex);
 			}
@@ -635,9 +645,9 @@ namespace ZalreVo
 		{
 			try
 			{
-				return "ZalreVo v" + System.Reflection.Assembly.GetEntryAssembly().GetName().Version + (DemoMode ? " " + ZalreVo.Translator.GetText("Demo Mode") + " " : " ") + (includeFilename ? this.Config.LastFilePathName : string.Empty);
+				return "ZalreVo v" + Assembly.GetEntryAssembly().GetName().Version + (DemoMode ? " " + Translator.GetText("Demo Mode") + " " : " ") + (includeFilename ? this.Config.LastFilePathName : string.Empty);
 			}
-			catch (System.Exception ex)
+			catch (Exception ex)
 			{
 				HandleError(ex);
 				return string.Empty;
@@ -651,10 +661,10 @@ namespace ZalreVo
 				string error = string.Empty;
 				// A missing or unreadable file leaves doc null and reports through error. The list
 				// then simply gains nothing.
-				System.Xml.XmlDocument doc = ZalreVo.XMLHelper.GetXMLDoc(ZalreVo.Properties.Settings.Default.WebCallDefinitionsFile, ZalreVo.UtilsHelper.GetDataPath(), ZalreVo.UtilsHelper.GetApplicationPath(), out error);
+				XmlDocument doc = XMLHelper.GetXMLDoc(Settings.Default.WebCallDefinitionsFile, UtilsHelper.GetDataPath(), UtilsHelper.GetApplicationPath(), out error);
 				if (doc != null)
 				{
-					foreach (System.Xml.XmlElement node in doc.SelectNodes("//Webcalls/Webcall"))
+					foreach (XmlElement node in doc.SelectNodes("//Webcalls/Webcall"))
 					{
 						string name = node.GetAttribute("Name");
 						string url = node.GetAttribute("Url");
@@ -662,13 +672,13 @@ namespace ZalreVo
 						string property = node.GetAttribute("Property");
 						string title = node.GetAttribute("Title");
 						// Missing attributes come through as empty strings, not null.
-						WebcallList.Add(new ZalreVo.WebCall(name, url, format, property, title));
+						WebcallList.Add(new WebCall(name, url, format, property, title));
 					}
 				}
 				if (!string.IsNullOrEmpty(error))
 					textDebug.Text += "Webcall Load error is: " + error + "\n";
 			}
-			catch (System.Exception ex)
+			catch (Exception ex)
 			{
 				HandleError(ex);
 			}
@@ -679,10 +689,10 @@ namespace ZalreVo
 			try
 			{
 				string error = string.Empty;
-				System.Xml.XmlDocument doc = ZalreVo.XMLHelper.GetXMLDoc(ZalreVo.Properties.Settings.Default.I2CDefinitionsFile, ZalreVo.UtilsHelper.GetDataPath(), ZalreVo.UtilsHelper.GetApplicationPath(), out error);
+				XmlDocument doc = XMLHelper.GetXMLDoc(Settings.Default.I2CDefinitionsFile, UtilsHelper.GetDataPath(), UtilsHelper.GetApplicationPath(), out error);
 				if (doc != null)
 				{
-					foreach (System.Xml.XmlElement node in doc.SelectNodes("//I2Cs/I2C"))
+					foreach (XmlElement node in doc.SelectNodes("//I2Cs/I2C"))
 					{
 						string name = node.GetAttribute("Name");
 						string start = node.GetAttribute("Start");
@@ -695,9 +705,9 @@ namespace ZalreVo
 						if (!int.TryParse(node.GetAttribute("Bytes"), out bytes))
 							bytes = 0;
 
-						ZalreVo.I2C i2c = new ZalreVo.I2C(name, start, read, input, bytes);
+						I2C i2c = new I2C(name, start, read, input, bytes);
 						// Every child element of an I2C node is read as a result entry.
-						foreach (System.Xml.XmlElement resultNode in node.SelectNodes("*"))
+						foreach (XmlElement resultNode in node.SelectNodes("*"))
 						{
 							string resultName = resultNode.GetAttribute("Name");
 							int pos;
@@ -709,7 +719,7 @@ namespace ZalreVo
 							int divisor;
 							if (!int.TryParse(resultNode.GetAttribute("Divisor"), out divisor))
 								divisor = 0;
-							i2c.Results.Add(new ZalreVo.I2CResult(resultName, pos, offset, divisor));
+							i2c.Results.Add(new I2CResult(resultName, pos, offset, divisor));
 						}
 						I2CList.Add(i2c);
 					}
@@ -720,10 +730,10 @@ namespace ZalreVo
 					// errors are logged.
 					if (!error.EndsWith("missing"))
 						textDebug.Text += "I2C Load error is: " + error + "\n";
-					ZalreVo.LogHelper.LogError("mainwindow", error, string.Empty);
+					LogHelper.LogError("mainwindow", error, string.Empty);
 				}
 			}
-			catch (System.Exception ex)
+			catch (Exception ex)
 			{
 				HandleError(ex);
 			}
@@ -738,23 +748,23 @@ namespace ZalreVo
 				// with the language appended before the extension. For example, Tips.xml and
 				// French give TipsFrench.xml.
 				string language = this.Config.CurrentLanguage == "English" ? string.Empty : this.Config.CurrentLanguage;
-				System.Xml.XmlDocument doc = null;
+				XmlDocument doc = null;
 				if (!string.IsNullOrEmpty(language))
 				{
-					string fileName = System.IO.Path.GetFileNameWithoutExtension(ZalreVo.Properties.Settings.Default.TipDefinitionsFile) + language + System.IO.Path.GetExtension(ZalreVo.Properties.Settings.Default.TipDefinitionsFile);
-					doc = ZalreVo.XMLHelper.GetXMLDoc(fileName, ZalreVo.UtilsHelper.GetDataPath(), ZalreVo.UtilsHelper.GetApplicationPath(), out error);
+					string fileName = Path.GetFileNameWithoutExtension(Settings.Default.TipDefinitionsFile) + language + Path.GetExtension(Settings.Default.TipDefinitionsFile);
+					doc = XMLHelper.GetXMLDoc(fileName, UtilsHelper.GetDataPath(), UtilsHelper.GetApplicationPath(), out error);
 				}
 				// When the language file is absent, the base file is used. error then reflects
 				// only the last attempt.
 				if (doc == null)
-					doc = ZalreVo.XMLHelper.GetXMLDoc(ZalreVo.Properties.Settings.Default.TipDefinitionsFile, ZalreVo.UtilsHelper.GetDataPath(), ZalreVo.UtilsHelper.GetApplicationPath(), out error);
+					doc = XMLHelper.GetXMLDoc(Settings.Default.TipDefinitionsFile, UtilsHelper.GetDataPath(), UtilsHelper.GetApplicationPath(), out error);
 
 				if (doc != null)
 				{
 					// Tips fill tabs named tabTip1, tabTip2 and so on, in document order. A tip
 					// with no matching tab is dropped, but the numbering still advances.
 					int tipNumber = 1;
-					foreach (System.Xml.XmlElement node in doc.SelectNodes("//Tips/Tip"))
+					foreach (XmlElement node in doc.SelectNodes("//Tips/Tip"))
 					{
 						string name = node.GetAttribute("Name");
 						string url = node.GetAttribute("Url");
@@ -764,18 +774,18 @@ namespace ZalreVo
 						// Convert.ToBoolean accepts only "true" or "false", ignoring case. Any
 						// other text throws, which skips the remaining tips via the catch.
 						if (!string.IsNullOrEmpty(autostartText))
-							autostart = System.Convert.ToBoolean(autostartText);
+							autostart = Convert.ToBoolean(autostartText);
 
-						ZalreVo.TipDefinition tip = new ZalreVo.TipDefinition(name, url, program, autostart);
-						foreach (System.Windows.Controls.Control item in tabTips.Items)
+						TipDefinition tip = new TipDefinition(name, url, program, autostart);
+						foreach (Control item in tabTips.Items)
 						{
 							if (item.Name == "tabTip" + tipNumber)
 							{
-								System.Windows.Controls.TabItem tabItem = item as System.Windows.Controls.TabItem;
+								TabItem tabItem = item as TabItem;
 								tabItem.Header = name;
 								tabItem.Tag = tip;
 								// Tip tabs become visible only when a tip fills them.
-								tabItem.Visibility = System.Windows.Visibility.Visible;
+								tabItem.Visibility = Visibility.Visible;
 								break;
 							}
 						}
@@ -785,7 +795,7 @@ namespace ZalreVo
 				if (!string.IsNullOrEmpty(error))
 					textDebug.Text += "Tips Load error is: " + error + "\n";
 			}
-			catch (System.Exception ex)
+			catch (Exception ex)
 			{
 				HandleError(ex);
 			}
