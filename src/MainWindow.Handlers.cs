@@ -29,7 +29,7 @@ namespace ZalreVo
                     // end would decode nothing.
                     MemoryStream retVal = new MemoryStream();
                     eventArgs.FaceUI.CameraFrame.Save(retVal, System.Drawing.Imaging.ImageFormat.Bmp);
-                    retVal.Seek((long)0, SeekOrigin.Begin);
+                    retVal.Seek(0, SeekOrigin.Begin);
                     BitmapImage bi = new BitmapImage();
                     bi.BeginInit();
                     bi.StreamSource = retVal;
