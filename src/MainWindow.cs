@@ -358,7 +358,7 @@ namespace ZalreVo
                 Config.WindowLeft = this.Left;
                 Config.WindowHeight = this.Height;
                 Config.WindowWidth = this.Width;
-                Config.WindowMaximised = this.WindowState == WindowState.Maximized ? true : false; ;
+                Config.WindowMaximised = this.WindowState == WindowState.Maximized;
 
                 if (PipeServer != null)
                 {
