@@ -66,8 +66,8 @@ namespace ZalreVo
         private long TimerBiggest = 0;
         private long TimerLastUpdate = 0;
         private DateTime RunStartTime = new DateTime(0);
-        readonly private System.Random RandomGenerator = new System.Random();
-        private System.Windows.Controls.UserControl OverBlock = null;
+        readonly private Random RandomGenerator = new Random();
+        private UserControl OverBlock = null;
         private SensorReadings SensorReadings = null;
         private SoundPlayer SoundPlayer = new SoundPlayer();
         private SpeechSynthesizer SpeechSynthesizer = new SpeechSynthesizer();
@@ -112,14 +112,14 @@ namespace ZalreVo
                     // a window saved on a monitor that has since been removed is not restored
                     // off-screen. Top/Left must be in [0, screen size) and Height/Width in (0,
                     // screen size].
-                    if ((Config.WindowTop >= 0.0) && (Config.WindowTop < System.Windows.SystemParameters.PrimaryScreenHeight)) this.Top = Config.WindowTop;
-                    if ((Config.WindowLeft >= 0.0) && (Config.WindowLeft < System.Windows.SystemParameters.PrimaryScreenWidth)) this.Left = Config.WindowLeft;
-                    if ((Config.WindowHeight > 0.0) && (Config.WindowHeight <= System.Windows.SystemParameters.PrimaryScreenHeight)) this.Height = Config.WindowHeight;
-                    if ((Config.WindowWidth > 0.0) && (Config.WindowWidth <= System.Windows.SystemParameters.PrimaryScreenWidth)) this.Width = Config.WindowWidth;
+                    if ((Config.WindowTop >= 0.0) && (Config.WindowTop < SystemParameters.PrimaryScreenHeight)) this.Top = Config.WindowTop;
+                    if ((Config.WindowLeft >= 0.0) && (Config.WindowLeft < SystemParameters.PrimaryScreenWidth)) this.Left = Config.WindowLeft;
+                    if ((Config.WindowHeight > 0.0) && (Config.WindowHeight <= SystemParameters.PrimaryScreenHeight)) this.Height = Config.WindowHeight;
+                    if ((Config.WindowWidth > 0.0) && (Config.WindowWidth <= SystemParameters.PrimaryScreenWidth)) this.Width = Config.WindowWidth;
                     if (Config.WindowMaximised) this.WindowState = WindowState.Maximized;
                 }
                 // Scale factors outside 0.5 to 2.0 are ignored and the layout stays unscaled.
-                if ((Config.ScreenScale >= 0.5) && (Config.ScreenScale <= 2.0)) this.dockMain.LayoutTransform = new System.Windows.Media.ScaleTransform(Config.ScreenScale, Config.ScreenScale);
+                if ((Config.ScreenScale >= 0.5) && (Config.ScreenScale <= 2.0)) this.dockMain.LayoutTransform = new ScaleTransform(Config.ScreenScale, Config.ScreenScale);
                 Translator.SetLanguage(Config.CurrentLanguage);
                 LastLanguage = Config.CurrentLanguage;
                 FillMenuText();
@@ -265,21 +265,21 @@ namespace ZalreVo
                 if (!string.IsNullOrEmpty(Settings.Default.PipeServer))
                 {
                     PipeServer = new NamedPipeServer<string>(Settings.Default.PipeServer);
-                    PipeServer.Error += new NamedPipeWrapper.PipeExceptionEventHandler(PipeServerError);
+                    PipeServer.Error += new PipeExceptionEventHandler(PipeServerError);
                     PipeServer.Start();
                 }
 
                 if (!string.IsNullOrEmpty(Settings.Default.PipeClient))
                 {
                     PipeClient = new NamedPipeClient<string>(Settings.Default.PipeClient);
-                    PipeClient.ServerMessage += new NamedPipeWrapper.ConnectionMessageEventHandler<string, string>(PipeMessage);
-                    PipeClient.Error += new NamedPipeWrapper.PipeExceptionEventHandler(PipeClientError);
+                    PipeClient.ServerMessage += new ConnectionMessageEventHandler<string, string>(PipeMessage);
+                    PipeClient.Error += new PipeExceptionEventHandler(PipeClientError);
                     PipeClient.Start();
                 }
 
                 if (!string.IsNullOrEmpty(Settings.Default.LocationComPort))
                 {
-                    string[] arrayComPortNames = System.IO.Ports.SerialPort.GetPortNames();
+                    string[] arrayComPortNames = SerialPort.GetPortNames();
                     // The location port is opened only if it is present in the list of serial
                     // ports on this machine; otherwise a startup error names the missing port.
                     if (!arrayComPortNames.Contains(Settings.Default.LocationComPort))
@@ -288,7 +288,7 @@ namespace ZalreVo
                     }
                     else
                     {
-                        LocationSerialPort = new System.IO.Ports.SerialPort();
+                        LocationSerialPort = new SerialPort();
 
                         if (LocationSerialPort != null)
                         {
@@ -325,7 +325,7 @@ namespace ZalreVo
             }
         }
 
-        private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
+        private void Window_Closing(object sender, CancelEventArgs e)
         {
             try
             {
@@ -343,7 +343,7 @@ namespace ZalreVo
                     string strRunningFile = Path.Combine(UtilsHelper.GetLocalDataPath(),"ohbotrunning.orf");
                     // The running-marker file is removed on a normal close; a failed delete, for
                     // example when the file is absent, is ignored.
-                    System.IO.File.Delete(strRunningFile);
+                    File.Delete(strRunningFile);
                 }
                 catch
                 {
@@ -396,7 +396,7 @@ namespace ZalreVo
                 }
 
                 StatusLabelSleep.Content = Translator.GetText("Closing");
-                System.Windows.Application.Current.Shutdown();
+                Application.Current.Shutdown();
             }
             catch (Exception ex)
             {
@@ -545,7 +545,7 @@ namespace ZalreVo
                     {
                         StatusLabelWord.Content = str1;
 
-                        StatusLabelWord.BorderThickness = new System.Windows.Thickness(0, 0, 2, 0);
+                        StatusLabelWord.BorderThickness = new Thickness(0, 0, 2, 0);
                         // The word log is cleared once it passes 32000 characters, to keep the
                         // text box from growing without limit.
                         if( textWords.Text.Length > 32000) textWords.Text = string.Empty;
