@@ -316,7 +316,7 @@ namespace ZalreVo
                                 // The first character of a recent-file header is dropped before it
                                 // is used as a path. "MenuRecent" is the parent item, not a file.
                                 string sFile = mi.Header.ToString().Substring(1);
-                                if (System.IO.File.Exists(sFile))
+                                if (File.Exists(sFile))
                                 {
                                     OpenProgram(Config, sFile, true, false, false);
                                 }
