@@ -136,13 +136,13 @@ namespace ZalreVo
                 // translated.
                 for (int i = 65; i < 91; i++)
                 {
-                    key = new string(System.Convert.ToChar(i), 1);
+                    key = new string(Convert.ToChar(i), 1);
                     KeyList.Add(new Translation(key,key));
                 }
                 // Adds the digits 0 to 9 (48 to 57).
                 for (int i = 48; i < 58; i++)
                 {
-                    key = new string(System.Convert.ToChar(i), 1);
+                    key = new string(Convert.ToChar(i), 1);
                     KeyList.Add(new Translation(key, key));
                 }
 
@@ -413,7 +413,7 @@ namespace ZalreVo
                 else
                     URL = HelpSite + HelpFolder + string.Format(HelpFile, lang) + "#" + block;
                 if (UseHelper.URLAvailable(URL))
-                        System.Diagnostics.Process.Start(URL);
+                        Process.Start(URL);
                 else if(block=="Join" || block == "Explore")
                     HandleError("Online community "+ block +" is not available."); //doesn't have a local
                 else
@@ -423,7 +423,7 @@ namespace ZalreVo
                     if (File.Exists(path))
                     { 
                         HandleError("Using local help for " + URL);
-                        System.Diagnostics.Process.Start("file:///" + path +"#"+block);
+                        Process.Start("file:///" + path +"#"+block);
                     }
                     else
                     {
@@ -437,7 +437,7 @@ namespace ZalreVo
                             if (UseHelper.URLAvailable(englishURL))
                             {
                                 HandleError("Using English help for " + URL);
-                                System.Diagnostics.Process.Start(englishURL);
+                                Process.Start(englishURL);
                             }
                             else
                             {
@@ -445,7 +445,7 @@ namespace ZalreVo
                                 if (File.Exists(path))
                                 {
                                     HandleError("Using local English help for " + URL);
-                                    System.Diagnostics.Process.Start("file:///" + path + "#" + block);
+                                    Process.Start("file:///" + path + "#" + block);
                                 }
                                 else
                                     HandleError("Missing local English help for " + path);
