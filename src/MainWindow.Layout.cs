@@ -62,7 +62,7 @@ namespace ZalreVo
                     string lastAutoSaveFilePathName = Path.Combine(localDataDirPath, ("_AutoSave.xml"));
                     if (File.Exists(crashedFilePathName) && File.Exists(lastAutoSaveFilePathName))
                     {
-                        if (System.Windows.MessageBox.Show(Translator.GetText("Do you want to restore unsaved changes from your last session?"), "Restore", System.Windows.MessageBoxButton.YesNo) == MessageBoxResult.Yes)
+                        if (MessageBox.Show(Translator.GetText("Do you want to restore unsaved changes from your last session?"), "Restore", MessageBoxButton.YesNo) == MessageBoxResult.Yes)
                         {
 
                             // autoStartPathName takes the name the autosave was made from, so the
@@ -462,9 +462,9 @@ namespace ZalreVo
         /// Mouse positions are in unscaled window units; dividing by the zoom transform maps them
         /// back to layout units. At ScaleX 2, a point at X 300 becomes 150.
         /// </summary>
-        private System.Windows.Point GetScaledPosition(MouseEventArgs e)
+        private Point GetScaledPosition(MouseEventArgs e)
         {
-            System.Windows.Point scaledPosition = e.GetPosition(null);
+            Point scaledPosition = e.GetPosition(null);
 
             // check for scale transform
             ScaleTransform st = dockMain.LayoutTransform as ScaleTransform;
