@@ -22,6 +22,7 @@ namespace ZalreVo {
     using AForge.Video;
     using AForge.Video.DirectShow;
     using OhDotComNet;
+    using ZalreVo.Properties;
 
     public partial class MainWindow : Window {
         #region Initialise blocks list
@@ -109,7 +110,7 @@ namespace ZalreVo {
                 Blocks.Add(new Block(BlockSetType.Sensing, BlockType.MessageID));
                 // The location sensing blocks depend on a location COM port being set in the
                 // settings. An empty or null setting leaves the whole group out.
-                if(!string.IsNullOrEmpty(ZalreVo.Properties.Settings.Default.LocationComPort)) {
+                if(!string.IsNullOrEmpty(Settings.Default.LocationComPort)) {
                     Blocks.Add(new Block(BlockSetType.Sensing, BlockType.OPIHeight));
                     Blocks.Add(new Block(BlockSetType.Sensing, BlockType.OPITemperature));
                     Blocks.Add(new Block(BlockSetType.Sensing, BlockType.OPIVerticalVelocity));
@@ -457,7 +458,7 @@ namespace ZalreVo {
         /// set.
         /// </summary>
         private void ProcessOhLocationInfo() {
-            if(!string.IsNullOrEmpty(ZalreVo.Properties.Settings.Default.LocationComPort)) {
+            if(!string.IsNullOrEmpty(Settings.Default.LocationComPort)) {
                 if(this.OhLocationInfo.Close) Environment.Exit(0);
                 else if (this.OhLocationInfo.Stop) StopRunningPrograms();
                 else if (this.OhLocationInfo.Start) RunFlagProgram();
@@ -470,7 +471,7 @@ namespace ZalreVo {
                         Thread.Sleep(500);
                     }
                 } else {
-                    foreach(OhDotComNet.HandyMessage curMsg in this.OhLocationInfo.Messages) {
+                    foreach(HandyMessage curMsg in this.OhLocationInfo.Messages) {
                         foreach(Message message in MessageList) {
                             // Message names are compared without regard to case. A message that is
                             // already active is left alone, so its parameter is not overwritten
