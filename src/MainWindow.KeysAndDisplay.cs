@@ -6,8 +6,10 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
+using System.Windows.Media.Effects;
 using System.Windows.Media.Media3D;
 using OhDotComNet;
+using NamedPipeWrapper;
 
 namespace ZalreVo
 {
@@ -92,7 +94,7 @@ namespace ZalreVo
                 if (element != null)
                 {
                     BlockHelper.SetDraggedStart(element);
-                    element.Effect = new System.Windows.Media.Effects.DropShadowEffect() { Color = System.Windows.Media.Colors.Black, Direction = 320, ShadowDepth = 4, Opacity = 0.5, BlurRadius = 4 };
+                    element.Effect = new DropShadowEffect() { Color = Colors.Black, Direction = 320, ShadowDepth = 4, Opacity = 0.5, BlurRadius = 4 };
                 }
                 CurrentDragstate = Dragstate.Dragging;
             }
@@ -398,7 +400,7 @@ namespace ZalreVo
             CommentClick = e.GetPosition(null);
         }
         private void PipeMessage(
-            NamedPipeWrapper.NamedPipeConnection<string, string> connection,
+            NamedPipeConnection<string, string> connection,
             string message)
         {
             try
