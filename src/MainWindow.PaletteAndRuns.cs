@@ -608,7 +608,6 @@ namespace ZalreVo {
                                 this.Config.MotorsOn = true;
                                 ProgramThread prog = new ProgramThread(id);
                                 this.ProgramThreadSet.ProgramThreadList.Add(prog);
-                                int pc = this.ProgramThreadSet.ProgramThreadList.Count;
                                 // Each thread runs its script once; loops live inside the script.
                                 // Errors go to ThreadErrMessage, which the timer shows, because the
                                 // window cannot be touched from this thread. The finally block always
