@@ -904,7 +904,7 @@ namespace ZalreVo
                     return;
                 }
 
-                if (VI) SayBlock(sender);
+                if (SpeakBlockNames) SayBlock(sender);
                 MouseClick = e.GetPosition(null);
                 Vector v1 = VisualTreeHelper.GetOffset(blockSourceBorder);
                 Vector v2 = VisualTreeHelper.GetOffset(blockSourceDockPanel);

@@ -41,7 +41,7 @@ namespace ZalreVo
                     CurrentDragstate = Dragstate.None;
                     return;
                 }
-                if (VI) SayBlock(sender);
+                if (SpeakBlockNames) SayBlock(sender);
                 Vector vector = VisualTreeHelper.GetOffset(programScrollViewer);
                 MouseClick = e.GetPosition(null);
                 // MouseOffset is where the block was grabbed, relative to its top-left corner. The

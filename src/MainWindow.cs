@@ -23,7 +23,7 @@ namespace ZalreVo
 {
     public partial class MainWindow : Window
     {
-        private bool VI = false;
+        private bool SpeakBlockNames = false;
         private Simulation Simulation;
 
         private string HelpSite = "http://community.example/";
