@@ -747,12 +747,12 @@ namespace ZalreVo
                         // either added to the program canvas or left removed.
                         blockMainCanvas.Children.Remove(myblock); // Temporarily remove, for hit testing.
 
-                        // Every helper call starts from column zero. The value is set again before
+                        // Every helper call starts from depth zero. The value is set again before
                         // each call.
-                        int col = 0;
-                        BlockHelper.RemoveOperatorBlocks(droppeditem, blockMainCanvas, col);
-                        col = 0;
-                        BlockHelper.RemoveChildBlocks(droppeditem, blockMainCanvas, col);
+                        int stackProtect = 0;
+                        BlockHelper.RemoveOperatorBlocks(droppeditem, blockMainCanvas, stackProtect);
+                        stackProtect = 0;
+                        BlockHelper.RemoveChildBlocks(droppeditem, blockMainCanvas, stackProtect);
 
                         // Is it over the drop target?
                         if (p2.X > (v1.X + v2.X) && p2.X < (v1.X + v2.X + programCanvas.ActualWidth) && p2.Y > (v1.Y + v2.Y) && p2.Y < (v1.Y + v2.Y + programCanvas.ActualHeight))
@@ -776,15 +776,15 @@ namespace ZalreVo
                             // position on the canvas.
                             BlockHelper.SetCommentOffset(myblock);
 
-                            col = 0;
-                            BlockHelper.AddOperatorBlocks(droppeditem, programCanvas, col);
-                            col = 0;
-                            BlockHelper.AddChildBlocks(droppeditem, programCanvas, col);
+                            stackProtect = 0;
+                            BlockHelper.AddOperatorBlocks(droppeditem, programCanvas, stackProtect);
+                            stackProtect = 0;
+                            BlockHelper.AddChildBlocks(droppeditem, programCanvas, stackProtect);
                             // Operator and child blocks are added first and then repositioned
                             // relative to the placed block. Child blocks follow the block's new
                             // top y.
-                            BlockHelper.RepositionOperatorBlocks(myblock, col);
-                            BlockHelper.RepositionChildBlocks(myblock, y, col);
+                            BlockHelper.RepositionOperatorBlocks(myblock, stackProtect);
+                            BlockHelper.RepositionChildBlocks(myblock, y, stackProtect);
                             SetDraggedOver(sender as UIElement, x, y, true);
                         }
                         else
@@ -818,7 +818,7 @@ namespace ZalreVo
             try
             {
                 if (e.LeftButton != MouseButtonState.Pressed) return;
-                int col = 0;
+                int stackProtect = 0;
                 UIElement myblock = sender as UIElement;
                 if (myblock != null && myblock.IsMouseCaptured)
                 {
@@ -831,10 +831,10 @@ namespace ZalreVo
                         double TopPos = position.Y - MouseOffset.Y;
                         myblock.SetValue(Canvas.LeftProperty, LeftPos);
                         myblock.SetValue(Canvas.TopProperty, TopPos);
-                        BlockHelper.RepositionOperatorBlocks(myblock, col);
+                        BlockHelper.RepositionOperatorBlocks(myblock, stackProtect);
                         // Attached operator and child blocks are moved with each mouse step, so
                         // the stack stays together while dragging.
-                        BlockHelper.RepositionChildBlocks(myblock, TopPos, col);
+                        BlockHelper.RepositionChildBlocks(myblock, TopPos, stackProtect);
                         Vector v2 = VisualTreeHelper.GetOffset(programScrollViewer);
                         // The target position is passed in program canvas coordinates, using the
                         // same conversion as the drop.
@@ -974,9 +974,9 @@ namespace ZalreVo
         {
             try
             {
-                int col = 0;
-                // Duplication starts at column zero.
-                DuplicateBlock(sender, col, true);
+                int stackProtect = 0;
+                // Duplication starts at depth zero.
+                DuplicateBlock(sender, stackProtect, true);
             }
             catch (Exception ex)
             {
