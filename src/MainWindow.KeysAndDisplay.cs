@@ -57,13 +57,13 @@ namespace ZalreVo
                 // remove the block from the program canvas
                 
                 programCanvas.Children.Remove(element);
-                // The helpers take the index by value, so it is reset to zero before each call.
-                int index = 0;
+                // The helpers take the depth count by value, so it is reset to zero before each call.
+                int stackProtect = 0;
                 // Attached operator and child blocks are taken off the program canvas together
                 // with the block, so they move as one group.
-                BlockHelper.RemoveOperatorBlocks(element, programCanvas, index);
-                index = 0;
-                BlockHelper.RemoveChildBlocks(element, programCanvas, index);
+                BlockHelper.RemoveOperatorBlocks(element, programCanvas, stackProtect);
+                stackProtect = 0;
+                BlockHelper.RemoveChildBlocks(element, programCanvas, stackProtect);
 
                 // add block it to the dragging canvas
 
@@ -74,14 +74,14 @@ namespace ZalreVo
                 element.SetValue(Canvas.LeftProperty, x);
                 element.SetValue(Canvas.TopProperty, y);
                 blockMainCanvas.Children.Add(element);
-                index = 0;
+                stackProtect = 0;
                 // Operators and children are added after the block itself, then repositioned from
                 // its new location.
-                BlockHelper.AddOperatorBlocks(element, blockMainCanvas, index);
-                BlockHelper.RepositionOperatorBlocks(element, index);
-                index = 0;
-                BlockHelper.AddChildBlocks(element, blockMainCanvas, index);
-                BlockHelper.RepositionChildBlocks(element, y, index);
+                BlockHelper.AddOperatorBlocks(element, blockMainCanvas, stackProtect);
+                BlockHelper.RepositionOperatorBlocks(element, stackProtect);
+                stackProtect = 0;
+                BlockHelper.AddChildBlocks(element, blockMainCanvas, stackProtect);
+                BlockHelper.RepositionChildBlocks(element, y, stackProtect);
 
                 // remove block from parent
 
