@@ -737,8 +737,8 @@ namespace ZalreVo {
         private void Paste() {
             try {
                 if(this.LastCopyBlock != null) {
-                    int pasteCount = 0;
-                    DuplicateBlock(this.LastCopyBlock, pasteCount, true);
+                    int stackProtect = 0;
+                    DuplicateBlock(this.LastCopyBlock, stackProtect, true);
                 }
             } catch(Exception e) {
                 HandleError(e);
@@ -752,8 +752,8 @@ namespace ZalreVo {
         private void Undelete() {
             try {
                 if(this.LastDeleteBlock != null) {
-                    int pasteCount = 0;
-                    DuplicateBlock(this.LastDeleteBlock, pasteCount, false);
+                    int stackProtect = 0;
+                    DuplicateBlock(this.LastDeleteBlock, stackProtect, false);
                     this.LastDeleteBlock = null;
                     this.MenuUndelete.IsEnabled = false;
                 }
