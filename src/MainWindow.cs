@@ -540,18 +540,18 @@ namespace ZalreVo
                 //Read speech and pass to speech programs 
                 if (Config.SpeechOn && !SensorReadings.Listening && SpeechRecognizer != null)
                 {
-                    string str1 = SpeechRecognizer.ReadSpeech();
-                    if (!string.IsNullOrEmpty(str1))
+                    string word = SpeechRecognizer.ReadSpeech();
+                    if (!string.IsNullOrEmpty(word))
                     {
-                        StatusLabelWord.Content = str1;
+                        StatusLabelWord.Content = word;
 
                         StatusLabelWord.BorderThickness = new Thickness(0, 0, 2, 0);
                         // The word log is cleared once it passes 32000 characters, to keep the
                         // text box from growing without limit.
                         if( textWords.Text.Length > 32000) textWords.Text = string.Empty;
                         if (!string.IsNullOrEmpty(textWords.Text)) textWords.Text = textWords.Text + ",";
-                        textWords.Text = textWords.Text + str1;
-                        RunWordProgram(str1);
+                        textWords.Text = textWords.Text + word;
+                        RunWordProgram(word);
                     }
 
 
