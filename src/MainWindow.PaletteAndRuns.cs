@@ -69,31 +69,31 @@ namespace ZalreVo {
                 Blocks.Add(new Block(BlockSetType.Sensing, BlockType.ColourName));
                 // The flag is reused for two passes. In each pass it records whether any shown
                 // input of that kind got its own per-channel block.
-                bool first = false;
+                bool anyShown = false;
 
                 // Numeric inputs that are shown get one block each, keyed by channel number.
                 foreach(Input curInput in this.InputList) {
                     if(curInput.Show && !curInput.Boolean) {
                         Blocks.Add(new Block(BlockSetType.Sensing, BlockType.GenericInput, curInput.Channel.ToString()));
-                        first = true;
+                        anyShown = true;
                     }
                 }
                 // If no numeric input was shown but a numeric input exists, one generic block with
                 // no channel default is added. That keeps the block reachable from the palette.
-                if(!first && AnyBooleans(this.InputList, false)) Blocks.Add(new Block(BlockSetType.Sensing, BlockType.GenericInput));
+                if(!anyShown && AnyBooleans(this.InputList, false)) Blocks.Add(new Block(BlockSetType.Sensing, BlockType.GenericInput));
                     
                 // Reset before the boolean pass so the numeric result does not hide the boolean
                 // fallback.
-                first = false;
+                anyShown = false;
                 foreach(Input curInput in this.InputList) {
                     if(curInput.Show && curInput.Boolean) {
                         Blocks.Add(new Block(BlockSetType.Sensing, BlockType.GenericBooleanInput, curInput.Channel.ToString()));
-                        first = true;
+                        anyShown = true;
                     }
                 }
                 // Same fallback for boolean inputs. With no boolean input at all, no boolean block
                 // appears.
-                if(!first && AnyBooleans(this.InputList, true)) 
+                if(!anyShown && AnyBooleans(this.InputList, true)) 
                     Blocks.Add(new Block(BlockSetType.Sensing, BlockType.GenericBooleanInput));
 
                 // Blocks tied to optional hardware or configuration are added only when it exists,
