@@ -58,11 +58,11 @@ namespace ZalreVo
         /// <summary>
         /// Blocks match when their types are equal. For the generic and I2C types, BlockDefault
         /// (the chosen port, variable and so on) must also be equal, and the comparison is
-        /// case-sensitive. A null bcc throws.
+        /// case-sensitive. A null argument throws.
         /// </summary>
-        public bool Match(Block bcc)
+        public bool Match(Block other)
         {
-            if (this.BlockType != bcc.BlockType)
+            if (this.BlockType != other.BlockType)
                 return false;
 
             switch (this.BlockType)
@@ -75,7 +75,7 @@ namespace ZalreVo
                 case BlockType.I2CInput:
                 case BlockType.GenericVariable:
                 case BlockType.GenericList:
-                    if (this.BlockDefault != bcc.BlockDefault)
+                    if (this.BlockDefault != other.BlockDefault)
                         return false;
                     break;
                 default:
