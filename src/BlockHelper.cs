@@ -1918,7 +1918,7 @@ namespace ZalreVo
         /// the blocks that hold them. The gaps of 100 keep the categories in order while nesting
         /// stays below 100 levels.
         /// </summary>
-        public static int GetHiearchy(UIElement uie)
+        public static int GetHierarchy(UIElement uie)
         {
             int i = 0;
 

@@ -343,7 +343,7 @@ namespace ZalreVo
 					{
 						if (overInfos[i].IsTopDropped)
 						{
-							int hierarchy = ZalreVo.BlockHelper.GetHiearchy(overElements[i]);
+							int hierarchy = ZalreVo.BlockHelper.GetHierarchy(overElements[i]);
 							if (hierarchy > highest)
 							{
 								highest = hierarchy;
@@ -361,7 +361,7 @@ namespace ZalreVo
 						{
 							if (!overInfos[i].IsTopDropped)
 							{
-								int hierarchy = ZalreVo.BlockHelper.GetHiearchy(overElements[i]);
+								int hierarchy = ZalreVo.BlockHelper.GetHierarchy(overElements[i]);
 								if (hierarchy > highest)
 								{
 									highest = hierarchy;
