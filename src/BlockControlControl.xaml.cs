@@ -383,10 +383,10 @@ namespace ZalreVo
 
 			this.TagBottomIndent.Margin = new Thickness(this.TagBottomIndent.Margin.Left, this.Tag.Height + this.Tag.Margin.Top, 0, 0);
 
-			int operatorMargin = 0;
+			int stackProtect = 0;
 
 			// Operator blocks sit on the canvas, so they are moved after the header size is known.
-			BlockHelper.RepositionOperatorBlocks(this, operatorMargin);
+			BlockHelper.RepositionOperatorBlocks(this, stackProtect);
 
 			// The header height is the starting point that the else and bottom rows are stacked
 			// below.

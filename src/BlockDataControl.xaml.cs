@@ -258,7 +258,7 @@ namespace ZalreVo {
 		/// </summary>
 		public void SetSize() {
 			UIElement size = Show;
-			int margin = 0;
+			int stackProtect = 0;
 			double height = 28;
 			double width = 0;
 			// The round reporter shapes leave room for the monitor checkbox plus 4 when it is
@@ -320,7 +320,7 @@ namespace ZalreVo {
 				DataRight.Height = height;
 				// Nested blocks are placed only after the margins of this pass are final, because
 				// they follow the text box and dropdown positions.
-				BlockHelper.RepositionOperatorBlocks(this, margin);
+				BlockHelper.RepositionOperatorBlocks(this, stackProtect);
 				// The block's own height follows the right cap, which already includes any growth
 				// for nested blocks.
 				Height = DataRight.Height;
@@ -382,7 +382,7 @@ namespace ZalreVo {
 				ListTag.Height = height - ListTag.Margin.Top - ListTag.Margin.Bottom;
 				ListMid.Height = height - ListMid.Margin.Top - ListMid.Margin.Bottom;
 				ListRight.Height = height;
-				BlockHelper.RepositionOperatorBlocks(this, margin);
+				BlockHelper.RepositionOperatorBlocks(this, stackProtect);
 				Height = ListRight.Height;
 				break;
 			case BlockType.GenericDeleteOfList:
@@ -427,7 +427,7 @@ namespace ZalreVo {
 				ListTag.Height = height - ListTag.Margin.Top - ListTag.Margin.Bottom;
 				ListMid.Height = height - ListMid.Margin.Top - ListMid.Margin.Bottom;
 				ListRight.Height = height;
-				BlockHelper.RepositionOperatorBlocks(this, margin);
+				BlockHelper.RepositionOperatorBlocks(this, stackProtect);
 				Height = ListRight.Height;
 				break;
 			case BlockType.GenericInsertAtOfList:
@@ -489,7 +489,7 @@ namespace ZalreVo {
 				ListTag.Height = height - ListTag.Margin.Top - ListTag.Margin.Bottom;
 				ListMid.Height = height - ListMid.Margin.Top - ListMid.Margin.Bottom;
 				ListRight.Height = height;
-				BlockHelper.RepositionOperatorBlocks(this, margin);
+				BlockHelper.RepositionOperatorBlocks(this, stackProtect);
 				Height = ListRight.Height;
 				break;
 			case BlockType.GenericReplaceItemOfWithList:
@@ -557,7 +557,7 @@ namespace ZalreVo {
 				ListTag.Height = height - ListTag.Margin.Top - ListTag.Margin.Bottom;
 				ListMid.Height = height - ListMid.Margin.Top - ListMid.Margin.Bottom;
 				ListRight.Height = height;
-				BlockHelper.RepositionOperatorBlocks(this, margin);
+				BlockHelper.RepositionOperatorBlocks(this, stackProtect);
 				Height = ListRight.Height;
 				break;
 			case BlockType.GenericItemOfList:
@@ -607,7 +607,7 @@ namespace ZalreVo {
 				ListLeftRound.Height = height;
 				ListRoundMid.Height = height - ListRoundMid.Margin.Top - ListRoundMid.Margin.Bottom;
 				ListRightRound.Height = height;
-				BlockHelper.RepositionOperatorBlocks(this, margin);
+				BlockHelper.RepositionOperatorBlocks(this, stackProtect);
 				Height = ListRightRound.Height;
 				break;
 			case BlockType.GenericLengthOfList:
@@ -640,7 +640,7 @@ namespace ZalreVo {
 				ListLeftRound.Height = height;
 				ListRoundMid.Height = height - ListRoundMid.Margin.Top - ListRoundMid.Margin.Bottom;
 				ListRightRound.Height = height;
-				BlockHelper.RepositionOperatorBlocks(this, margin);
+				BlockHelper.RepositionOperatorBlocks(this, stackProtect);
 				Height = ListRightRound.Height;
 				break;
 			case BlockType.GenericListContains:
@@ -682,7 +682,7 @@ namespace ZalreVo {
 				ListLeftTest.Height = height;
 				ListRoundMid.Height = height - ListRoundMid.Margin.Top - ListRoundMid.Margin.Bottom;
 				ListRightTest.Height = height;
-				BlockHelper.RepositionOperatorBlocks(this, margin);
+				BlockHelper.RepositionOperatorBlocks(this, stackProtect);
 				Height = ListRightTest.Height;
 				break;
 			case BlockType.GenericList:
