@@ -1926,31 +1926,31 @@ namespace ZalreVo
             switch (GetBlock(uie).BlockSetType)
             {
                 case BlockSetType.Operators:
-                    i = (int)1000;
+                    i = 1000;
                     break;
                 case BlockSetType.Sensing:
-                    i = (int)900;
+                    i = 900;
                     break;
                 case BlockSetType.Motion:
-                    i = (int)800;
+                    i = 800;
                     break;
                 case BlockSetType.Data:
-                    i = (int)700;
+                    i = 700;
                     break;
                 case BlockSetType.Speech:
-                    i = (int)600;
+                    i = 600;
                     break;
                 case BlockSetType.Sound:
-                    i = (int)500;
+                    i = 500;
                     break;
                 case BlockSetType.Control:
-                    i = (int)400;
+                    i = 400;
                     break;
                 case BlockSetType.Events:
-                    i = (int)300;
+                    i = 300;
                     break;
                 default:
-                    i = (int)0;
+                    i = 0;
                     break;
             }
 
@@ -2613,7 +2613,7 @@ namespace ZalreVo
                         return bcc.BottomPillar.Width;
                 }
             }
-            return (double)0;
+            return 0;
         }
 
         /// <summary>
@@ -2651,7 +2651,7 @@ namespace ZalreVo
                     }
                     break;
             }
-            return (double)BlockHelper.GetHeight(parent) - 4; // already includes any nested child/parent control heights - 4 is magic number (margins)
+            return BlockHelper.GetHeight(parent) - 4; // already includes any nested child/parent control heights - 4 is magic number (margins)
         }
 
         /// <summary>
@@ -2661,7 +2661,7 @@ namespace ZalreVo
         public static double GetHeightOfChildren(UIElement child)
         {
             int stackProtect = 0;
-            double tot = (double)0;
+            double tot = 0;
             for (; child != null; child = BlockHelper.GetChildBlock(child))
             {
                 tot += BlockHelper.GetBlockHeight(child, BlockHelper.DropType.Outside);
