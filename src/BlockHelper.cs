@@ -181,9 +181,8 @@ namespace ZalreVo
             cbTarget.SelectedValuePath = "Key";
             int iIndex = -1;
 
-            foreach (ServoMotor t in listSource)
+            foreach (ServoMotor l in listSource)
             {
-                ServoMotor l = t;
                 cbTarget.Items.Add(l.Translation);
                 if (selected.ToUpper().EndsWith(l.Translation.Key.ToUpper())) iIndex = cbTarget.Items.Count - 1;
             }
@@ -193,9 +192,8 @@ namespace ZalreVo
             {
                 iIndex = 0;
                 selected = MapMotorForVersion(config, selected);
-                foreach (ServoMotor t in listSource)
+                foreach (ServoMotor l in listSource)
                 {
-                    ServoMotor l = t;
                     if (selected.ToUpper().EndsWith(l.Translation.Key.ToUpper())) iIndex = cbTarget.Items.IndexOf(l.Translation);
                 }
             }
@@ -737,64 +735,55 @@ namespace ZalreVo
             BlockSensingControl osc1 = sender as BlockSensingControl;
             if (osc1 != null)
             {
-                BlockSensingControl o = new BlockSensingControl(osc1);
-                return o;
+                return new BlockSensingControl(osc1);
             }
 
             BlockMotionControl osc2 = sender as BlockMotionControl;
             if (osc2 != null)
             {
-                BlockMotionControl o = new BlockMotionControl(osc2);
-                return o;
+                return new BlockMotionControl(osc2);
             }
 
             BlockSoundControl osc3 = sender as BlockSoundControl;
             if (osc3 != null)
             {
-                BlockSoundControl o = new BlockSoundControl(osc3);
-                return o;
+                return new BlockSoundControl(osc3);
             }
 
             BlockSpeechControl osc4 = sender as BlockSpeechControl;
             if (osc4 != null)
             {
-                BlockSpeechControl o = new BlockSpeechControl(osc4);
-                return o;
+                return new BlockSpeechControl(osc4);
             }
 
             BlockEventsControl osc5 = sender as BlockEventsControl;
             if (osc5 != null)
             {
-                BlockEventsControl o = new BlockEventsControl(osc5);
-                return o;
+                return new BlockEventsControl(osc5);
             }
 
             BlockControlControl osc6 = sender as BlockControlControl;
             if (osc6 != null)
             {
-                BlockControlControl o = new BlockControlControl(osc6);
-                return o;
+                return new BlockControlControl(osc6);
             }
 
             BlockOperatorsControl osc7 = sender as BlockOperatorsControl;
             if (osc7 != null)
             {
-                BlockOperatorsControl o = new BlockOperatorsControl(osc7);
-                return o;
+                return new BlockOperatorsControl(osc7);
             }
 
             BlockDataControl osc8 = sender as BlockDataControl;
             if (osc8 != null)
             {
-                BlockDataControl o = new BlockDataControl(osc8);
-                return o;
+                return new BlockDataControl(osc8);
             }
 
             BlockCommentControl osc9 = sender as BlockCommentControl;
             if (osc9 != null)
             {
-                BlockCommentControl o = new BlockCommentControl(osc9);
-                return o;
+                return new BlockCommentControl(osc9);
             }
 
             throw new System.ApplicationException("Unknown control type in getusercontrol " + sender.ToString());
