@@ -136,7 +136,7 @@ namespace ZalreVo
 
             // An unknown control would otherwise drop part of the program without notice, so it
             // fails loudly instead.
-            throw new System.ApplicationException("Unknown control type in GetProgramItemFromBlock " + uie.ToString());
+            throw new ApplicationException("Unknown control type in GetProgramItemFromBlock " + uie.ToString());
         }
 
         /// <summary>
@@ -166,7 +166,7 @@ namespace ZalreVo
                 case BlockSetType.Comment:
                     return new BlockCommentControl(config, pi, canvas, blockParameters);
                 default:
-                    throw new System.ApplicationException("Unknown control type in GetBlockFromProgramItem " + pi.Block.BlockSetType);
+                    throw new ApplicationException("Unknown control type in GetBlockFromProgramItem " + pi.Block.BlockSetType);
             }
         }
 
@@ -576,7 +576,7 @@ namespace ZalreVo
             if (!string.IsNullOrEmpty(filePath))
             {
                 int selectedIndex = 0;
-                if (System.IO.Directory.Exists(filePath))
+                if (Directory.Exists(filePath))
                 {
                     var files = Directory.GetFiles(filePath);
                     foreach (string f in files)
@@ -723,7 +723,7 @@ namespace ZalreVo
             BlockCommentControl osc9 = cntrl as BlockCommentControl;
             if (osc9 != null) return osc9.DontDrag;
 
-            throw new System.ApplicationException("Unknown control type in dontdrag " + cntrl.ToString());
+            throw new ApplicationException("Unknown control type in dontdrag " + cntrl.ToString());
         }
 
         /// <summary>
@@ -786,7 +786,7 @@ namespace ZalreVo
                 return new BlockCommentControl(osc9);
             }
 
-            throw new System.ApplicationException("Unknown control type in getusercontrol " + sender.ToString());
+            throw new ApplicationException("Unknown control type in getusercontrol " + sender.ToString());
         }
 
 
@@ -823,7 +823,7 @@ namespace ZalreVo
             BlockCommentControl osc9 = sender as BlockCommentControl;
             if (osc9 != null) return osc9.ParentBlockControl;
 
-            throw new System.ApplicationException("Unknown control type in getparentblock " + sender.ToString());
+            throw new ApplicationException("Unknown control type in getparentblock " + sender.ToString());
         }
 
         /// <summary>
@@ -947,7 +947,7 @@ namespace ZalreVo
                 return; // a parent cannot have a child - they are register as a comment block, not a child block - only blocks can have child blocks
             }
 
-            throw new System.ApplicationException("Unknown control type in setchildblock " + sender.ToString());
+            throw new ApplicationException("Unknown control type in setchildblock " + sender.ToString());
         }
 
         /// <summary>
@@ -1019,7 +1019,7 @@ namespace ZalreVo
                 return;
             }
 
-            throw new System.ApplicationException("Unknown control type in setparentblock " + sender.ToString());
+            throw new ApplicationException("Unknown control type in setparentblock " + sender.ToString());
         }
 
         /// <summary>
@@ -1437,7 +1437,7 @@ namespace ZalreVo
             BlockCommentControl osc9 = sender as BlockCommentControl;
             if (osc9 != null) return null;
 
-            throw new System.ApplicationException("Unknown control type in getchildblock " + sender.ToString());
+            throw new ApplicationException("Unknown control type in getchildblock " + sender.ToString());
         }
 
         /// <summary>
@@ -1667,7 +1667,7 @@ namespace ZalreVo
             BlockCommentControl osc9 = sender as BlockCommentControl;
             if (osc9 != null) return osc9.Height;
 
-            throw new System.ApplicationException("Unknown control type in GetHeight " + sender.ToString());
+            throw new ApplicationException("Unknown control type in GetHeight " + sender.ToString());
         }
 
         /// <summary>
@@ -1699,7 +1699,7 @@ namespace ZalreVo
             BlockSoundControl osc3 = sender as BlockSoundControl;
             if (osc3 != null) return osc3.GetWidth();
 
-            throw new System.ApplicationException("Unknown control type in GetWidth " + sender.ToString());
+            throw new ApplicationException("Unknown control type in GetWidth " + sender.ToString());
         }
 
         /// <summary>
@@ -1728,7 +1728,7 @@ namespace ZalreVo
             BlockDataControl osc8 = sender as BlockDataControl;
             if (osc8 != null) return 0;
 
-            throw new System.ApplicationException("Unknown control type in GetLeftBorder " + sender.ToString());
+            throw new ApplicationException("Unknown control type in GetLeftBorder " + sender.ToString());
         }
 
         /// <summary>
@@ -1745,7 +1745,7 @@ namespace ZalreVo
             BlockDataControl osc8 = sender as BlockDataControl;
             if (osc8 != null) return 5;
 
-            throw new System.ApplicationException("Unknown control type in GetTopBorder " + sender.ToString());
+            throw new ApplicationException("Unknown control type in GetTopBorder " + sender.ToString());
         }
 
         /// <summary>
@@ -1805,7 +1805,7 @@ namespace ZalreVo
                 return Canvas.GetLeft(osc1) + osc1.TextText.Margin.Left;
             }
 
-            throw new System.ApplicationException("Unknown control type in getoperatorleft " + sender.ToString());
+            throw new ApplicationException("Unknown control type in getoperatorleft " + sender.ToString());
         }
 
         /// <summary>
@@ -1832,7 +1832,7 @@ namespace ZalreVo
                 return Canvas.GetLeft(osc8) + osc8.PositionList.Margin.Left;
             }
 
-            throw new System.ApplicationException("Unknown control type in getoperatorright " + sender.ToString());
+            throw new ApplicationException("Unknown control type in getoperatorright " + sender.ToString());
         }
 
         /// <summary>
@@ -1898,7 +1898,7 @@ namespace ZalreVo
                 return Canvas.GetTop(osc1) + osc1.TextText.Margin.Top;
             }
 
-            throw new System.ApplicationException("Unknown control type in getoperatortop " + sender.ToString());
+            throw new ApplicationException("Unknown control type in getoperatortop " + sender.ToString());
         }
 
         /// <summary>
