@@ -175,7 +175,7 @@ namespace ZalreVo {
             this.Height = 24;
         }
 
-        private void Image_MouseMove(object sender, System.Windows.Input.MouseEventArgs e)
+        private void Image_MouseMove(object sender, MouseEventArgs e)
         {
             if (e.LeftButton == MouseButtonState.Pressed)
             {
@@ -211,7 +211,7 @@ namespace ZalreVo {
                 Last.Y = newPoint.Y;
             }
             else
-                Last = new System.Windows.Point(double.NaN, double.NaN);
+                Last = new Point(double.NaN, double.NaN);
         }
 
         private void Image_MouseDown(object sender, MouseButtonEventArgs e)
@@ -267,12 +267,12 @@ namespace ZalreVo {
             if (txt != null)
                 this.TextValue = txt.Text;
         }
-        private void Control_MouseEnter(object sender, System.Windows.Input.MouseEventArgs e)
+        private void Control_MouseEnter(object sender, MouseEventArgs e)
         {
             this.DontDrag = true;
         }
 
-        private void Control_MouseLeave(object sender, System.Windows.Input.MouseEventArgs e)
+        private void Control_MouseLeave(object sender, MouseEventArgs e)
         {
             this.DontDrag = false;
         }

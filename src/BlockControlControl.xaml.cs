@@ -1043,7 +1043,7 @@ namespace ZalreVo
 			}
 		}
 
-		private void Text_KeyDown(object sender, System.Windows.Input.KeyEventArgs e)
+		private void Text_KeyDown(object sender, KeyEventArgs e)
 		{
 			// Enter moves focus to the first Image on the canvas, which takes focus away from the
 			// text box.
