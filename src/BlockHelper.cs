@@ -2423,17 +2423,15 @@ namespace ZalreVo
         {
           int stackProtect = 0;
           int newZIndex = 0;
-            foreach (Object cc in canvas.Children)
+            foreach (UIElement b in canvas.Children)
             {
-                UIElement b = (UIElement)cc;
                 int z = (int)b.GetValue(Canvas.ZIndexProperty);
                 if (z > newZIndex) newZIndex = z;
             }
             if (newZIndex > 32000) 
             {
-                foreach (Object cc in canvas.Children)
+                foreach (UIElement b in canvas.Children)
                 {
-                    UIElement b = (UIElement)cc;
                     b.SetValue(Canvas.ZIndexProperty, 1);
                 }
                 newZIndex = 1;
