@@ -136,7 +136,7 @@ namespace ZalreVo
 
             // An unknown control would otherwise drop part of the program without notice, so it
             // fails loudly instead.
-            throw new System.ApplicationException("Unknown control type in GetProgramItemFromBlock " + uie.ToString());
+            throw new ApplicationException("Unknown control type in GetProgramItemFromBlock " + uie.ToString());
         }
 
         /// <summary>
@@ -166,7 +166,7 @@ namespace ZalreVo
                 case BlockSetType.Comment:
                     return new BlockCommentControl(config, pi, canvas, blockParameters);
                 default:
-                    throw new System.ApplicationException("Unknown control type in GetBlockFromProgramItem " + pi.Block.BlockSetType);
+                    throw new ApplicationException("Unknown control type in GetBlockFromProgramItem " + pi.Block.BlockSetType);
             }
         }
 
@@ -181,9 +181,8 @@ namespace ZalreVo
             cbTarget.SelectedValuePath = "Key";
             int iIndex = -1;
 
-            foreach (ServoMotor t in listSource)
+            foreach (ServoMotor l in listSource)
             {
-                ServoMotor l = t;
                 cbTarget.Items.Add(l.Translation);
                 if (selected.ToUpper().EndsWith(l.Translation.Key.ToUpper())) iIndex = cbTarget.Items.Count - 1;
             }
@@ -193,9 +192,8 @@ namespace ZalreVo
             {
                 iIndex = 0;
                 selected = MapMotorForVersion(config, selected);
-                foreach (ServoMotor t in listSource)
+                foreach (ServoMotor l in listSource)
                 {
-                    ServoMotor l = t;
                     if (selected.ToUpper().EndsWith(l.Translation.Key.ToUpper())) iIndex = cbTarget.Items.IndexOf(l.Translation);
                 }
             }
@@ -578,7 +576,7 @@ namespace ZalreVo
             if (!string.IsNullOrEmpty(filePath))
             {
                 int selectedIndex = 0;
-                if (System.IO.Directory.Exists(filePath))
+                if (Directory.Exists(filePath))
                 {
                     var files = Directory.GetFiles(filePath);
                     foreach (string f in files)
@@ -725,7 +723,7 @@ namespace ZalreVo
             BlockCommentControl osc9 = cntrl as BlockCommentControl;
             if (osc9 != null) return osc9.DontDrag;
 
-            throw new System.ApplicationException("Unknown control type in dontdrag " + cntrl.ToString());
+            throw new ApplicationException("Unknown control type in dontdrag " + cntrl.ToString());
         }
 
         /// <summary>
@@ -737,67 +735,58 @@ namespace ZalreVo
             BlockSensingControl osc1 = sender as BlockSensingControl;
             if (osc1 != null)
             {
-                BlockSensingControl o = new BlockSensingControl(osc1);
-                return o;
+                return new BlockSensingControl(osc1);
             }
 
             BlockMotionControl osc2 = sender as BlockMotionControl;
             if (osc2 != null)
             {
-                BlockMotionControl o = new BlockMotionControl(osc2);
-                return o;
+                return new BlockMotionControl(osc2);
             }
 
             BlockSoundControl osc3 = sender as BlockSoundControl;
             if (osc3 != null)
             {
-                BlockSoundControl o = new BlockSoundControl(osc3);
-                return o;
+                return new BlockSoundControl(osc3);
             }
 
             BlockSpeechControl osc4 = sender as BlockSpeechControl;
             if (osc4 != null)
             {
-                BlockSpeechControl o = new BlockSpeechControl(osc4);
-                return o;
+                return new BlockSpeechControl(osc4);
             }
 
             BlockEventsControl osc5 = sender as BlockEventsControl;
             if (osc5 != null)
             {
-                BlockEventsControl o = new BlockEventsControl(osc5);
-                return o;
+                return new BlockEventsControl(osc5);
             }
 
             BlockControlControl osc6 = sender as BlockControlControl;
             if (osc6 != null)
             {
-                BlockControlControl o = new BlockControlControl(osc6);
-                return o;
+                return new BlockControlControl(osc6);
             }
 
             BlockOperatorsControl osc7 = sender as BlockOperatorsControl;
             if (osc7 != null)
             {
-                BlockOperatorsControl o = new BlockOperatorsControl(osc7);
-                return o;
+                return new BlockOperatorsControl(osc7);
             }
 
             BlockDataControl osc8 = sender as BlockDataControl;
             if (osc8 != null)
             {
-                BlockDataControl o = new BlockDataControl(osc8);
-                return o;
+                return new BlockDataControl(osc8);
             }
 
             BlockCommentControl osc9 = sender as BlockCommentControl;
             if (osc9 != null)
             {
-                BlockCommentControl o = new BlockCommentControl(osc9);
-                return o;
+                return new BlockCommentControl(osc9);
             }
 
-            throw new System.ApplicationException("Unknown control type in getusercontrol " + sender.ToString());
+            throw new ApplicationException("Unknown control type in getusercontrol " + sender.ToString());
         }
 
 
@@ -834,7 +823,7 @@ namespace ZalreVo
             BlockCommentControl osc9 = sender as BlockCommentControl;
             if (osc9 != null) return osc9.ParentBlockControl;
 
-            throw new System.ApplicationException("Unknown control type in getparentblock " + sender.ToString());
+            throw new ApplicationException("Unknown control type in getparentblock " + sender.ToString());
         }
 
         /// <summary>
@@ -958,7 +947,7 @@ namespace ZalreVo
                 return; // a parent cannot have a child - they are register as a comment block, not a child block - only blocks can have child blocks
             }
 
-            throw new System.ApplicationException("Unknown control type in setchildblock " + sender.ToString());
+            throw new ApplicationException("Unknown control type in setchildblock " + sender.ToString());
         }
 
         /// <summary>
@@ -1030,7 +1019,7 @@ namespace ZalreVo
                 return;
             }
 
-            throw new System.ApplicationException("Unknown control type in setparentblock " + sender.ToString());
+            throw new ApplicationException("Unknown control type in setparentblock " + sender.ToString());
         }
 
         /// <summary>
@@ -1448,7 +1437,7 @@ namespace ZalreVo
             BlockCommentControl osc9 = sender as BlockCommentControl;
             if (osc9 != null) return null;
 
-            throw new System.ApplicationException("Unknown control type in getchildblock " + sender.ToString());
+            throw new ApplicationException("Unknown control type in getchildblock " + sender.ToString());
         }
 
         /// <summary>
@@ -1678,7 +1667,7 @@ namespace ZalreVo
             BlockCommentControl osc9 = sender as BlockCommentControl;
             if (osc9 != null) return osc9.Height;
 
-            throw new System.ApplicationException("Unknown control type in GetHeight " + sender.ToString());
+            throw new ApplicationException("Unknown control type in GetHeight " + sender.ToString());
         }
 
         /// <summary>
@@ -1710,7 +1699,7 @@ namespace ZalreVo
             BlockSoundControl osc3 = sender as BlockSoundControl;
             if (osc3 != null) return osc3.GetWidth();
 
-            throw new System.ApplicationException("Unknown control type in GetWidth " + sender.ToString());
+            throw new ApplicationException("Unknown control type in GetWidth " + sender.ToString());
         }
 
         /// <summary>
@@ -1739,7 +1728,7 @@ namespace ZalreVo
             BlockDataControl osc8 = sender as BlockDataControl;
             if (osc8 != null) return 0;
 
-            throw new System.ApplicationException("Unknown control type in GetLeftBorder " + sender.ToString());
+            throw new ApplicationException("Unknown control type in GetLeftBorder " + sender.ToString());
         }
 
         /// <summary>
@@ -1756,7 +1745,7 @@ namespace ZalreVo
             BlockDataControl osc8 = sender as BlockDataControl;
             if (osc8 != null) return 5;
 
-            throw new System.ApplicationException("Unknown control type in GetTopBorder " + sender.ToString());
+            throw new ApplicationException("Unknown control type in GetTopBorder " + sender.ToString());
         }
 
         /// <summary>
@@ -1816,7 +1805,7 @@ namespace ZalreVo
                 return Canvas.GetLeft(osc1) + osc1.TextText.Margin.Left;
             }
 
-            throw new System.ApplicationException("Unknown control type in getoperatorleft " + sender.ToString());
+            throw new ApplicationException("Unknown control type in getoperatorleft " + sender.ToString());
         }
 
         /// <summary>
@@ -1843,7 +1832,7 @@ namespace ZalreVo
                 return Canvas.GetLeft(osc8) + osc8.PositionList.Margin.Left;
             }
 
-            throw new System.ApplicationException("Unknown control type in getoperatorright " + sender.ToString());
+            throw new ApplicationException("Unknown control type in getoperatorright " + sender.ToString());
         }
 
         /// <summary>
@@ -1909,7 +1898,7 @@ namespace ZalreVo
                 return Canvas.GetTop(osc1) + osc1.TextText.Margin.Top;
             }
 
-            throw new System.ApplicationException("Unknown control type in getoperatortop " + sender.ToString());
+            throw new ApplicationException("Unknown control type in getoperatortop " + sender.ToString());
         }
 
         /// <summary>
@@ -1918,7 +1907,7 @@ namespace ZalreVo
         /// the blocks that hold them. The gaps of 100 keep the categories in order while nesting
         /// stays below 100 levels.
         /// </summary>
-        public static int GetHiearchy(UIElement uie)
+        public static int GetHierarchy(UIElement uie)
         {
             int i = 0;
 
@@ -1926,31 +1915,31 @@ namespace ZalreVo
             switch (GetBlock(uie).BlockSetType)
             {
                 case BlockSetType.Operators:
-                    i = (int)1000;
+                    i = 1000;
                     break;
                 case BlockSetType.Sensing:
-                    i = (int)900;
+                    i = 900;
                     break;
                 case BlockSetType.Motion:
-                    i = (int)800;
+                    i = 800;
                     break;
                 case BlockSetType.Data:
-                    i = (int)700;
+                    i = 700;
                     break;
                 case BlockSetType.Speech:
-                    i = (int)600;
+                    i = 600;
                     break;
                 case BlockSetType.Sound:
-                    i = (int)500;
+                    i = 500;
                     break;
                 case BlockSetType.Control:
-                    i = (int)400;
+                    i = 400;
                     break;
                 case BlockSetType.Events:
-                    i = (int)300;
+                    i = 300;
                     break;
                 default:
-                    i = (int)0;
+                    i = 0;
                     break;
             }
 
@@ -2434,17 +2423,15 @@ namespace ZalreVo
         {
           int stackProtect = 0;
           int newZIndex = 0;
-            foreach (Object cc in canvas.Children)
+            foreach (UIElement b in canvas.Children)
             {
-                UIElement b = (UIElement)cc;
                 int z = (int)b.GetValue(Canvas.ZIndexProperty);
                 if (z > newZIndex) newZIndex = z;
             }
             if (newZIndex > 32000) 
             {
-                foreach (Object cc in canvas.Children)
+                foreach (UIElement b in canvas.Children)
                 {
-                    UIElement b = (UIElement)cc;
                     b.SetValue(Canvas.ZIndexProperty, 1);
                 }
                 newZIndex = 1;
@@ -2613,7 +2600,7 @@ namespace ZalreVo
                         return bcc.BottomPillar.Width;
                 }
             }
-            return (double)0;
+            return 0;
         }
 
         /// <summary>
@@ -2651,7 +2638,7 @@ namespace ZalreVo
                     }
                     break;
             }
-            return (double)BlockHelper.GetHeight(parent) - 4; // already includes any nested child/parent control heights - 4 is magic number (margins)
+            return BlockHelper.GetHeight(parent) - 4; // already includes any nested child/parent control heights - 4 is magic number (margins)
         }
 
         /// <summary>
@@ -2661,7 +2648,7 @@ namespace ZalreVo
         public static double GetHeightOfChildren(UIElement child)
         {
             int stackProtect = 0;
-            double tot = (double)0;
+            double tot = 0;
             for (; child != null; child = BlockHelper.GetChildBlock(child))
             {
                 tot += BlockHelper.GetBlockHeight(child, BlockHelper.DropType.Outside);

@@ -353,7 +353,7 @@ namespace ZalreVo
 					{
 						if (overInfos[i].IsTopDropped)
 						{
-							int hierarchy = BlockHelper.GetHiearchy(overElements[i]);
+							int hierarchy = BlockHelper.GetHierarchy(overElements[i]);
 							if (hierarchy > highest)
 							{
 								highest = hierarchy;
@@ -371,7 +371,7 @@ namespace ZalreVo
 						{
 							if (!overInfos[i].IsTopDropped)
 							{
-								int hierarchy = BlockHelper.GetHiearchy(overElements[i]);
+								int hierarchy = BlockHelper.GetHierarchy(overElements[i]);
 								if (hierarchy > highest)
 								{
 									highest = hierarchy;
