@@ -31,7 +31,7 @@ namespace ZalreVo
 
         #region Constructors
 
-        public BlockSoundControl(string soundFilePath, Block block, string selectedMotor)
+        public BlockSoundControl(string soundFilePath, Block block, string selectedSound)
         {
             InitializeComponent();
             FillMenuText();
@@ -40,7 +40,7 @@ namespace ZalreVo
 
             // SelectedSound takes the value FillDropdown returns, so a fresh block starts with a
             // sound even before the user touches the list.
-            SelectedSound = BlockHelper.FillDropdown(soundFilePath, this.SoundList, selectedMotor, ".wav");
+            SelectedSound = BlockHelper.FillDropdown(soundFilePath, this.SoundList, selectedSound, ".wav");
 
             SetVisibility();
             // on was selected on next 2, here now cause otherwise it marked it as changed block propertie
