@@ -171,13 +171,13 @@ namespace ZalreVo
         // while, see singular blockcontrol for usage description
         public OverInfo IfOnDrop(UIElement dragBlockControl, Block dragBlock, double heightOfChildren, double xSource, double ySource)
         {
-            BlockHelper.DropOnType ddf = BlockHelper.IsDroppableOn(dragBlock, true);
+            BlockHelper.DropOnType dropOnType = BlockHelper.IsDroppableOn(dragBlock, true);
 
-            if (ddf == BlockHelper.DropOnType.None)
+            if (dropOnType == BlockHelper.DropOnType.None)
                 return null;
 
             // block should be dropped inside "children", both positions allowed
-            if (ddf == BlockHelper.DropOnType.Both)
+            if (dropOnType == BlockHelper.DropOnType.Both)
             {
                 if (BlockHelper.IfOnDrop(xSource, ySource,
                      Canvas.GetLeft(this) + this.Margin.Left,
@@ -208,8 +208,8 @@ namespace ZalreVo
             Block droppedBlock = BlockHelper.GetBlock(droppedBlockControl);
 
             // Are we dropped on a container block ?
-            BlockHelper.DropOnType ddf = BlockHelper.IsDroppableOn(droppedBlock, false);
-            if (ddf != BlockHelper.DropOnType.None)
+            BlockHelper.DropOnType dropOnType = BlockHelper.IsDroppableOn(droppedBlock, false);
+            if (dropOnType != BlockHelper.DropOnType.None)
             {
                 // Are we dropped on top or below ...
 
