@@ -371,13 +371,13 @@ namespace ZalreVo
                 case BlockType.I2CInput:
                     // The first pass asks whether the dragged block is a stack block. Value blocks
                     // go to the per-set checks below, which test only the TextText slot.
-                    var xx = BlockHelper.IsDroppableOn(dragBlock, true);
-                    if (xx != BlockHelper.DropOnType.None)
+                    var dropOnType = BlockHelper.IsDroppableOn(dragBlock, true);
+                    if (dropOnType != BlockHelper.DropOnType.None)
                     {
                         // Only blocks that can drop on both sides are tested at their top edge. A
                         // hit there means the dragged block goes above this one, with IsTopDropped
                         // true and no extra height.
-                        if (xx == BlockHelper.DropOnType.Both && BlockHelper.IfOnDrop(xSource, ySource,
+                        if (dropOnType == BlockHelper.DropOnType.Both && BlockHelper.IfOnDrop(xSource, ySource,
                             Canvas.GetLeft(this), Canvas.GetTop(this), this))
                             return new OverInfo(this, null, true, 0.0, xSource, ySource);
 
@@ -452,8 +452,8 @@ namespace ZalreVo
                 case BlockType.I2CInput:
 
                     Block dropped = BlockHelper.GetBlock(droppedBlockControl);
-                    BlockHelper.DropOnType before = BlockHelper.IsDroppableOn(dropped, false);
-                    if (before != BlockHelper.DropOnType.None)
+                    BlockHelper.DropOnType dropOnType = BlockHelper.IsDroppableOn(dropped, false);
+                    if (dropOnType != BlockHelper.DropOnType.None)
                     {
                         UIElement puie;
                         // Top drop: any existing child is first hung under the last free child
