@@ -550,7 +550,7 @@ namespace ZalreVo {
           throw new ApplicationException("Unknown type " + Block.BlockType);
       }
       double maxHeight = 0;
-      int xpos = 0;
+      int stackProtect = 0;
       switch (Block.BlockType)
       {
         case BlockType.WhenWordHeard:
@@ -564,7 +564,7 @@ namespace ZalreVo {
           Left.Height = maxHeight;
           Mid.Height = maxHeight;
           Right.Height = maxHeight;
-          BlockHelper.RepositionOperatorBlocks(this, xpos);
+          BlockHelper.RepositionOperatorBlocks(this, stackProtect);
           Height = Right.Height;
           break;
         case BlockType.Broadcast:
@@ -576,7 +576,7 @@ namespace ZalreVo {
           LeftBroad.Height = maxHeight;
           MidBroad.Height = maxHeight;
           RightBroad.Height = maxHeight;
-          BlockHelper.RepositionOperatorBlocks(this, xpos);
+          BlockHelper.RepositionOperatorBlocks(this, stackProtect);
           Height = RightBroad.Height;
           break;
       }

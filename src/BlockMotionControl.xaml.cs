@@ -273,8 +273,8 @@ namespace ZalreVo
 			Mid.Height = ch - Mid.Margin.Top - Mid.Margin.Bottom;
 			Right.Height = ch;
 
-			int positionAdjust = 0;
-			BlockHelper.RepositionOperatorBlocks(this, positionAdjust);
+			int stackProtect = 0;
+			BlockHelper.RepositionOperatorBlocks(this, stackProtect);
 
 			// The control's own height follows the right cap so that stacking and drop tests use
 			// the grown height.

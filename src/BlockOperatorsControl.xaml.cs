@@ -452,10 +452,10 @@ namespace ZalreVo
             RightTest.Height = height;
             RightRound.Height = height;
 
-            int zIndex = 0;
+            int stackProtect = 0;
             // The child blocks are moved only after the caps and margins above are final, since
             // their positions come from these margins.
-            BlockHelper.RepositionOperatorBlocks(this, zIndex);
+            BlockHelper.RepositionOperatorBlocks(this, stackProtect);
 
             // Final height of block container
             Height = RightRound.Height;

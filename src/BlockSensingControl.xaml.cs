@@ -751,7 +751,7 @@ namespace ZalreVo
             }
 
             double h = 0.0;
-            int xx = 0;
+            int stackProtect = 0;
             switch (this.Block.BlockType)
             {
                 case BlockType.AskAndWait:
@@ -766,7 +766,7 @@ namespace ZalreVo
                     this.Tag.Height = h - this.Tag.Margin.Top - this.Tag.Margin.Bottom;
                     this.MidSquare.Height = h - this.MidSquare.Margin.Top - this.MidSquare.Margin.Bottom;
                     this.RightSquare.Height = h;
-                    BlockHelper.RepositionOperatorBlocks(this, xx);
+                    BlockHelper.RepositionOperatorBlocks(this, stackProtect);
                     this.Height = this.RightSquare.Height;
                     break;
                 case BlockType.SaturationX:
@@ -781,7 +781,7 @@ namespace ZalreVo
                     this.Left.Height = h;
                     this.Mid.Height = h - this.Mid.Margin.Top - this.Mid.Margin.Bottom;
                     this.Right.Height = h;
-                    BlockHelper.RepositionOperatorBlocks(this, xx);
+                    BlockHelper.RepositionOperatorBlocks(this, stackProtect);
                     this.Height = this.Right.Height;
                     break;
             }
