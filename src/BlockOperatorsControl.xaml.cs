@@ -838,11 +838,11 @@ namespace ZalreVo
                     {
                         foreach (UIElement uie in c.Children)
                         {
-                            Image htr = uie as Image;
+                            Image image = uie as Image;
 
-                            if (htr != null)
+                            if (image != null)
                             {
-                                Keyboard.Focus(htr);
+                                Keyboard.Focus(image);
                                 return;
                             }
                         }
