@@ -241,7 +241,7 @@ namespace ZalreVo
                 LeftTestText.Visibility = Visibility.Hidden;
                 LeftLozenge.Visibility = Visibility.Hidden;
 
-                double blockWidth = (double)BlockHelper.GetWidth(LeftOperatorBlockControl);
+                double blockWidth = BlockHelper.GetWidth(LeftOperatorBlockControl);
                 totalWidth += blockWidth;
                 placementWidth += blockWidth;
             }
@@ -366,7 +366,7 @@ namespace ZalreVo
                 RightTestText.Visibility = Visibility.Hidden;
                 RightLozenge.Visibility = Visibility.Hidden;
 
-                double rightTotalWidth = (double)BlockHelper.GetWidth(RightOperatorBlockControl);
+                double rightTotalWidth = BlockHelper.GetWidth(RightOperatorBlockControl);
                 totalWidth += rightTotalWidth;
                 placementWidth += rightTotalWidth;
             }
@@ -439,9 +439,9 @@ namespace ZalreVo
                 double leftBlockHeight = 0;
                 double rightBlockHeight = 0;
                 if (LeftOperatorBlockControl != null)
-                    leftBlockHeight = (double)BlockHelper.GetHeight(LeftOperatorBlockControl);
+                    leftBlockHeight = BlockHelper.GetHeight(LeftOperatorBlockControl);
                 if (RightOperatorBlockControl != null)
-                    rightBlockHeight = (double)BlockHelper.GetHeight(RightOperatorBlockControl);
+                    rightBlockHeight = BlockHelper.GetHeight(RightOperatorBlockControl);
                 height = leftBlockHeight > rightBlockHeight ? leftBlockHeight : rightBlockHeight;
                 height += 4;
             }
@@ -663,7 +663,7 @@ namespace ZalreVo
         /// </summary>
         public ProgramItem GetProgramItemFromBlock(UIElement uie, List<Message> messageList)
         {
-            return new ProgramItem((double)Canvas.GetLeft(this), (double)Canvas.GetTop(this), (int)GetValue(Panel.ZIndexProperty), Block, string.Empty, string.Empty,
+            return new ProgramItem(Canvas.GetLeft(this), Canvas.GetTop(this), (int)GetValue(Panel.ZIndexProperty), Block, string.Empty, string.Empty,
                 BlockHelper.GetProgramItemOrString(LeftTestValue, LeftOperatorBlockControl, messageList),
                 BlockHelper.GetProgramItemOrString(RightTestValue, RightOperatorBlockControl, messageList),
                 BlockHelper.GetProgramItemFromComment(CommentControl, messageList));
