@@ -471,7 +471,7 @@ namespace ZalreVo
 
 		public double GetWidth()
 		{
-			UIElement uie = this as UIElement;
+			UIElement uie = this;
 			return uie != null ? uie.RenderSize.Width : 0;
 		}
 

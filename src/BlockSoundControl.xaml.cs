@@ -374,7 +374,7 @@ namespace ZalreVo
 
         public double GetWidth()
         {
-            UIElement uie = this as UIElement;
+            UIElement uie = this;
             if (uie != null)
                 return uie.RenderSize.Width;
             else

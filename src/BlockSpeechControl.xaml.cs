@@ -622,7 +622,7 @@ namespace ZalreVo
         /// </summary>
         public double GetWidth()
         {
-            UIElement uie = this as UIElement;
+            UIElement uie = this;
             if (uie != null)
                 return uie.RenderSize.Width;
             return 0;
