@@ -281,10 +281,10 @@ namespace ZalreVo
         // Change size for content
         public void SetSize()
         {
-            // width runs along the block as items are placed; left tracks the width of Mid, which
+            // width runs along the block as items are placed; midWidth tracks the width of Mid, which
             // starts after the Left image.
             double width = this.LeftLabel.Margin.Left + this.LeftLabel.RenderSize.Width;
-            double left = width - (this.Left.Width);
+            double midWidth = width - (this.Left.Width);
 
             switch (this.Block.BlockType)
             {
@@ -294,27 +294,27 @@ namespace ZalreVo
                         // dropdown's width so the background covers it.
                         SoundList.Margin = new Thickness(width, 2, 0, 0);
                         width += SoundList.RenderSize.Width;
-                        left += SoundList.RenderSize.Width;
-                        Mid.Width = left;
+                        midWidth += SoundList.RenderSize.Width;
+                        Mid.Width = midWidth;
                     }
                     break;
                 case BlockType.PlaySoundUntilDone:
                     {
                         SoundList.Margin = new Thickness(width, 2, 0, 0);
                         width += SoundList.RenderSize.Width;
-                        left += SoundList.RenderSize.Width;
+                        midWidth += SoundList.RenderSize.Width;
 
                         // The "until done" label follows the dropdown, so its margin uses the
                         // width after the dropdown is added.
                         this.MidLabel.Margin = new Thickness(width, -2, 0, 0);
-                        left += this.MidLabel.RenderSize.Width;
+                        midWidth += this.MidLabel.RenderSize.Width;
 
-                        Mid.Width = left;
+                        Mid.Width = midWidth;
                         break;
                     }
                 case BlockType.StopAllSounds:
                     {
-                        Mid.Width = left;
+                        Mid.Width = midWidth;
                         break;
                     }
                 default:
