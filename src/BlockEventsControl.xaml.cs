@@ -222,10 +222,10 @@ namespace ZalreVo {
       }
       // Value3 holds the attached comment, if there is one. It is placed on the same canvas and
       // parented to this block so that it moves with it.
-      var pi4 = pi.Value3 as ProgramItem;
-      if(pi4 != null)
+      var comment = pi.Value3 as ProgramItem;
+      if(comment != null)
       {
-        CommentControl = BlockHelper.GetBlockFromProgramItem(config, pi4, canvas, 
+        CommentControl = BlockHelper.GetBlockFromProgramItem(config, comment, canvas, 
 						 blockParameters);
         canvas.Children.Add(CommentControl);
         BlockHelper.SetParentBlock(CommentControl, this);
