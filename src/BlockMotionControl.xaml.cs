@@ -411,10 +411,9 @@ namespace ZalreVo
 			// Value1 holds either the typed number or the nested operator block; Value2 is always
 			// null and Value3 carries the comment, matching what the loading constructor reads
 			// back.
-			ProgramItem tpi = new ProgramItem(Canvas.GetLeft(this), Canvas.GetTop(this), (int)this.GetValue(Canvas.ZIndexProperty),
+			return new ProgramItem(Canvas.GetLeft(this), Canvas.GetTop(this), (int)this.GetValue(Canvas.ZIndexProperty),
 				this.Block, Selected, string.Empty, BlockHelper.GetProgramItemOrDouble(MotionValue, OperatorBlockControl, messageList),
 				null, BlockHelper.GetProgramItemFromComment(CommentControl, messageList));
-			return tpi;
 		}
 
 		public void SetLists()
