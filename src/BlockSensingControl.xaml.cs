@@ -637,8 +637,8 @@ namespace ZalreVo
                         // The text box is hidden, not collapsed, when a nested block fills the
                         // slot. Its margin still marks where the nested block is drawn.
                         this.TextText.Visibility = Visibility.Hidden;
-                        double w2 = BlockHelper.GetWidth(this.OperatorBlockControl);
-                        width += w2;
+                        double operatorBlockWidth = BlockHelper.GetWidth(this.OperatorBlockControl);
+                        width += operatorBlockWidth;
                     }
                     else
                     {
@@ -662,8 +662,8 @@ namespace ZalreVo
                     if (this.OperatorBlockControl != null)
                     {
                         this.TextText.Visibility = Visibility.Hidden;
-                        double w2 = BlockHelper.GetWidth(this.OperatorBlockControl);
-                        width += w2;
+                        double operatorBlockWidth = BlockHelper.GetWidth(this.OperatorBlockControl);
+                        width += operatorBlockWidth;
                     }
                     else
                     {
@@ -705,8 +705,8 @@ namespace ZalreVo
                     if (this.OperatorBlockControl != null)
                     {
                         this.TextText.Visibility = Visibility.Hidden;
-                        double w2 = BlockHelper.GetWidth(this.OperatorBlockControl);
-                        width += w2;
+                        double operatorBlockWidth = BlockHelper.GetWidth(this.OperatorBlockControl);
+                        width += operatorBlockWidth;
                     }
                     else
                     {
