@@ -10,7 +10,7 @@ namespace ZalreVo
     /// <summary>
     /// Interaction logic for BlockSoundControl.xaml
     /// </summary>
-    public partial class BlockSoundControl : System.Windows.Controls.UserControl
+    public partial class BlockSoundControl : UserControl
     {
         #region Control properties
 
@@ -342,27 +342,27 @@ namespace ZalreVo
             // first make all invisible
             foreach (UIElement ui in this.Soundcontainer.Children)
             {
-                ui.Visibility = System.Windows.Visibility.Hidden;
+                ui.Visibility = Visibility.Hidden;
             }
             // then set left and right and text always visible
-            this.Left.Visibility = System.Windows.Visibility.Visible;
-            this.Right.Visibility = System.Windows.Visibility.Visible;
-            this.LeftLabel.Visibility = System.Windows.Visibility.Visible;
+            this.Left.Visibility = Visibility.Visible;
+            this.Right.Visibility = Visibility.Visible;
+            this.LeftLabel.Visibility = Visibility.Visible;
 
-            this.Mid.Visibility = System.Windows.Visibility.Visible;
+            this.Mid.Visibility = Visibility.Visible;
 
             // then manage other choices
             switch (this.Block.BlockType)
             {
                 case BlockType.PlaySound:
                     this.LeftLabel.Content = Translator.GetText("play sound");
-                    this.SoundList.Visibility = System.Windows.Visibility.Visible;
+                    this.SoundList.Visibility = Visibility.Visible;
                     break;
                 case BlockType.PlaySoundUntilDone:
                     this.LeftLabel.Content = Translator.GetText("play sound");
-                    this.MidLabel.Visibility = System.Windows.Visibility.Visible;
+                    this.MidLabel.Visibility = Visibility.Visible;
                     this.MidLabel.Content = Translator.GetText("until done");
-                    this.SoundList.Visibility = System.Windows.Visibility.Visible;
+                    this.SoundList.Visibility = Visibility.Visible;
                     break;
                 case BlockType.StopAllSounds:
                     this.LeftLabel.Content = Translator.GetText("stop all sounds");
