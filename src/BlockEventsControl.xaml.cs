@@ -222,10 +222,10 @@ namespace ZalreVo {
       }
       // Value3 holds the attached comment, if there is one. It is placed on the same canvas and
       // parented to this block so that it moves with it.
-      var pi4 = pi.Value3 as ProgramItem;
-      if(pi4 != null)
+      var comment = pi.Value3 as ProgramItem;
+      if(comment != null)
       {
-        CommentControl = BlockHelper.GetBlockFromProgramItem(config, pi4, canvas, 
+        CommentControl = BlockHelper.GetBlockFromProgramItem(config, comment, canvas, 
 						 blockParameters);
         canvas.Children.Add(CommentControl);
         BlockHelper.SetParentBlock(CommentControl, this);
@@ -550,7 +550,7 @@ namespace ZalreVo {
           throw new ApplicationException("Unknown type " + Block.BlockType);
       }
       double maxHeight = 0;
-      int xpos = 0;
+      int stackProtect = 0;
       switch (Block.BlockType)
       {
         case BlockType.WhenWordHeard:
@@ -564,7 +564,7 @@ namespace ZalreVo {
           Left.Height = maxHeight;
           Mid.Height = maxHeight;
           Right.Height = maxHeight;
-          BlockHelper.RepositionOperatorBlocks(this, xpos);
+          BlockHelper.RepositionOperatorBlocks(this, stackProtect);
           Height = Right.Height;
           break;
         case BlockType.Broadcast:
@@ -576,7 +576,7 @@ namespace ZalreVo {
           LeftBroad.Height = maxHeight;
           MidBroad.Height = maxHeight;
           RightBroad.Height = maxHeight;
-          BlockHelper.RepositionOperatorBlocks(this, xpos);
+          BlockHelper.RepositionOperatorBlocks(this, stackProtect);
           Height = RightBroad.Height;
           break;
       }

@@ -273,8 +273,8 @@ namespace ZalreVo
 			Mid.Height = ch - Mid.Margin.Top - Mid.Margin.Bottom;
 			Right.Height = ch;
 
-			int positionAdjust = 0;
-			BlockHelper.RepositionOperatorBlocks(this, positionAdjust);
+			int stackProtect = 0;
+			BlockHelper.RepositionOperatorBlocks(this, stackProtect);
 
 			// The control's own height follows the right cap so that stacking and drop tests use
 			// the grown height.
@@ -411,10 +411,9 @@ namespace ZalreVo
 			// Value1 holds either the typed number or the nested operator block; Value2 is always
 			// null and Value3 carries the comment, matching what the loading constructor reads
 			// back.
-			ProgramItem tpi = new ProgramItem(Canvas.GetLeft(this), Canvas.GetTop(this), (int)this.GetValue(Canvas.ZIndexProperty),
+			return new ProgramItem(Canvas.GetLeft(this), Canvas.GetTop(this), (int)this.GetValue(Canvas.ZIndexProperty),
 				this.Block, Selected, string.Empty, BlockHelper.GetProgramItemOrDouble(MotionValue, OperatorBlockControl, messageList),
 				null, BlockHelper.GetProgramItemFromComment(CommentControl, messageList));
-			return tpi;
 		}
 
 		public void SetLists()
@@ -471,7 +470,7 @@ namespace ZalreVo
 
 		public double GetWidth()
 		{
-			UIElement uie = this as UIElement;
+			UIElement uie = this;
 			return uie != null ? uie.RenderSize.Width : 0;
 		}
 

@@ -241,7 +241,7 @@ namespace ZalreVo
                 LeftTestText.Visibility = Visibility.Hidden;
                 LeftLozenge.Visibility = Visibility.Hidden;
 
-                double blockWidth = (double)BlockHelper.GetWidth(LeftOperatorBlockControl);
+                double blockWidth = BlockHelper.GetWidth(LeftOperatorBlockControl);
                 totalWidth += blockWidth;
                 placementWidth += blockWidth;
             }
@@ -366,7 +366,7 @@ namespace ZalreVo
                 RightTestText.Visibility = Visibility.Hidden;
                 RightLozenge.Visibility = Visibility.Hidden;
 
-                double rightTotalWidth = (double)BlockHelper.GetWidth(RightOperatorBlockControl);
+                double rightTotalWidth = BlockHelper.GetWidth(RightOperatorBlockControl);
                 totalWidth += rightTotalWidth;
                 placementWidth += rightTotalWidth;
             }
@@ -439,9 +439,9 @@ namespace ZalreVo
                 double leftBlockHeight = 0;
                 double rightBlockHeight = 0;
                 if (LeftOperatorBlockControl != null)
-                    leftBlockHeight = (double)BlockHelper.GetHeight(LeftOperatorBlockControl);
+                    leftBlockHeight = BlockHelper.GetHeight(LeftOperatorBlockControl);
                 if (RightOperatorBlockControl != null)
-                    rightBlockHeight = (double)BlockHelper.GetHeight(RightOperatorBlockControl);
+                    rightBlockHeight = BlockHelper.GetHeight(RightOperatorBlockControl);
                 height = leftBlockHeight > rightBlockHeight ? leftBlockHeight : rightBlockHeight;
                 height += 4;
             }
@@ -452,10 +452,10 @@ namespace ZalreVo
             RightTest.Height = height;
             RightRound.Height = height;
 
-            int zIndex = 0;
+            int stackProtect = 0;
             // The child blocks are moved only after the caps and margins above are final, since
             // their positions come from these margins.
-            BlockHelper.RepositionOperatorBlocks(this, zIndex);
+            BlockHelper.RepositionOperatorBlocks(this, stackProtect);
 
             // Final height of block container
             Height = RightRound.Height;
@@ -663,7 +663,7 @@ namespace ZalreVo
         /// </summary>
         public ProgramItem GetProgramItemFromBlock(UIElement uie, List<Message> messageList)
         {
-            return new ProgramItem((double)Canvas.GetLeft(this), (double)Canvas.GetTop(this), (int)GetValue(Panel.ZIndexProperty), Block, string.Empty, string.Empty,
+            return new ProgramItem(Canvas.GetLeft(this), Canvas.GetTop(this), (int)GetValue(Panel.ZIndexProperty), Block, string.Empty, string.Empty,
                 BlockHelper.GetProgramItemOrString(LeftTestValue, LeftOperatorBlockControl, messageList),
                 BlockHelper.GetProgramItemOrString(RightTestValue, RightOperatorBlockControl, messageList),
                 BlockHelper.GetProgramItemFromComment(CommentControl, messageList));
@@ -838,11 +838,11 @@ namespace ZalreVo
                     {
                         foreach (UIElement uie in c.Children)
                         {
-                            Image htr = uie as Image;
+                            Image image = uie as Image;
 
-                            if (htr != null)
+                            if (image != null)
                             {
-                                Keyboard.Focus(htr);
+                                Keyboard.Focus(image);
                                 return;
                             }
                         }

@@ -10,7 +10,7 @@ namespace ZalreVo
     /// <summary>
     /// Interaction logic for BlockSoundControl.xaml
     /// </summary>
-    public partial class BlockSoundControl : System.Windows.Controls.UserControl
+    public partial class BlockSoundControl : UserControl
     {
         #region Control properties
 
@@ -31,7 +31,7 @@ namespace ZalreVo
 
         #region Constructors
 
-        public BlockSoundControl(string soundFilePath, Block block, string selectedMotor)
+        public BlockSoundControl(string soundFilePath, Block block, string selectedSound)
         {
             InitializeComponent();
             FillMenuText();
@@ -40,7 +40,7 @@ namespace ZalreVo
 
             // SelectedSound takes the value FillDropdown returns, so a fresh block starts with a
             // sound even before the user touches the list.
-            SelectedSound = BlockHelper.FillDropdown(soundFilePath, this.SoundList, selectedMotor, ".wav");
+            SelectedSound = BlockHelper.FillDropdown(soundFilePath, this.SoundList, selectedSound, ".wav");
 
             SetVisibility();
             // on was selected on next 2, here now cause otherwise it marked it as changed block propertie
@@ -171,13 +171,13 @@ namespace ZalreVo
         // while, see singular blockcontrol for usage description
         public OverInfo IfOnDrop(UIElement dragBlockControl, Block dragBlock, double heightOfChildren, double xSource, double ySource)
         {
-            BlockHelper.DropOnType ddf = BlockHelper.IsDroppableOn(dragBlock, true);
+            BlockHelper.DropOnType dropOnType = BlockHelper.IsDroppableOn(dragBlock, true);
 
-            if (ddf == BlockHelper.DropOnType.None)
+            if (dropOnType == BlockHelper.DropOnType.None)
                 return null;
 
             // block should be dropped inside "children", both positions allowed
-            if (ddf == BlockHelper.DropOnType.Both)
+            if (dropOnType == BlockHelper.DropOnType.Both)
             {
                 if (BlockHelper.IfOnDrop(xSource, ySource,
                      Canvas.GetLeft(this) + this.Margin.Left,
@@ -208,8 +208,8 @@ namespace ZalreVo
             Block droppedBlock = BlockHelper.GetBlock(droppedBlockControl);
 
             // Are we dropped on a container block ?
-            BlockHelper.DropOnType ddf = BlockHelper.IsDroppableOn(droppedBlock, false);
-            if (ddf != BlockHelper.DropOnType.None)
+            BlockHelper.DropOnType dropOnType = BlockHelper.IsDroppableOn(droppedBlock, false);
+            if (dropOnType != BlockHelper.DropOnType.None)
             {
                 // Are we dropped on top or below ...
 
@@ -281,10 +281,10 @@ namespace ZalreVo
         // Change size for content
         public void SetSize()
         {
-            // width runs along the block as items are placed; left tracks the width of Mid, which
+            // width runs along the block as items are placed; midWidth tracks the width of Mid, which
             // starts after the Left image.
             double width = this.LeftLabel.Margin.Left + this.LeftLabel.RenderSize.Width;
-            double left = width - (this.Left.Width);
+            double midWidth = width - (this.Left.Width);
 
             switch (this.Block.BlockType)
             {
@@ -294,27 +294,27 @@ namespace ZalreVo
                         // dropdown's width so the background covers it.
                         SoundList.Margin = new Thickness(width, 2, 0, 0);
                         width += SoundList.RenderSize.Width;
-                        left += SoundList.RenderSize.Width;
-                        Mid.Width = left;
+                        midWidth += SoundList.RenderSize.Width;
+                        Mid.Width = midWidth;
                     }
                     break;
                 case BlockType.PlaySoundUntilDone:
                     {
                         SoundList.Margin = new Thickness(width, 2, 0, 0);
                         width += SoundList.RenderSize.Width;
-                        left += SoundList.RenderSize.Width;
+                        midWidth += SoundList.RenderSize.Width;
 
                         // The "until done" label follows the dropdown, so its margin uses the
                         // width after the dropdown is added.
                         this.MidLabel.Margin = new Thickness(width, -2, 0, 0);
-                        left += this.MidLabel.RenderSize.Width;
+                        midWidth += this.MidLabel.RenderSize.Width;
 
-                        Mid.Width = left;
+                        Mid.Width = midWidth;
                         break;
                     }
                 case BlockType.StopAllSounds:
                     {
-                        Mid.Width = left;
+                        Mid.Width = midWidth;
                         break;
                     }
                 default:
@@ -342,27 +342,27 @@ namespace ZalreVo
             // first make all invisible
             foreach (UIElement ui in this.Soundcontainer.Children)
             {
-                ui.Visibility = System.Windows.Visibility.Hidden;
+                ui.Visibility = Visibility.Hidden;
             }
             // then set left and right and text always visible
-            this.Left.Visibility = System.Windows.Visibility.Visible;
-            this.Right.Visibility = System.Windows.Visibility.Visible;
-            this.LeftLabel.Visibility = System.Windows.Visibility.Visible;
+            this.Left.Visibility = Visibility.Visible;
+            this.Right.Visibility = Visibility.Visible;
+            this.LeftLabel.Visibility = Visibility.Visible;
 
-            this.Mid.Visibility = System.Windows.Visibility.Visible;
+            this.Mid.Visibility = Visibility.Visible;
 
             // then manage other choices
             switch (this.Block.BlockType)
             {
                 case BlockType.PlaySound:
                     this.LeftLabel.Content = Translator.GetText("play sound");
-                    this.SoundList.Visibility = System.Windows.Visibility.Visible;
+                    this.SoundList.Visibility = Visibility.Visible;
                     break;
                 case BlockType.PlaySoundUntilDone:
                     this.LeftLabel.Content = Translator.GetText("play sound");
-                    this.MidLabel.Visibility = System.Windows.Visibility.Visible;
+                    this.MidLabel.Visibility = Visibility.Visible;
                     this.MidLabel.Content = Translator.GetText("until done");
-                    this.SoundList.Visibility = System.Windows.Visibility.Visible;
+                    this.SoundList.Visibility = Visibility.Visible;
                     break;
                 case BlockType.StopAllSounds:
                     this.LeftLabel.Content = Translator.GetText("stop all sounds");
@@ -374,7 +374,7 @@ namespace ZalreVo
 
         public double GetWidth()
         {
-            UIElement uie = this as UIElement;
+            UIElement uie = this;
             if (uie != null)
                 return uie.RenderSize.Width;
             else

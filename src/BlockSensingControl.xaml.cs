@@ -371,13 +371,13 @@ namespace ZalreVo
                 case BlockType.I2CInput:
                     // The first pass asks whether the dragged block is a stack block. Value blocks
                     // go to the per-set checks below, which test only the TextText slot.
-                    var xx = BlockHelper.IsDroppableOn(dragBlock, true);
-                    if (xx != BlockHelper.DropOnType.None)
+                    var dropOnType = BlockHelper.IsDroppableOn(dragBlock, true);
+                    if (dropOnType != BlockHelper.DropOnType.None)
                     {
                         // Only blocks that can drop on both sides are tested at their top edge. A
                         // hit there means the dragged block goes above this one, with IsTopDropped
                         // true and no extra height.
-                        if (xx == BlockHelper.DropOnType.Both && BlockHelper.IfOnDrop(xSource, ySource,
+                        if (dropOnType == BlockHelper.DropOnType.Both && BlockHelper.IfOnDrop(xSource, ySource,
                             Canvas.GetLeft(this), Canvas.GetTop(this), this))
                             return new OverInfo(this, null, true, 0.0, xSource, ySource);
 
@@ -452,8 +452,8 @@ namespace ZalreVo
                 case BlockType.I2CInput:
 
                     Block dropped = BlockHelper.GetBlock(droppedBlockControl);
-                    BlockHelper.DropOnType before = BlockHelper.IsDroppableOn(dropped, false);
-                    if (before != BlockHelper.DropOnType.None)
+                    BlockHelper.DropOnType dropOnType = BlockHelper.IsDroppableOn(dropped, false);
+                    if (dropOnType != BlockHelper.DropOnType.None)
                     {
                         UIElement puie;
                         // Top drop: any existing child is first hung under the last free child
@@ -637,8 +637,8 @@ namespace ZalreVo
                         // The text box is hidden, not collapsed, when a nested block fills the
                         // slot. Its margin still marks where the nested block is drawn.
                         this.TextText.Visibility = Visibility.Hidden;
-                        double w2 = BlockHelper.GetWidth(this.OperatorBlockControl);
-                        width += w2;
+                        double operatorBlockWidth = BlockHelper.GetWidth(this.OperatorBlockControl);
+                        width += operatorBlockWidth;
                     }
                     else
                     {
@@ -662,8 +662,8 @@ namespace ZalreVo
                     if (this.OperatorBlockControl != null)
                     {
                         this.TextText.Visibility = Visibility.Hidden;
-                        double w2 = BlockHelper.GetWidth(this.OperatorBlockControl);
-                        width += w2;
+                        double operatorBlockWidth = BlockHelper.GetWidth(this.OperatorBlockControl);
+                        width += operatorBlockWidth;
                     }
                     else
                     {
@@ -705,8 +705,8 @@ namespace ZalreVo
                     if (this.OperatorBlockControl != null)
                     {
                         this.TextText.Visibility = Visibility.Hidden;
-                        double w2 = BlockHelper.GetWidth(this.OperatorBlockControl);
-                        width += w2;
+                        double operatorBlockWidth = BlockHelper.GetWidth(this.OperatorBlockControl);
+                        width += operatorBlockWidth;
                     }
                     else
                     {
@@ -751,7 +751,7 @@ namespace ZalreVo
             }
 
             double h = 0.0;
-            int xx = 0;
+            int stackProtect = 0;
             switch (this.Block.BlockType)
             {
                 case BlockType.AskAndWait:
@@ -766,7 +766,7 @@ namespace ZalreVo
                     this.Tag.Height = h - this.Tag.Margin.Top - this.Tag.Margin.Bottom;
                     this.MidSquare.Height = h - this.MidSquare.Margin.Top - this.MidSquare.Margin.Bottom;
                     this.RightSquare.Height = h;
-                    BlockHelper.RepositionOperatorBlocks(this, xx);
+                    BlockHelper.RepositionOperatorBlocks(this, stackProtect);
                     this.Height = this.RightSquare.Height;
                     break;
                 case BlockType.SaturationX:
@@ -781,7 +781,7 @@ namespace ZalreVo
                     this.Left.Height = h;
                     this.Mid.Height = h - this.Mid.Margin.Top - this.Mid.Margin.Bottom;
                     this.Right.Height = h;
-                    BlockHelper.RepositionOperatorBlocks(this, xx);
+                    BlockHelper.RepositionOperatorBlocks(this, stackProtect);
                     this.Height = this.Right.Height;
                     break;
             }
