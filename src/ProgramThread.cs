@@ -174,10 +174,10 @@ namespace ZalreVo
                                                 // rounds to the nearest integer with midpoint to
                                                 // even, so 1.5 s becomes 1500 ms. A negative value
                                                 // gives no wait at all.
-                                                int dblDelayInMSecs = Convert.ToInt32(EvaluateValue(blockControl.OperatorBlockControl, blockControl.ControlValue, currentModel, sensorReadings, variables, ohlists, speechRecognizer, machine, message, random) * 1000);
+                                                int delayInMSecs = Convert.ToInt32(EvaluateValue(blockControl.OperatorBlockControl, blockControl.ControlValue, currentModel, sensorReadings, variables, ohlists, speechRecognizer, machine, message, random) * 1000);
                                                 Stopwatch newWatch = new Stopwatch();
                                                 newWatch.Start();
-                                                while (newWatch.ElapsedMilliseconds < dblDelayInMSecs  && IsRunning) Thread.Sleep(20);
+                                                while (newWatch.ElapsedMilliseconds < delayInMSecs  && IsRunning) Thread.Sleep(20);
                                                 break;
                                             }
                                         case BlockType.RepeatTimes:
@@ -185,8 +185,8 @@ namespace ZalreVo
                                                 // Convert.ToInt32 rounds the count, so 2.5 runs
                                                 // twice and 3.5 runs four times. Zero or a negative
                                                 // count skips the body. A stop ends the loop.
-                                                int dblTimes = Convert.ToInt32(EvaluateValue(blockControl.OperatorBlockControl, blockControl.ControlValue, currentModel, sensorReadings, variables, ohlists, speechRecognizer, machine, message, random));
-                                                for (int i = 0; i < dblTimes && IsRunning; i++)
+                                                int times = Convert.ToInt32(EvaluateValue(blockControl.OperatorBlockControl, blockControl.ControlValue, currentModel, sensorReadings, variables, ohlists, speechRecognizer, machine, message, random));
+                                                for (int i = 0; i < times && IsRunning; i++)
                                                 {
                                                     DoRunProgram(programThreadSet, blockControl.TopInsideBlockControl, config, currentModel, programModel, sensorReadings, messages, variables, ohlists, pipe, port, speechSynthesizer, soundPlayer, speechRecognizer, machine, message, prosody, random);
                                                     // This pause, and the same one in the other loops,
