@@ -571,9 +571,9 @@ namespace ZalreVo
         /// literals. Sensing and list blocks come last. Any other kind of control throws, and so
         /// does a null one, for example an If with an empty condition slot.
         /// </summary>
-        private bool DoOperator(object value1, Model currentModel, SensorReadings sensorReadings, List<Variable> variables, List<OhList> ohlists, SpeechRecognizer speechRecognizer, Machine machine, Message message, Random random)
+        private bool DoOperator(object value, Model currentModel, SensorReadings sensorReadings, List<Variable> variables, List<OhList> ohlists, SpeechRecognizer speechRecognizer, Machine machine, Message message, Random random)
         {
-            BlockOperatorsControl blockControl = value1 as BlockOperatorsControl;
+            BlockOperatorsControl blockControl = value as BlockOperatorsControl;
             if (blockControl != null)
             {
                 switch (blockControl.Block.BlockType)
@@ -635,7 +635,7 @@ namespace ZalreVo
                         }
                 }
             }
-            BlockSensingControl sensorBlockControl = value1 as BlockSensingControl;
+            BlockSensingControl sensorBlockControl = value as BlockSensingControl;
             if (sensorBlockControl != null)
             {
                 switch (sensorBlockControl.Block.BlockType)
@@ -653,7 +653,7 @@ namespace ZalreVo
 
                 }
             }
-            BlockDataControl listBlockControl = value1 as BlockDataControl;
+            BlockDataControl listBlockControl = value as BlockDataControl;
             if (listBlockControl != null)
             {
                 switch (listBlockControl.Block.BlockType)
