@@ -987,7 +987,7 @@ namespace ZalreVo
             {
                 foreach (SpeechDB check in speechSet)
                 {
-                    speech = check as SpeechDB;
+                    speech = check;
                     results.Add(speech);
                 }
             }
@@ -1002,13 +1002,13 @@ namespace ZalreVo
                     double closest = Double.MaxValue;
                     foreach (SpeechDB check in speechSet)
                     {
-                        speech = check as SpeechDB;
+                        speech = check;
                         double diff = Math.Abs(number - speech.SetVal(number));
                         if (diff < closest) closest = diff;
                     }
                     foreach (SpeechDB check in speechSet)
                     {
-                        speech = check as SpeechDB;
+                        speech = check;
                         double diff = Math.Abs(number - speech.SetVal(number));
                         if (diff == closest)
                             results.Add(speech);
@@ -1018,7 +1018,7 @@ namespace ZalreVo
                 {
                     foreach (SpeechDB check in speechSet)
                     {
-                        speech = check as SpeechDB;
+                        speech = check;
                         if (string.IsNullOrEmpty(speech.Set) || speech.Set.ToUpper() == set.ToUpper())
                             results.Add(speech);
                     }
@@ -1028,7 +1028,7 @@ namespace ZalreVo
             {
                 foreach (SpeechDB check in results)
                 {
-                    speech = check as SpeechDB;
+                    speech = check;
                     resultsParams.Add(speech);
                 }
             }
@@ -1040,13 +1040,13 @@ namespace ZalreVo
                     double closest = Double.MaxValue;
                     foreach (SpeechDB check in results)
                     {
-                        speech = check as SpeechDB;
+                        speech = check;
                         double diff = Math.Abs(number - speech.ParameterVal(number));
                         if (diff < closest) closest = diff;
                     }
                     foreach (SpeechDB check in results)
                     {
-                        speech = check as SpeechDB;
+                        speech = check;
                         double diff = Math.Abs(number - speech.ParameterVal(number));
                         if (diff == closest)
                             resultsParams.Add(speech);
@@ -1056,7 +1056,7 @@ namespace ZalreVo
                 {
                     foreach (SpeechDB check in results)
                     {
-                        speech = check as SpeechDB;
+                        speech = check;
                         if (string.IsNullOrEmpty(speech.Parameter) || speech.Parameter.ToUpper() == parameter.ToUpper())
                             resultsParams.Add(speech);
                     }
