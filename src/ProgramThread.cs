@@ -521,7 +521,7 @@ namespace ZalreVo
                                                 Variable var = VariableHelper.GetVariable(variables, blockControl.Selected);
                                                 // A set stores the value as text, while a change
                                                 // adds a number by way of AddToValue.
-                                                if (var != null) var.Value = EvaluateString(blockControl.OperatorBlockControl, blockControl.ValueValue, currentModel, sensorReadings, variables, ohlists, speechRecognizer, machine, message, random).ToString();
+                                                if (var != null) var.Value = EvaluateString(blockControl.OperatorBlockControl, blockControl.ValueValue, currentModel, sensorReadings, variables, ohlists, speechRecognizer, machine, message, random);
                                                 break;
                                             }
                                         case BlockType.GenericAddToList:
@@ -539,13 +539,13 @@ namespace ZalreVo
                                         case BlockType.GenericInsertAtOfList:
                                             {
                                                 OhList list = ListHelper.GetList(ohlists, blockControl.Selected);
-                                                if (list != null) list.InsertInList(EvaluateString(blockControl.PositionBlockControl, blockControl.Position, currentModel, sensorReadings, variables, ohlists, speechRecognizer, machine, message, random).ToString(), EvaluateString(blockControl.OperatorBlockControl, blockControl.ValueValue, currentModel, sensorReadings, variables, ohlists, speechRecognizer, machine, message, random).ToString());
+                                                if (list != null) list.InsertInList(EvaluateString(blockControl.PositionBlockControl, blockControl.Position, currentModel, sensorReadings, variables, ohlists, speechRecognizer, machine, message, random), EvaluateString(blockControl.OperatorBlockControl, blockControl.ValueValue, currentModel, sensorReadings, variables, ohlists, speechRecognizer, machine, message, random));
                                                 break;
                                             }
                                         case BlockType.GenericReplaceItemOfWithList:
                                             {
                                                 OhList list = ListHelper.GetList(ohlists, blockControl.Selected);
-                                                if (list != null) list.ReplaceInList(EvaluateString(blockControl.PositionBlockControl, blockControl.Position, currentModel, sensorReadings, variables, ohlists, speechRecognizer, machine, message, random).ToString(), EvaluateString(blockControl.OperatorBlockControl, blockControl.ValueValue, currentModel, sensorReadings, variables, ohlists, speechRecognizer, machine, message, random).ToString());
+                                                if (list != null) list.ReplaceInList(EvaluateString(blockControl.PositionBlockControl, blockControl.Position, currentModel, sensorReadings, variables, ohlists, speechRecognizer, machine, message, random), EvaluateString(blockControl.OperatorBlockControl, blockControl.ValueValue, currentModel, sensorReadings, variables, ohlists, speechRecognizer, machine, message, random));
                                                 break;
                                             }
                                         default:
