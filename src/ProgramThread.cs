@@ -20,7 +20,7 @@ namespace ZalreVo
     public class ProgramThread
     {
         public string id = String.Empty;
-        public System.Windows.UIElement ParentUie = null;
+        public UIElement ParentUie = null;
         public bool IsRunning = false;
         public Stopwatch Stopwatch = new Stopwatch();
         public bool Deleted = false;
@@ -192,7 +192,7 @@ namespace ZalreVo
                                                     // This pause, and the same one in the other loops,
                                                     // keeps a tight or empty loop from holding a core
                                                     // and gives other threads a chance to set IsRunning.
-                                                    System.Threading.Thread.Sleep(20);
+                                                    Thread.Sleep(20);
                                                 }
                                                 break;
                                             }
@@ -209,7 +209,7 @@ namespace ZalreVo
                                                 {
                                                     last = newWatch.ElapsedMilliseconds;
                                                     DoRunProgram(programThreadSet, blockControl.TopInsideBlockControl, config, currentModel, programModel, sensorReadings, messages, variables, ohlists, pipe, port, speechSynthesizer, soundPlayer, speechRecognizer, machine, message, prosody, random);
-                                                    System.Threading.Thread.Sleep(20);
+                                                    Thread.Sleep(20);
                                                 }
                                                 break;
                                             }
@@ -238,7 +238,7 @@ namespace ZalreVo
                                                 while (IsRunning && !DoOperator(blockControl.OperatorBlockControl, currentModel, sensorReadings, variables, ohlists, speechRecognizer, machine, message, random))
                                                 {
                                                     DoRunProgram(programThreadSet, blockControl.TopInsideBlockControl, config, currentModel, programModel, sensorReadings, messages, variables, ohlists, pipe, port, speechSynthesizer, soundPlayer, speechRecognizer, machine, message, prosody, random);
-                                                    System.Threading.Thread.Sleep(20);
+                                                    Thread.Sleep(20);
                                                 }
                                                 break;
                                             }
@@ -349,7 +349,7 @@ namespace ZalreVo
                                                 // finish. The short pause lets the synthesizer start
                                                 // before the next block can cancel it with a new
                                                 // Speak.
-                                                System.Threading.Thread.Sleep(20);
+                                                Thread.Sleep(20);
                                                 break;
                                             }
                                         case BlockType.SetVoice:
