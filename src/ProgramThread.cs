@@ -198,16 +198,11 @@ namespace ZalreVo
                                             }
                                         case BlockType.Forever:
                                             {
-                                                Stopwatch newWatch = new Stopwatch();
-                                                newWatch.Start();
-                                                // last is written but never read.
-                                                Int64 last = newWatch.ElapsedMilliseconds;
                                                 // This loop ends only when IsRunning is cleared.
                                                 // Once it does, the chain that follows the Forever
                                                 // block returns at once.
                                                 while (IsRunning)
                                                 {
-                                                    last = newWatch.ElapsedMilliseconds;
                                                     DoRunProgram(programThreadSet, blockControl.TopInsideBlockControl, config, currentModel, programModel, sensorReadings, messages, variables, ohlists, pipe, port, speechSynthesizer, soundPlayer, speechRecognizer, machine, message, prosody, random);
                                                     Thread.Sleep(20);
                                                 }
