@@ -355,12 +355,12 @@ namespace ZalreVo
 					// Only the single character right after the tag is parsed, so
 					// "<version>2</version>" gives 2; a match at index 0 is ignored and the file
 					// is treated as version 0.
-					int n2start = xml.IndexOf("<version>");
-					if (n2start > 0)
+					int versionIndex = xml.IndexOf("<version>");
+					if (versionIndex > 0)
 					{
 						// read any version number
 						int v;
-						if (Int32.TryParse(xml.Substring(n2start + "<version>".Length, 1), out v))
+						if (Int32.TryParse(xml.Substring(versionIndex + "<version>".Length, 1), out v))
 							version = v;
 					}
 					// if there was not a valid version number, then do any updates possibly needed for that original version
