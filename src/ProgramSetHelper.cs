@@ -78,8 +78,7 @@ namespace ZalreVo
 				//save diplayed items
 				foreach (Block block in displayed)
 				{
-					Block blockCopy = block;
-					Displayed.Add(blockCopy);
+					Displayed.Add(block);
 				}
 			}
 		}
@@ -388,13 +387,12 @@ namespace ZalreVo
 					StringReader sr = new StringReader(xml);
 					using (sr)
 					{
-						Type pt = typeof(ZalreVo.ProgramSet);
-						XmlSerializer x = new XmlSerializer(pt);
+						XmlSerializer x = new XmlSerializer(typeof(ProgramSet));
 
 						using (XmlTextReader reader = new XmlTextReader(sr))
 						{
 							reader.XmlResolver = null;
-							programList.Add(x.Deserialize(reader) as ZalreVo.ProgramSet);
+							programList.Add(x.Deserialize(reader) as ProgramSet);
 							reader.Close();
 						}
 						sr.Close();
