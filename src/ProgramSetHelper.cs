@@ -337,7 +337,7 @@ namespace ZalreVo
 						fileList.Add(file);
 					}
 				}
-				else if (System.IO.File.Exists(passedFilePathName))
+				else if (File.Exists(passedFilePathName))
 					fileList.Add(passedFilePathName);
 
 				foreach (string fn in fileList)
@@ -460,8 +460,8 @@ namespace ZalreVo
 					{
 						string dataPath = UtilsHelper.GetDataPath();
 
-						if (!System.IO.Directory.Exists(dataPath))
-							System.IO.Directory.CreateDirectory(dataPath);
+						if (!Directory.Exists(dataPath))
+							Directory.CreateDirectory(dataPath);
 
 						System.Windows.Forms.SaveFileDialog fileDialog = new System.Windows.Forms.SaveFileDialog();
 						fileDialog.InitialDirectory = dataPath;
