@@ -19,18 +19,18 @@ namespace ZalreVo
 
         public static List<SpeechDB> GetSpeechSet(string name)
         {
-            List<SpeechDB> LstRecordings = new List<SpeechDB>();
+            List<SpeechDB> speechSet = new List<SpeechDB>();
             try
             {
-                string startupPath = Path.Combine(UtilsHelper.GetSpeechPath(), name);
-                if (!startupPath.EndsWith(".csv")) startupPath += ".csv";
-                if (File.Exists(startupPath))
+                string filePath = Path.Combine(UtilsHelper.GetSpeechPath(), name);
+                if (!filePath.EndsWith(".csv")) filePath += ".csv";
+                if (File.Exists(filePath))
                 {
-                    DataTable tbl = ImportExcelCSV(startupPath);
+                    DataTable tbl = ImportExcelCSV(filePath);
                     foreach (DataRow row in tbl.Rows)
                     {
                         SpeechDB newRec = new SpeechDB(NotNullString(row, SetCol, string.Empty), NotNullString(row, ParameterCol, string.Empty), NotNullString(row, PhraseCol, string.Empty));
-                        if (!string.IsNullOrEmpty(newRec.Phrase)) LstRecordings.Add(newRec);
+                        if (!string.IsNullOrEmpty(newRec.Phrase)) speechSet.Add(newRec);
                     }
                 }
             }
@@ -38,7 +38,7 @@ namespace ZalreVo
             {
                 HandleError(Ex);
             }
-            return LstRecordings;
+            return speechSet;
         }
         #region Private methods
         /// <summary>
