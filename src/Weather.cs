@@ -43,16 +43,16 @@ namespace ZalreVo
 					XElement record = xdoc.Descendants("item").FirstOrDefault();
 					XElement condition = record.Element(w + "condition");
 
-					double intValue;
+					double number;
 					string strValue = condition.Attribute("code").Value;
 					// A code that does not parse leaves Condition at 0 and does not stop the
 					// temperature being read.
-					if (double.TryParse(strValue, out intValue))
-						Condition = MapFineToCoarse(intValue);
+					if (double.TryParse(strValue, out number))
+						Condition = MapFineToCoarse(number);
 
 					strValue = condition.Attribute("temp").Value;
-					if (double.TryParse(strValue, out intValue))
-						Temperature = intValue;
+					if (double.TryParse(strValue, out number))
+						Temperature = number;
 
 					LastRead = DateTime.Now;
 				}
