@@ -35,7 +35,7 @@ namespace ZalreVo
 		{
 			try
 			{
-				string result = xdoc.Root.Value.ToString();
+				string result = xdoc.Root.Value;
 				int index = result.IndexOf(key);
 				if (index > 0)
 				{
