@@ -78,8 +78,7 @@ namespace ZalreVo
 				//save diplayed items
 				foreach (Block block in displayed)
 				{
-					Block blockCopy = block;
-					Displayed.Add(blockCopy);
+					Displayed.Add(block);
 				}
 			}
 		}
@@ -338,7 +337,7 @@ namespace ZalreVo
 						fileList.Add(file);
 					}
 				}
-				else if (System.IO.File.Exists(passedFilePathName))
+				else if (File.Exists(passedFilePathName))
 					fileList.Add(passedFilePathName);
 
 				foreach (string fn in fileList)
@@ -355,12 +354,12 @@ namespace ZalreVo
 					// Only the single character right after the tag is parsed, so
 					// "<version>2</version>" gives 2; a match at index 0 is ignored and the file
 					// is treated as version 0.
-					int n2start = xml.IndexOf("<version>");
-					if (n2start > 0)
+					int versionIndex = xml.IndexOf("<version>");
+					if (versionIndex > 0)
 					{
 						// read any version number
 						int v;
-						if (Int32.TryParse(xml.Substring(n2start + "<version>".Length, 1), out v))
+						if (Int32.TryParse(xml.Substring(versionIndex + "<version>".Length, 1), out v))
 							version = v;
 					}
 					// if there was not a valid version number, then do any updates possibly needed for that original version
@@ -388,13 +387,12 @@ namespace ZalreVo
 					StringReader sr = new StringReader(xml);
 					using (sr)
 					{
-						Type pt = typeof(ZalreVo.ProgramSet);
-						XmlSerializer x = new XmlSerializer(pt);
+						XmlSerializer x = new XmlSerializer(typeof(ProgramSet));
 
 						using (XmlTextReader reader = new XmlTextReader(sr))
 						{
 							reader.XmlResolver = null;
-							programList.Add(x.Deserialize(reader) as ZalreVo.ProgramSet);
+							programList.Add(x.Deserialize(reader) as ProgramSet);
 							reader.Close();
 						}
 						sr.Close();
@@ -462,8 +460,8 @@ namespace ZalreVo
 					{
 						string dataPath = UtilsHelper.GetDataPath();
 
-						if (!System.IO.Directory.Exists(dataPath))
-							System.IO.Directory.CreateDirectory(dataPath);
+						if (!Directory.Exists(dataPath))
+							Directory.CreateDirectory(dataPath);
 
 						System.Windows.Forms.SaveFileDialog fileDialog = new System.Windows.Forms.SaveFileDialog();
 						fileDialog.InitialDirectory = dataPath;

@@ -20,7 +20,7 @@ namespace ZalreVo
     public class ProgramThread
     {
         public string id = String.Empty;
-        public System.Windows.UIElement ParentUie = null;
+        public UIElement ParentUie = null;
         public bool IsRunning = false;
         public Stopwatch Stopwatch = new Stopwatch();
         public bool Deleted = false;
@@ -174,10 +174,10 @@ namespace ZalreVo
                                                 // rounds to the nearest integer with midpoint to
                                                 // even, so 1.5 s becomes 1500 ms. A negative value
                                                 // gives no wait at all.
-                                                int dblDelayInMSecs = Convert.ToInt32(EvaluateValue(blockControl.OperatorBlockControl, blockControl.ControlValue, currentModel, sensorReadings, variables, ohlists, speechRecognizer, machine, message, random) * 1000);
+                                                int delayInMSecs = Convert.ToInt32(EvaluateValue(blockControl.OperatorBlockControl, blockControl.ControlValue, currentModel, sensorReadings, variables, ohlists, speechRecognizer, machine, message, random) * 1000);
                                                 Stopwatch newWatch = new Stopwatch();
                                                 newWatch.Start();
-                                                while (newWatch.ElapsedMilliseconds < dblDelayInMSecs  && IsRunning) Thread.Sleep(20);
+                                                while (newWatch.ElapsedMilliseconds < delayInMSecs  && IsRunning) Thread.Sleep(20);
                                                 break;
                                             }
                                         case BlockType.RepeatTimes:
@@ -185,31 +185,26 @@ namespace ZalreVo
                                                 // Convert.ToInt32 rounds the count, so 2.5 runs
                                                 // twice and 3.5 runs four times. Zero or a negative
                                                 // count skips the body. A stop ends the loop.
-                                                int dblTimes = Convert.ToInt32(EvaluateValue(blockControl.OperatorBlockControl, blockControl.ControlValue, currentModel, sensorReadings, variables, ohlists, speechRecognizer, machine, message, random));
-                                                for (int i = 0; i < dblTimes && IsRunning; i++)
+                                                int times = Convert.ToInt32(EvaluateValue(blockControl.OperatorBlockControl, blockControl.ControlValue, currentModel, sensorReadings, variables, ohlists, speechRecognizer, machine, message, random));
+                                                for (int i = 0; i < times && IsRunning; i++)
                                                 {
                                                     DoRunProgram(programThreadSet, blockControl.TopInsideBlockControl, config, currentModel, programModel, sensorReadings, messages, variables, ohlists, pipe, port, speechSynthesizer, soundPlayer, speechRecognizer, machine, message, prosody, random);
                                                     // This pause, and the same one in the other loops,
                                                     // keeps a tight or empty loop from holding a core
                                                     // and gives other threads a chance to set IsRunning.
-                                                    System.Threading.Thread.Sleep(20);
+                                                    Thread.Sleep(20);
                                                 }
                                                 break;
                                             }
                                         case BlockType.Forever:
                                             {
-                                                Stopwatch newWatch = new Stopwatch();
-                                                newWatch.Start();
-                                                // last is written but never read.
-                                                Int64 last = newWatch.ElapsedMilliseconds;
                                                 // This loop ends only when IsRunning is cleared.
                                                 // Once it does, the chain that follows the Forever
                                                 // block returns at once.
                                                 while (IsRunning)
                                                 {
-                                                    last = newWatch.ElapsedMilliseconds;
                                                     DoRunProgram(programThreadSet, blockControl.TopInsideBlockControl, config, currentModel, programModel, sensorReadings, messages, variables, ohlists, pipe, port, speechSynthesizer, soundPlayer, speechRecognizer, machine, message, prosody, random);
-                                                    System.Threading.Thread.Sleep(20);
+                                                    Thread.Sleep(20);
                                                 }
                                                 break;
                                             }
@@ -238,7 +233,7 @@ namespace ZalreVo
                                                 while (IsRunning && !DoOperator(blockControl.OperatorBlockControl, currentModel, sensorReadings, variables, ohlists, speechRecognizer, machine, message, random))
                                                 {
                                                     DoRunProgram(programThreadSet, blockControl.TopInsideBlockControl, config, currentModel, programModel, sensorReadings, messages, variables, ohlists, pipe, port, speechSynthesizer, soundPlayer, speechRecognizer, machine, message, prosody, random);
-                                                    System.Threading.Thread.Sleep(20);
+                                                    Thread.Sleep(20);
                                                 }
                                                 break;
                                             }
@@ -349,7 +344,7 @@ namespace ZalreVo
                                                 // finish. The short pause lets the synthesizer start
                                                 // before the next block can cancel it with a new
                                                 // Speak.
-                                                System.Threading.Thread.Sleep(20);
+                                                Thread.Sleep(20);
                                                 break;
                                             }
                                         case BlockType.SetVoice:
@@ -521,7 +516,7 @@ namespace ZalreVo
                                                 Variable var = VariableHelper.GetVariable(variables, blockControl.Selected);
                                                 // A set stores the value as text, while a change
                                                 // adds a number by way of AddToValue.
-                                                if (var != null) var.Value = EvaluateString(blockControl.OperatorBlockControl, blockControl.ValueValue, currentModel, sensorReadings, variables, ohlists, speechRecognizer, machine, message, random).ToString();
+                                                if (var != null) var.Value = EvaluateString(blockControl.OperatorBlockControl, blockControl.ValueValue, currentModel, sensorReadings, variables, ohlists, speechRecognizer, machine, message, random);
                                                 break;
                                             }
                                         case BlockType.GenericAddToList:
@@ -539,13 +534,13 @@ namespace ZalreVo
                                         case BlockType.GenericInsertAtOfList:
                                             {
                                                 OhList list = ListHelper.GetList(ohlists, blockControl.Selected);
-                                                if (list != null) list.InsertInList(EvaluateString(blockControl.PositionBlockControl, blockControl.Position, currentModel, sensorReadings, variables, ohlists, speechRecognizer, machine, message, random).ToString(), EvaluateString(blockControl.OperatorBlockControl, blockControl.ValueValue, currentModel, sensorReadings, variables, ohlists, speechRecognizer, machine, message, random).ToString());
+                                                if (list != null) list.InsertInList(EvaluateString(blockControl.PositionBlockControl, blockControl.Position, currentModel, sensorReadings, variables, ohlists, speechRecognizer, machine, message, random), EvaluateString(blockControl.OperatorBlockControl, blockControl.ValueValue, currentModel, sensorReadings, variables, ohlists, speechRecognizer, machine, message, random));
                                                 break;
                                             }
                                         case BlockType.GenericReplaceItemOfWithList:
                                             {
                                                 OhList list = ListHelper.GetList(ohlists, blockControl.Selected);
-                                                if (list != null) list.ReplaceInList(EvaluateString(blockControl.PositionBlockControl, blockControl.Position, currentModel, sensorReadings, variables, ohlists, speechRecognizer, machine, message, random).ToString(), EvaluateString(blockControl.OperatorBlockControl, blockControl.ValueValue, currentModel, sensorReadings, variables, ohlists, speechRecognizer, machine, message, random).ToString());
+                                                if (list != null) list.ReplaceInList(EvaluateString(blockControl.PositionBlockControl, blockControl.Position, currentModel, sensorReadings, variables, ohlists, speechRecognizer, machine, message, random), EvaluateString(blockControl.OperatorBlockControl, blockControl.ValueValue, currentModel, sensorReadings, variables, ohlists, speechRecognizer, machine, message, random));
                                                 break;
                                             }
                                         default:
@@ -571,9 +566,9 @@ namespace ZalreVo
         /// literals. Sensing and list blocks come last. Any other kind of control throws, and so
         /// does a null one, for example an If with an empty condition slot.
         /// </summary>
-        private bool DoOperator(object value1, Model currentModel, SensorReadings sensorReadings, List<Variable> variables, List<OhList> ohlists, SpeechRecognizer speechRecognizer, Machine machine, Message message, Random random)
+        private bool DoOperator(object value, Model currentModel, SensorReadings sensorReadings, List<Variable> variables, List<OhList> ohlists, SpeechRecognizer speechRecognizer, Machine machine, Message message, Random random)
         {
-            BlockOperatorsControl blockControl = value1 as BlockOperatorsControl;
+            BlockOperatorsControl blockControl = value as BlockOperatorsControl;
             if (blockControl != null)
             {
                 switch (blockControl.Block.BlockType)
@@ -635,7 +630,7 @@ namespace ZalreVo
                         }
                 }
             }
-            BlockSensingControl sensorBlockControl = value1 as BlockSensingControl;
+            BlockSensingControl sensorBlockControl = value as BlockSensingControl;
             if (sensorBlockControl != null)
             {
                 switch (sensorBlockControl.Block.BlockType)
@@ -653,7 +648,7 @@ namespace ZalreVo
 
                 }
             }
-            BlockDataControl listBlockControl = value1 as BlockDataControl;
+            BlockDataControl listBlockControl = value as BlockDataControl;
             if (listBlockControl != null)
             {
                 switch (listBlockControl.Block.BlockType)
@@ -987,7 +982,7 @@ namespace ZalreVo
             {
                 foreach (SpeechDB check in speechSet)
                 {
-                    speech = check as SpeechDB;
+                    speech = check;
                     results.Add(speech);
                 }
             }
@@ -1002,13 +997,13 @@ namespace ZalreVo
                     double closest = Double.MaxValue;
                     foreach (SpeechDB check in speechSet)
                     {
-                        speech = check as SpeechDB;
+                        speech = check;
                         double diff = Math.Abs(number - speech.SetVal(number));
                         if (diff < closest) closest = diff;
                     }
                     foreach (SpeechDB check in speechSet)
                     {
-                        speech = check as SpeechDB;
+                        speech = check;
                         double diff = Math.Abs(number - speech.SetVal(number));
                         if (diff == closest)
                             results.Add(speech);
@@ -1018,7 +1013,7 @@ namespace ZalreVo
                 {
                     foreach (SpeechDB check in speechSet)
                     {
-                        speech = check as SpeechDB;
+                        speech = check;
                         if (string.IsNullOrEmpty(speech.Set) || speech.Set.ToUpper() == set.ToUpper())
                             results.Add(speech);
                     }
@@ -1028,7 +1023,7 @@ namespace ZalreVo
             {
                 foreach (SpeechDB check in results)
                 {
-                    speech = check as SpeechDB;
+                    speech = check;
                     resultsParams.Add(speech);
                 }
             }
@@ -1040,13 +1035,13 @@ namespace ZalreVo
                     double closest = Double.MaxValue;
                     foreach (SpeechDB check in results)
                     {
-                        speech = check as SpeechDB;
+                        speech = check;
                         double diff = Math.Abs(number - speech.ParameterVal(number));
                         if (diff < closest) closest = diff;
                     }
                     foreach (SpeechDB check in results)
                     {
-                        speech = check as SpeechDB;
+                        speech = check;
                         double diff = Math.Abs(number - speech.ParameterVal(number));
                         if (diff == closest)
                             resultsParams.Add(speech);
@@ -1056,7 +1051,7 @@ namespace ZalreVo
                 {
                     foreach (SpeechDB check in results)
                     {
-                        speech = check as SpeechDB;
+                        speech = check;
                         if (string.IsNullOrEmpty(speech.Parameter) || speech.Parameter.ToUpper() == parameter.ToUpper())
                             resultsParams.Add(speech);
                     }
