@@ -318,9 +318,9 @@ namespace ZalreVo
                             {
                                 // LED channels run from 0 to 10 and are scaled to bytes. For
                                 // example, 5 gives (5/10)*255 = 127.5, truncated to 127.
-                                byte A = (byte)((currentmodel.LED.R / 10.0) * 255);
-                                byte B = (byte)((currentmodel.LED.G / 10.0) * 255);
-                                byte C = (byte)((currentmodel.LED.B / 10.0) * 255);
+                                byte red = (byte)((currentmodel.LED.R / 10.0) * 255);
+                                byte green = (byte)((currentmodel.LED.G / 10.0) * 255);
+                                byte blue = (byte)((currentmodel.LED.B / 10.0) * 255);
 
                                 RGBType wiringType; 
                                 // An unknown wiring type falls back to GRB, which sends green
@@ -329,13 +329,13 @@ namespace ZalreVo
 
                                 if (wiringType == RGBType.RGB)
                                 {
-                                    this.SerialPort.WriteLine("l00," + A.ToString("000") + "," + B.ToString("000") + "," + C.ToString("000"));
-                                    this.SerialPort.WriteLine("l01," + A.ToString("000") + "," + B.ToString("000") + "," + C.ToString("000"));
+                                    this.SerialPort.WriteLine("l00," + red.ToString("000") + "," + green.ToString("000") + "," + blue.ToString("000"));
+                                    this.SerialPort.WriteLine("l01," + red.ToString("000") + "," + green.ToString("000") + "," + blue.ToString("000"));
                                 }
                                 else
                                 {
-                                    this.SerialPort.WriteLine("l00," + B.ToString("000") + "," + A.ToString("000") + "," + C.ToString("000"));
-                                    this.SerialPort.WriteLine("l01," + B.ToString("000") + "," + A.ToString("000") + "," + C.ToString("000"));
+                                    this.SerialPort.WriteLine("l00," + green.ToString("000") + "," + red.ToString("000") + "," + blue.ToString("000"));
+                                    this.SerialPort.WriteLine("l01," + green.ToString("000") + "," + red.ToString("000") + "," + blue.ToString("000"));
                                 }
                             
                                 // LastLED is updated only after a successful write. A failed or
