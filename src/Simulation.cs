@@ -847,16 +847,16 @@ namespace ZalreVo
       /// </summary>
       private Vector3D SimulationVectorFromPoints(Point3D a, Point3D b)
       {
-        double d13 = a.X - b.X;
-        double d23 = a.Y - b.Y;
-        double d33 = a.Z - b.Z;
+        double dx = a.X - b.X;
+        double dy = a.Y - b.Y;
+        double dz = a.Z - b.Z;
 
-        double h3 = Math.Sqrt(d13 * d13 + d23 * d23 + d33 * d33);
+        double length = Math.Sqrt(dx * dx + dy * dy + dz * dz);
 
-        if (h3 == 0)
+        if (length == 0)
           return new System.Windows.Media.Media3D.Vector3D(0, 0, 0);
 
-        return new System.Windows.Media.Media3D.Vector3D(d13 / h3, d23 / h3, d33 / h3);
+        return new System.Windows.Media.Media3D.Vector3D(dx / length, dy / length, dz / length);
       }
       private MaterialGroup GetIrisBrush(string eyeColourName)
       {
