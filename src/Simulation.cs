@@ -416,12 +416,12 @@ namespace ZalreVo
         GeometryModel3D gModel;
         MeshBuilder meshBuilder;
 
-        SolidColorBrush whiteBrush = new SolidColorBrush(System.Windows.Media.Colors.White);
-        SolidColorBrush blackBrush = new SolidColorBrush(System.Windows.Media.Colors.Black);
-        SolidColorBrush darkGrayBrush = new SolidColorBrush(System.Windows.Media.Colors.DarkGray);
-        SolidColorBrush redBrush = new SolidColorBrush(System.Windows.Media.Colors.Red);
-        SolidColorBrush greenBrush = new SolidColorBrush(System.Windows.Media.Colors.Green);
-        SolidColorBrush whitesmokeBrush = new SolidColorBrush(System.Windows.Media.Colors.WhiteSmoke);
+        SolidColorBrush whiteBrush = new SolidColorBrush(Colors.White);
+        SolidColorBrush blackBrush = new SolidColorBrush(Colors.Black);
+        SolidColorBrush darkGrayBrush = new SolidColorBrush(Colors.DarkGray);
+        SolidColorBrush redBrush = new SolidColorBrush(Colors.Red);
+        SolidColorBrush greenBrush = new SolidColorBrush(Colors.Green);
+        SolidColorBrush whitesmokeBrush = new SolidColorBrush(Colors.WhiteSmoke);
 
         // Shoulders and Neck Models
         meshBuilder = new MeshBuilder(false, false);
@@ -837,8 +837,8 @@ namespace ZalreVo
       }
       private void SetSimulationCamera(Config config)
       {
-        myPerspectiveCamera.Position = new System.Windows.Media.Media3D.Point3D(config.CameraX, config.CameraY, config.CameraZ);
-        myPerspectiveCamera.LookDirection = new System.Windows.Media.Media3D.Vector3D(config.LookX, config.LookY, config.LookZ);
+        myPerspectiveCamera.Position = new Point3D(config.CameraX, config.CameraY, config.CameraZ);
+        myPerspectiveCamera.LookDirection = new Vector3D(config.LookX, config.LookY, config.LookZ);
         myPerspectiveCamera.FieldOfView = config.CameraFieldOfView;
       }
       /// <summary>
@@ -854,9 +854,9 @@ namespace ZalreVo
         double length = Math.Sqrt(dx * dx + dy * dy + dz * dz);
 
         if (length == 0)
-          return new System.Windows.Media.Media3D.Vector3D(0, 0, 0);
+          return new Vector3D(0, 0, 0);
 
-        return new System.Windows.Media.Media3D.Vector3D(dx / length, dy / length, dz / length);
+        return new Vector3D(dx / length, dy / length, dz / length);
       }
       private MaterialGroup GetIrisBrush(string eyeColourName)
       {
@@ -869,7 +869,7 @@ namespace ZalreVo
       }
       private MaterialGroup GetAcrylicBrush(string colourName)
       {
-      SolidColorBrush darkGrayBrush = new SolidColorBrush(System.Windows.Media.Colors.DarkGray);
+      SolidColorBrush darkGrayBrush = new SolidColorBrush(Colors.DarkGray);
       Brush brush = GetBrushFromColourName(colourName);
         MaterialGroup acrylicColour = new MaterialGroup()
         {
