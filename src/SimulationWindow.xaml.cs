@@ -125,7 +125,7 @@ namespace ZalreVo
                     // The saved value is not capped, but the timer interval is capped at 2000 ms.
                     // For example, 5000 is saved as 5000 and the timer runs every 2000 ms.
                     newTime = newTime > 2000 ? 2000 : newTime;
-                    this.DispatcherGraphics.Interval = new System.TimeSpan(0, 0, 0, 0, newTime);
+                    this.DispatcherGraphics.Interval = new TimeSpan(0, 0, 0, 0, newTime);
                 }
             }
             catch (Exception Ex)
