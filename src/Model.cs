@@ -88,13 +88,13 @@ namespace ZalreVo
                 switch (selected)
                 {
                     case "red":
-                        this.LED.ChangeBy(target, (0), (0));
+                        this.LED.ChangeBy(target, 0, 0);
                         break;
                     case "green":
-                        this.LED.ChangeBy((0), target, (0));
+                        this.LED.ChangeBy(0, target, 0);
                         break;
                     case "blue":
-                        this.LED.ChangeBy((0), (0), target);
+                        this.LED.ChangeBy(0, 0, target);
                         break;
                 }
             }
