@@ -235,7 +235,7 @@ namespace ZalreVo
     {
       get
       {
-        return (string)AvoidList.SelectedItem.ToString();
+        return AvoidList.SelectedItem.ToString();
       }
       // Matches keys case-insensitively. If nothing matches, index 0, the empty "no avoid" entry,
       // is selected.
