@@ -37,27 +37,27 @@ namespace ZalreVo {
                 // same order holds for the text boxes and the check box.
                 ComboHelper.SelectCombo(ComboVersion, this.Config.ZalrevoVersion);
                 ComboHelper.SelectCombo(ComboBoxMachineType, config.MachineType);
-                ComboBoxMachineType.SelectionChanged += new System.Windows.Controls.SelectionChangedEventHandler(ComboBoxMachineType_SelectionChanged);
+                ComboBoxMachineType.SelectionChanged += new SelectionChangedEventHandler(ComboBoxMachineType_SelectionChanged);
                 ComboHelper.SelectCombo(ComboBoxRGBType, config.IlluminatedEyesRGBOrder);
-                ComboBoxRGBType.SelectionChanged += new System.Windows.Controls.SelectionChangedEventHandler(ComboBoxRGBType_SelectionChanged);
-                ComboVersion.SelectionChanged += new System.Windows.Controls.SelectionChangedEventHandler(ComboVersion_SelectionChanged);
+                ComboBoxRGBType.SelectionChanged += new SelectionChangedEventHandler(ComboBoxRGBType_SelectionChanged);
+                ComboVersion.SelectionChanged += new SelectionChangedEventHandler(ComboVersion_SelectionChanged);
 
                 TextBoxComPort.Text = config.ComPort.ToString();
-                TextBoxComPort.TextChanged += new System.Windows.Controls.TextChangedEventHandler(textBoxComPort_TextChanged);
+                TextBoxComPort.TextChanged += new TextChangedEventHandler(textBoxComPort_TextChanged);
                 TextBoxRemoteControlID.Text = config.RemoteControlID;
-                TextBoxRemoteControlID.TextChanged += new System.Windows.Controls.TextChangedEventHandler(TextBoxRemoteControlID_TextChanged);
+                TextBoxRemoteControlID.TextChanged += new TextChangedEventHandler(TextBoxRemoteControlID_TextChanged);
                 SetComPortEnabled();
                 TextBoxMinutesToSleep.Text = config.MinutesToSleep.ToString();
-                TextBoxMinutesToSleep.TextChanged += new System.Windows.Controls.TextChangedEventHandler(textBoxMinutesToSleep_TextChanged);
+                TextBoxMinutesToSleep.TextChanged += new TextChangedEventHandler(textBoxMinutesToSleep_TextChanged);
                 TextBoxMaxThreadCount.Text = config.MaxThreadCount.ToString();
-                TextBoxMaxThreadCount.TextChanged += new System.Windows.Controls.TextChangedEventHandler(TextBoxMaxThreadCount_TextChanged);
+                TextBoxMaxThreadCount.TextChanged += new TextChangedEventHandler(TextBoxMaxThreadCount_TextChanged);
                 TextBoxSharedMessagePath.Text = config.SharedMessagePath;
-                TextBoxSharedMessagePath.TextChanged += new System.Windows.Controls.TextChangedEventHandler(TextBoxSharedMessagePath_TextChanged);
+                TextBoxSharedMessagePath.TextChanged += new TextChangedEventHandler(TextBoxSharedMessagePath_TextChanged);
                 TextBoxAutoSaveMinutes.Text = config.AutoSaveMinutes.ToString();
-                TextBoxAutoSaveMinutes.TextChanged += new System.Windows.Controls.TextChangedEventHandler(TextBoxAutoSaveMinutes_TextChanged);
+                TextBoxAutoSaveMinutes.TextChanged += new TextChangedEventHandler(TextBoxAutoSaveMinutes_TextChanged);
                 CheckBoxPreventDuplicateThreads.IsChecked = config.PreventDuplicateThreads;
-                CheckBoxPreventDuplicateThreads.Checked += new System.Windows.RoutedEventHandler(CheckBoxPreventDuplicateThreads_Checked);
-                CheckBoxPreventDuplicateThreads.Unchecked += new System.Windows.RoutedEventHandler(CheckBoxPreventDuplicateThreads_Checked);
+                CheckBoxPreventDuplicateThreads.Checked += new RoutedEventHandler(CheckBoxPreventDuplicateThreads_Checked);
+                CheckBoxPreventDuplicateThreads.Unchecked += new RoutedEventHandler(CheckBoxPreventDuplicateThreads_Checked);
 
             }
             catch (Exception Ex)
@@ -67,7 +67,7 @@ namespace ZalreVo {
                 HandleError(Ex);
             }
         }
-        private void ComboBoxMachineType_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+        private void ComboBoxMachineType_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             try
             {
@@ -87,7 +87,7 @@ namespace ZalreVo {
                 HandleError(Ex);
             }
         }
-        private void ComboBoxRGBType_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+        private void ComboBoxRGBType_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             try
             {
@@ -103,7 +103,7 @@ namespace ZalreVo {
                 HandleError(Ex);
             }
         }
-        private void ComboVersion_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+        private void ComboVersion_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             try
             {
@@ -134,7 +134,7 @@ namespace ZalreVo {
                 HandleError(Ex);
             }
         }
-        private void textBoxComPort_TextChanged(object sender, System.Windows.Controls.TextChangedEventArgs e)
+        private void textBoxComPort_TextChanged(object sender, TextChangedEventArgs e)
         {
             try
             {
@@ -150,7 +150,7 @@ namespace ZalreVo {
                 HandleError(Ex);
             }
         }
-        private void textBoxMinutesToSleep_TextChanged(object sender, System.Windows.Controls.TextChangedEventArgs e)
+        private void textBoxMinutesToSleep_TextChanged(object sender, TextChangedEventArgs e)
         {
             try
             {
@@ -172,7 +172,7 @@ namespace ZalreVo {
                 HandleError(Ex);
             }
         }
-        private void TextBoxMaxThreadCount_TextChanged(object sender, System.Windows.Controls.TextChangedEventArgs e)
+        private void TextBoxMaxThreadCount_TextChanged(object sender, TextChangedEventArgs e)
         {
             try
             {
@@ -190,7 +190,7 @@ namespace ZalreVo {
                 HandleError(Ex);
             }
         }
-        private void TextBoxSharedMessagePath_TextChanged(object sender, System.Windows.Controls.TextChangedEventArgs e)
+        private void TextBoxSharedMessagePath_TextChanged(object sender, TextChangedEventArgs e)
         {
             try
             {
@@ -206,7 +206,7 @@ namespace ZalreVo {
                 HandleError(Ex);
             }
         }
-        private void TextBoxRemoteControlID_TextChanged(object sender, System.Windows.Controls.TextChangedEventArgs e)
+        private void TextBoxRemoteControlID_TextChanged(object sender, TextChangedEventArgs e)
         {
             try
             {
@@ -222,7 +222,7 @@ namespace ZalreVo {
                 HandleError(Ex);
             }
         }
-        private void TextBoxAutoSaveMinutes_TextChanged(object sender, System.Windows.Controls.TextChangedEventArgs e)
+        private void TextBoxAutoSaveMinutes_TextChanged(object sender, TextChangedEventArgs e)
         {
             try
             {
