@@ -481,7 +481,7 @@ namespace ZalreVo
 			SetSize();
 		}
 
-		// MouseEnter/Leave, MouseDown/ResetDrag handles drag in HomePage
+		// MouseEnter/Leave, MouseDown/ResetDrag handles drag in MainWindow
 		private void Motion_MouseEnter(object sender, MouseEventArgs e)
 		{
 			// While the pointer is over the list or text box the block must not start a drag, so
