@@ -61,16 +61,16 @@ namespace ZalreVo
         {
             string dataPath = GetDataPath();
             string appPath = GetApplicationPath();
-            string startupPath = string.Empty;
+            string filePath = string.Empty;
             if (Directory.Exists(appPath))
             {
-                startupPath = Path.Combine(appPath, fileName);
-                if (File.Exists(startupPath)) return startupPath;
+                filePath = Path.Combine(appPath, fileName);
+                if (File.Exists(filePath)) return filePath;
             }
             if (Directory.Exists(dataPath))
             {
-                startupPath = Path.Combine(dataPath, fileName);
-                if (File.Exists(startupPath)) return startupPath;
+                filePath = Path.Combine(dataPath, fileName);
+                if (File.Exists(filePath)) return filePath;
             }
             return string.Empty;
         }
